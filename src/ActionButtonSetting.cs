@@ -19,10 +19,10 @@ public abstract class ActionButtonSetting : BoolSetting, IExposedSetting, IModSe
     /// <summary>Otiene el texto del botón (por defecto "OPEN").</summary>
     internal virtual string ButtonLabel => "OPEN";
 
-    public string Tooltip => TooltipText;
+    public string Tooltip => TooltipText == null ? null : ModLocale.Tr(TooltipText);
 
     public SettingCategory GetSettingCategory() => Category;
-    public string GetDisplayName() => DisplayName;
+    public string GetDisplayName() => ModLocale.Tr(DisplayName);
     protected override bool GetDefaultValue() => false;
 
     /// <summary>

@@ -30,6 +30,14 @@ namespace CW_NativeOptionsAudioVideo
         internal const SettingCategory Video = (SettingCategory)42801;
     }
 
+    /// <summary>
+    /// Help text of a mod setting, already translated; TooltipManager shows it next to the row.
+    /// </summary>
+    public interface IModSettingTooltip
+    {
+        string Tooltip { get; }
+    }
+
     // --- Base class: carries one ConfigEntry that backs the wrapper setting. ---
     public abstract class CfgBoolSetting : BoolSetting, IExposedSetting, IModSettingTooltip
     {

@@ -11,10 +11,10 @@ public class PickVideoSaveFolderSetting : ActionButtonSetting
 {
     protected override string DisplayName => "Saved Videos: Choose Folder";
     /// <summary>
-    /// The four saved-video and raw-clip buttons all use category value 100. Change them together
-    /// so they stay in one group.
+    /// The four saved-video and raw-clip buttons all sit in the CAMERA tab (42801). Change them
+    /// together so they stay in one group.
     /// </summary>
-    protected override SettingCategory Category => (SettingCategory)100;
+    protected override SettingCategory Category => ModSettingCategory.Video;
     internal override string ButtonLabel => "PICK";
     protected override string TooltipText => "Opens a Windows folder picker to choose where final saved .webm videos are stored.";
     protected override void Run() => CameraManager.PickVideoSaveFolder();
@@ -24,7 +24,7 @@ public class PickVideoSaveFolderSetting : ActionButtonSetting
 public class OpenVideoSaveFolderSetting : ActionButtonSetting
 {
     protected override string DisplayName => "Saved Videos: Open Folder";
-    protected override SettingCategory Category => (SettingCategory)100;
+    protected override SettingCategory Category => ModSettingCategory.Video;
     protected override string TooltipText => "Opens the current final videos folder in File Explorer (defaults to Videos\\Content Warning).";
     /// <summary>
     /// The path is resolved on each press, so a folder picked with the PICK button takes effect at
@@ -37,7 +37,7 @@ public class OpenVideoSaveFolderSetting : ActionButtonSetting
 public class PickClipsFolderSetting : ActionButtonSetting
 {
     protected override string DisplayName => "Raw Clips: Choose Folder";
-    protected override SettingCategory Category => (SettingCategory)100;
+    protected override SettingCategory Category => ModSettingCategory.Video;
     internal override string ButtonLabel => "PICK";
     protected override string TooltipText => "Opens a folder picker for the dedicated TempClips staging folder (outside %TEMP%). A TempClips subfolder is used automatically to protect your other files.";
     protected override void Run() => CameraManager.PickClipsFolder();
@@ -47,7 +47,7 @@ public class PickClipsFolderSetting : ActionButtonSetting
 public class OpenClipsFolderSetting : ActionButtonSetting
 {
     protected override string DisplayName => "Raw Clips: Open Folder";
-    protected override SettingCategory Category => (SettingCategory)100;
+    protected override SettingCategory Category => ModSettingCategory.Video;
     protected override string TooltipText => "Opens the dedicated TempClips staging folder where raw clips are stored until compiled into a full video.";
     protected override void Run() => NativeOptionsAudioVideoPlugin.OpenFolder(CameraManager.GetClipsStagingDir());
 }
@@ -57,9 +57,9 @@ public class ViewPointsGuideAction : ActionButtonSetting
 {
     protected override string DisplayName => "Monster & Action Points Guide";
     /// <summary>
-    /// The guide and reset buttons share category value 101, separate from the folder buttons' 100.
+    /// The guide and reset buttons share the QoL tab (42802), separate from the folder buttons' 42801.
     /// </summary>
-    protected override SettingCategory Category => (SettingCategory)101;
+    protected override SettingCategory Category => (SettingCategory)42802;
     internal override string ButtonLabel => "VIEW";
     protected override string TooltipText => "Opens an in-game guide listing the exact filming score and estimated views for every monster and player action (read live from the game's BigNumbers data).";
     protected override void Run() => PointsGuideOverlay.Open();
@@ -69,7 +69,7 @@ public class ViewPointsGuideAction : ActionButtonSetting
 public class ResetAllModSettingsAction : ActionButtonSetting
 {
     protected override string DisplayName => "Reset All Mod Settings to Default";
-    protected override SettingCategory Category => (SettingCategory)101;
+    protected override SettingCategory Category => (SettingCategory)42802;
     internal override string ButtonLabel => "RESET";
     protected override string TooltipText => "Restores every setting in CW Audio, Video and QoL (Audio, Camera, Graphics, QoL) back to its default value immediately.";
     /// <summary>

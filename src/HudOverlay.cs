@@ -1294,3 +1294,9 @@ internal sealed class HudOverlay : MonoBehaviour
             _shoulderBorder.color = c;
     }
 }
+
+internal static class TransformExtensions
+{
+    /// <summary>Every UI object built here is created with a RectTransform, so the cast holds.</summary>
+    internal static RectTransform AsRect(this Transform t) => (RectTransform)t;
+}

@@ -12,6 +12,8 @@ using Zorro.Settings;
 
 namespace CW_NativeOptionsAudioVideo
 {
+    internal enum ModLang { En, Es, Ru }
+
     /// <summary>
     /// Holds no lock and no instance state: every member reads or writes the same two static
     /// fields, _cachedLang and _nextCheckTime, plus the read-only Entries table. The language

@@ -280,9 +280,8 @@ public class NativeOptionsAudioVideoPlugin : BaseUnityPlugin
                 if (entry != null) entry.BoxedValue = entry.DefaultValue;
             }
 
-            // Mute is reset with save false, so the single SaveConfigNow below persists everything
-            // at once.
-            MicMuteController.SetMuted(false, save: false);
+            // Unmutes without the chime; the single SaveConfigNow below persists everything at once.
+            MicMuteController.SetMuted(false);
             ThirdPersonCamera.SetActive(false);
             SaveConfigNow();
 

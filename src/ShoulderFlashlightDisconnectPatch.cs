@@ -1,6 +1,6 @@
 /*
  * Runs before the connection handler disconnects. On a non-master client that is in a room with a
- * flashlight mounted, it drops the flashlight locally without propagating, then flushes pending
+ * flashlight mounted, it drops the flashlight without the helmet hint, then flushes pending
  * Photon commands so the drop is sent before the connection closes.
  */
 using System;
@@ -31,7 +31,7 @@ internal static class ShoulderFlashlightDisconnectPatch
             Player me = Player.localPlayer;
             if (me != null && me.IsLocal)
             {
-                ShoulderFlashlight.TryDropMounted(me, propagate: false);
+                ShoulderFlashlight.TryDropMounted(me, showHint: false);
                 // Sends queued network messages at once instead of waiting for a later send tick.
                 PhotonNetwork.SendAllOutgoingCommands();
             }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using Zorro.Recorder;
@@ -41,9 +43,30 @@ internal static class VideoCameraRecordingPatch
                 FrameTimeField?.SetValue(recorder, 1f / CameraManager.GetConfiguredFps());
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             NativeOptionsAudioVideoPlugin.Log.LogWarning($"VideoCamera.StartRecording postfix: {ex.Message}");
         }
+    }
+}
+
+/// <summary>
+/// While SafeRecorderCleanup is on, a null reference thrown by StopRecording or OnDestroy (a camera
+/// broken or dropped mid-recording) is logged and swallowed, so teardown never fails on it.
+/// </summary>
+[HarmonyPatch]
+internal static class SafeRecorderCleanupPatch
+{
+    private static IEnumerable<MethodBase> TargetMethods()
+    {
+        yield return AccessTools.DeclaredMethod(typeof(VideoCamera), nameof(VideoCamera.StopRecording));
+        yield return AccessTools.DeclaredMethod(typeof(VideoCamera), "OnDestroy");
+    }
+
+    private static Exception Finalizer(Exception __exception, MethodBase __originalMethod)
+    {
+        if (__exception is not NullReferenceException || ModConfig.SafeRecorderCleanup?.Value != true) return __exception;
+        NativeOptionsAudioVideoPlugin.Log.LogWarning($"VideoCamera.{__originalMethod.Name}: referencia nula ignorada (limpieza segura).");
+        return null;
     }
 }

@@ -1,0 +1,207 @@
+// Stand-in for the game engine (Unity): cameras, textures, sprites, lights, renderers and the quality/render pipeline
+// settings. Nothing is drawn; settings are plain values.
+using System;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public sealed class Camera : Behaviour
+    {
+        public static Camera main =>
+            Object.FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool allowMSAA { get; set; } = true;
+        public bool allowHDR { get; set; } = true;
+        public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        public RenderTexture targetTexture { get; set; }
+    }
+
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, BGRA32 = 14, RFloat = 18, RGBAFloat = 20 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, R8 = 16, RGB111110Float = 22, DefaultHDR = 9 }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        Color32[] pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            this.width = width;
+            this.height = height;
+            format = textureFormat;
+            pixels = new Color32[width * height];
+        }
+        public TextureFormat format { get; }
+        public bool isReadable { get; private set; } = true;
+        public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
+        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
+        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+    }
+
+    public struct RenderTextureDescriptor
+    {
+        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
+        {
+            this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits;
+            msaaSamples = 1; volumeDepth = 1; enableRandomWrite = false; useMipMap = false; autoGenerateMips = true;
+        }
+        public int width { get; set; }
+        public int height { get; set; }
+        public int msaaSamples { get; set; }
+        public int volumeDepth { get; set; }
+        public int depthBufferBits { get; set; }
+        public RenderTextureFormat colorFormat { get; set; }
+        public bool enableRandomWrite { get; set; }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; }
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        bool created;
+        public RenderTexture(RenderTextureDescriptor desc) { descriptor = desc; }
+        public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depth)) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(new RenderTextureDescriptor(width, height, format, depth)) { }
+
+        public RenderTextureDescriptor descriptor
+        {
+            get => new(width, height, format, depth)
+            {
+                msaaSamples = antiAliasing, enableRandomWrite = enableRandomWrite, useMipMap = useMipMap, autoGenerateMips = autoGenerateMips
+            };
+            set
+            {
+                width = value.width; height = value.height; format = value.colorFormat; depth = value.depthBufferBits;
+                antiAliasing = Math.Max(1, value.msaaSamples); enableRandomWrite = value.enableRandomWrite;
+                useMipMap = value.useMipMap; autoGenerateMips = value.autoGenerateMips;
+            }
+        }
+        public RenderTextureFormat format { get; set; }
+        public int depth { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public bool enableRandomWrite { get; set; }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool Create() => created = true;
+        public void Release() => created = false;
+        public bool IsCreated() => created;
+        internal override void DestroyNow() { created = false; base.DestroyNow(); }
+    }
+
+    public enum SpriteMeshType { FullRect, Tight }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public Vector4 border { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
+            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) =>
+            new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
+    }
+
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+        public float shadowNearPlane { get; set; } = 0.2f;
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+    }
+
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
+
+    public enum ShadowQuality { Disable, HardOnly, All }
+
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+        public static int globalTextureMipmapLimit { get; set; }
+        public static int antiAliasing { get; set; }
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+        public static float shadowDistance { get; set; } = 150f;
+        public static RenderPipelineAsset renderPipeline { get; set; }
+    }
+
+    public static class RenderSettings
+    {
+        public static bool fog { get; set; }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+
+    public abstract class RenderPipelineAsset : ScriptableObject { }
+
+    public static class GraphicsSettings
+    {
+        public static RenderPipelineAsset defaultRenderPipeline { get; set; }
+        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public enum UpscalingFilterSelection { Auto, Linear, Point, FSR, STP }
+    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
+    public enum AntialiasingQuality { Low, Medium, High }
+
+    public class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+        public float renderScale { get; set; } = 1f;
+        public UpscalingFilterSelection upscalingFilter { get; set; }
+        public bool fsrOverrideSharpness { get; set; }
+        public float fsrSharpness { get; set; } = 0.92f;
+        public int msaaSampleCount { get; set; } = 1;
+        public int maxAdditionalLightsCount { get; set; } = 4;
+        public float shadowDistance { get; set; } = 50f;
+        public int shadowCascadeCount { get; set; } = 1;
+    }
+
+    public sealed class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public AntialiasingMode antialiasing { get; set; }
+        public AntialiasingQuality antialiasingQuality { get; set; } = AntialiasingQuality.High;
+    }
+
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera) =>
+            camera.GetComponent<UniversalAdditionalCameraData>() ?? camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+    }
+}

@@ -1,0 +1,438 @@
+// Stand-in for the game engine (Unity): canvases and the UI package (graphics, selectables, scroll views, layout).
+// Nothing is drawn: a graphic's vertices are its rect corners, rebuilt when dirty.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+    public struct UIVertex
+    {
+        public Vector3 position;
+        public Vector3 normal;
+        public Vector4 tangent;
+        public Color32 color;
+        public Vector4 uv0, uv1, uv2, uv3;
+    }
+
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
+        public Camera worldCamera { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
+        public Canvas rootCanvas => GetComponentsInParent<Canvas>(true).LastOrDefault() ?? this;
+
+        // Rebuilds dirty graphics and sizes screen-space root canvases to the screen (as before rendering).
+        public static void ForceUpdateCanvases()
+        {
+            foreach (var c in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None))
+                if (c.enabled && c.isRootCanvas && c.renderMode != RenderMode.WorldSpace) c.FitScreen();
+            UI.Graphic.RebuildDirty();
+        }
+
+        void FitScreen()
+        {
+            if (transform is not RectTransform rt) return;
+            var scaler = GetComponent<UI.CanvasScaler>();
+            scaleFactor = scaler != null && scaler.enabled ? scaler.ComputeScale() : 1f;
+            var screen = new Vector2(Screen.width, Screen.height);
+            rt.anchorMin = rt.anchorMax = Vector2.zero;
+            rt.pivot = new Vector2(0.5f, 0.5f);
+            rt.sizeDelta = screen / scaleFactor;
+            rt.anchoredPosition = screen / 2f;
+            rt.localScale = Vector3.one * scaleFactor;
+        }
+
+        internal override void OnAdded()
+        {
+            if (transform is not RectTransform) gameObject.AddComponent<RectTransform>();
+            FitScreen();
+        }
+    }
+
+    public sealed class CanvasRenderer : Component
+    {
+        public bool cull { get; set; }
+    }
+
+    public class RectOffset
+    {
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+
+    public abstract class BaseRaycaster : UIBehaviour { }
+
+    public interface IEventSystemHandler { }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
+        internal EventSystem currentInputModule;
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public Vector2 position { get; set; }
+        public GameObject pointerEnter { get; set; }
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        static readonly List<EventSystem> systems = new();
+        public static EventSystem current
+        {
+            get => systems.FirstOrDefault(s => s != null && s.isActiveAndEnabled);
+            set { if (value == null) return; systems.Remove(value); systems.Insert(0, value); }
+        }
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        internal override void OnAdded() => systems.Add(this);
+    }
+}
+
+namespace UnityEngine.UI
+{
+    internal interface IVertexEffect { void Modify(List<UIVertex> vertices); }
+
+    public abstract class Graphic : UIBehaviour
+    {
+        static readonly List<Graphic> dirty = new();
+        internal List<UIVertex> vertices = new();
+
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+        public Canvas canvas => GetComponentInParent<Canvas>(true);
+
+        public virtual void SetVerticesDirty() { if (!dirty.Contains(this)) dirty.Add(this); }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); }
+
+        internal override void OnAdded()
+        {
+            if (transform is not RectTransform) gameObject.AddComponent<RectTransform>();
+            if (GetComponent<CanvasRenderer>() == null) gameObject.AddComponent<CanvasRenderer>();
+            SetVerticesDirty();
+        }
+
+        internal override void ResetClone() { base.ResetClone(); vertices = new List<UIVertex>(); }
+
+        internal static void RebuildDirty()
+        {
+            var list = dirty.ToArray();
+            dirty.Clear();
+            foreach (var g in list) if (g != null && g.isActiveAndEnabled) g.Rebuild();
+        }
+
+        // The mesh is the rect's four corners, then each vertex effect on the object modifies it.
+        internal virtual void Rebuild()
+        {
+            vertices.Clear();
+            Rect r = rectTransform.rect;
+            foreach (var p in new[] { r.min, new Vector2(r.xMin, r.yMax), r.max, new Vector2(r.xMax, r.yMin) })
+                vertices.Add(new UIVertex { position = p, color = color, normal = Vector3.back });
+            foreach (var e in GetComponents<IVertexEffect>()) e.Modify(vertices);
+        }
+    }
+
+    public abstract class MaskableGraphic : Graphic
+    {
+        public bool maskable { get; set; } = true;
+    }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public Sprite sprite { get; set; }
+        public Type type { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public float fillAmount { get; set; } = 1f;
+        public bool preserveAspect { get; set; }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+        public static ColorBlock defaultColorBlock => new()
+        {
+            normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255),
+            pressedColor = new Color32(200, 200, 200, 255), selectedColor = new Color32(245, 245, 245, 255),
+            disabledColor = new Color32(200, 200, 200, 128), colorMultiplier = 1f, fadeDuration = 0.1f
+        };
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+    }
+
+    public class Toggle : Selectable
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+        bool on = true;
+        public Graphic graphic { get; set; }
+        public ToggleEvent onValueChanged { get; set; } = new();
+
+        public bool isOn { get => on; set => Set(value, true); }
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        void Set(bool value, bool notify)
+        {
+            if (on == value) return;
+            on = value;
+            if (notify) onValueChanged.Invoke(value);
+        }
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new();
+    }
+
+    public class Slider : Selectable
+    {
+        public class SliderEvent : UnityEvent<float> { }
+        float v;
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        public bool wholeNumbers { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new();
+        public float value { get => v; set => Set(value, true); }
+        public void SetValueWithoutNotify(float value) => Set(value, false);
+        void Set(float value, bool notify)
+        {
+            value = Mathf.Clamp(value, minValue, maxValue);
+            if (wholeNumbers) value = Mathf.Round(value);
+            if (v == value) return;
+            v = value;
+            if (notify) onValueChanged.Invoke(value);
+        }
+    }
+
+    public class Scrollbar : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public class ScrollEvent : UnityEvent<float> { }
+        float v;
+        public Direction direction { get; set; }
+        public RectTransform handleRect { get; set; }
+        public float size { get; set; } = 0.2f;
+        public int numberOfSteps { get; set; }
+        public ScrollEvent onValueChanged { get; set; } = new();
+        public float value
+        {
+            get => v;
+            set { value = Mathf.Clamp01(value); if (v == value) return; v = value; onValueChanged.Invoke(value); }
+        }
+    }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float scrollSensitivity { get; set; } = 1f;
+        public Scrollbar verticalScrollbar { get; set; }
+        public Scrollbar horizontalScrollbar { get; set; }
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
+
+        float Hidden => content == null ? 0f : content.rect.height - ((viewport != null ? viewport : transform as RectTransform)?.rect.height ?? 0f);
+
+        // 1 is the top, 0 the bottom; the content moves up by the part scrolled past.
+        public float verticalNormalizedPosition
+        {
+            get => Hidden > 0f ? 1f - Mathf.Clamp01(content.anchoredPosition.y / Hidden) : 1f;
+            set
+            {
+                if (content == null) return;
+                content.anchoredPosition = new Vector2(content.anchoredPosition.x, (1f - Mathf.Clamp01(value)) * Mathf.Max(0f, Hidden));
+                if (verticalScrollbar != null) verticalScrollbar.value = Mathf.Clamp01(value);
+            }
+        }
+    }
+
+    public class InputField : Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused { get; private set; }
+        public void ActivateInputField() => isFocused = true;
+        public void DeactivateInputField() => isFocused = false;
+    }
+
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public ScaleMode uiScaleMode { get; set; }
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public Vector2 referenceResolution { get; set; } = new(800f, 600f);
+        public float matchWidthOrHeight { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+
+        // Width/height ratios blended in log space by matchWidthOrHeight.
+        internal float ComputeScale()
+        {
+            if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return scaleFactor;
+            float lw = Mathf.Log(Screen.width / referenceResolution.x, 2f), lh = Mathf.Log(Screen.height / referenceResolution.y, 2f);
+            return screenMatchMode switch
+            {
+                ScreenMatchMode.Expand => Mathf.Min(Screen.width / referenceResolution.x, Screen.height / referenceResolution.y),
+                ScreenMatchMode.Shrink => Mathf.Max(Screen.width / referenceResolution.x, Screen.height / referenceResolution.y),
+                _ => Mathf.Pow(2f, Mathf.LerpUnclamped(lw, lh, matchWidthOrHeight))
+            };
+        }
+    }
+
+    public class GraphicRaycaster : BaseRaycaster { }
+    public class RectMask2D : UIBehaviour { }
+    public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
+
+    public class LayoutElement : UIBehaviour
+    {
+        public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
+    }
+
+    public abstract class LayoutGroup : UIBehaviour
+    {
+        public RectOffset padding { get; set; } = new();
+        public TextAnchor childAlignment { get; set; }
+        internal abstract int Axis { get; }
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Axis => 0; }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Axis => 1; }
+
+    public class ContentSizeFitter : UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
+
+    public static class LayoutRebuilder
+    {
+        // Lays out horizontal/vertical groups (children first), then applies content size fitters.
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+            foreach (Transform child in layoutRoot)
+                if (child is RectTransform crt && child.gameObject.activeInHierarchy) ForceRebuildLayoutImmediate(crt);
+            var group = layoutRoot.GetComponent<HorizontalOrVerticalLayoutGroup>();
+            if (group != null && group.enabled) Arrange(layoutRoot, group);
+            var fitter = layoutRoot.GetComponent<ContentSizeFitter>();
+            if (fitter != null && fitter.enabled)
+            {
+                Vector2 s = layoutRoot.sizeDelta;
+                if (fitter.horizontalFit != ContentSizeFitter.FitMode.Unconstrained) s.x = Preferred(layoutRoot, 0);
+                if (fitter.verticalFit != ContentSizeFitter.FitMode.Unconstrained) s.y = Preferred(layoutRoot, 1);
+                layoutRoot.sizeDelta = s;
+            }
+        }
+
+        static IEnumerable<RectTransform> Items(RectTransform rt) =>
+            rt.children.OfType<RectTransform>().Where(c => c.gameObject.activeInHierarchy && c.GetComponent<LayoutElement>()?.ignoreLayout != true);
+
+        static void Arrange(RectTransform rt, HorizontalOrVerticalLayoutGroup g)
+        {
+            int ax = g.Axis, other = 1 - ax;
+            float pos = ax == 0 ? g.padding.left : g.padding.top;
+            float cross = rt.rect.size[other] - (ax == 0 ? g.padding.vertical : g.padding.horizontal);
+            bool controlMain = ax == 0 ? g.childControlWidth : g.childControlHeight;
+            bool controlCross = ax == 0 ? g.childControlHeight : g.childControlWidth;
+            foreach (var c in Items(rt))
+            {
+                c.anchorMin = c.anchorMax = new Vector2(0f, 1f);
+                Vector2 size = c.sizeDelta;
+                if (controlMain) size[ax] = Preferred(c, ax);
+                if (controlCross) size[other] = cross;
+                c.sizeDelta = size;
+                Vector2 at = ax == 0
+                    ? new Vector2(pos + size.x * c.pivot.x, -g.padding.top - size.y * (1f - c.pivot.y))
+                    : new Vector2(g.padding.left + size.x * c.pivot.x, -pos - size.y * (1f - c.pivot.y));
+                c.anchoredPosition = at;
+                pos += size[ax] + g.spacing;
+            }
+        }
+
+        // Preferred size along an axis: a LayoutElement's value, a group's content, a text's measure, else the rect.
+        static float Preferred(RectTransform rt, int axis)
+        {
+            var le = rt.GetComponent<LayoutElement>();
+            float own = le == null ? -1f : axis == 0 ? le.preferredWidth : le.preferredHeight;
+            if (own >= 0f) return own;
+            var g = rt.GetComponent<HorizontalOrVerticalLayoutGroup>();
+            if (g != null && g.enabled)
+            {
+                var items = Items(rt).Select(c => Preferred(c, axis)).ToList();
+                float pad = axis == 0 ? g.padding.horizontal : g.padding.vertical;
+                return pad + (axis == g.Axis ? items.Sum() + g.spacing * Mathf.Max(0, items.Count - 1) : items.DefaultIfEmpty(0f).Max());
+            }
+            var text = rt.GetComponent<TMPro.TMP_Text>();
+            if (text != null) return axis == 0 ? text.preferredWidth : text.preferredHeight;
+            float min = le == null ? -1f : axis == 0 ? le.minWidth : le.minHeight;
+            return min >= 0f ? min : rt.rect.size[axis];
+        }
+    }
+}
