@@ -6,6 +6,8 @@ using Example;
 using UnityEngine;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 [CollectionDefinition("Game")]

@@ -115,6 +115,8 @@ public static class GameBoot
         UserInterface.Build(Persist("UserInterface", typeof(RectTransform)));
         Persist("SettingsMenu", typeof(RectTransform)).AddComponent<SettingsMenu>();
         Persist("AudioLoopHandler").AddComponent<AudioLoopHandler>();
+        Persist("RecordingsHandler").AddComponent<RecordingsHandler>();
+        GameScenes.Register();
     }
 
     private static GameObject Persist(string name, params Type[] components)

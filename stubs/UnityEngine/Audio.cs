@@ -9,8 +9,6 @@ namespace UnityEngine
         UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-
     public sealed class AudioClip : Object
     {
         float[] data = Array.Empty<float>();
@@ -64,23 +62,14 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public AudioRolloffMode rolloffMode { get; set; }
-        public int priority { get; set; } = 128;
         public bool ignoreListenerPause { get; set; }
         public bool bypassListenerEffects { get; set; }
-        public bool bypassEffects { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         // A clip plays for its length (forever when looping), counted in unscaled time.
         public bool isPlaying =>
             playing && clip != null && (loop || Time.unscaledTime - startTime < clip.length / Mathf.Max(pitch, 0.01f))
             || oneShot != null && Time.unscaledTime - oneShotStart < oneShot.length;
-
-        public float time
-        {
-            get => isPlaying && clip != null ? (Time.unscaledTime - startTime) % Mathf.Max(clip.length, 1E-6f) : 0f;
-            set => startTime = Time.unscaledTime - value;
-        }
 
         public void Play() => StartPlaying();
         public void Play(ulong delay) => StartPlaying();
@@ -93,8 +82,6 @@ namespace UnityEngine
         }
 
         public void Stop() { playing = false; oneShot = null; }
-        public void Pause() => playing = false;
-        public void UnPause() => playing = clip != null;
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
@@ -134,7 +121,6 @@ namespace UnityEngine.Audio
 
         public bool SetFloat(string name, float value) { values[name] = value; return true; }
         public bool GetFloat(string name, out float value) => values.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => values.Remove(name);
 
         public AudioMixerGroup[] FindMatchingGroups(string subPath)
         {
@@ -146,6 +132,6 @@ namespace UnityEngine.Audio
 
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; }
+        public AudioMixer audioMixer { get; internal set; }
     }
 }

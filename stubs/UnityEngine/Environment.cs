@@ -44,21 +44,12 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
         public static Vector2 mouseScrollDelta => scroll;
-        public static Vector3 mousePosition => Vector3.zero;
     }
-
-    public enum CursorLockMode { None, Locked, Confined }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 
     public static class Screen
@@ -155,9 +146,6 @@ namespace UnityEngine.SceneManagement
         internal string sceneName;
         internal int handle;
         public string name => sceneName;
-        public int buildIndex => -1;
-        public bool isLoaded => sceneName != null;
-        public bool IsValid() => sceneName != null;
         public override bool Equals(object o) => o is Scene s && s.handle == handle;
         public override int GetHashCode() => handle;
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
@@ -170,6 +158,8 @@ namespace UnityEngine.SceneManagement
         static int lastHandle = 1;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        // Stand-in only: plays the scene file's part, creating the scene's objects before sceneLoaded fires.
+        public static event UnityAction<Scene> sceneContents;
         public static Scene GetActiveScene() => active;
 
         // Single: destroys the root objects not kept by DontDestroyOnLoad, then fires sceneLoaded.
@@ -183,6 +173,7 @@ namespace UnityEngine.SceneManagement
                     Object.DestroyImmediate(g);
                 active = scene;
             }
+            sceneContents?.Invoke(scene);
             sceneLoaded?.Invoke(scene, mode);
         }
     }

@@ -16,7 +16,6 @@ public static class EngineLoop
             if (!mb.started && mb.isActiveAndEnabled) { mb.started = true; Messages.Send(mb, "Start"); }
         Each("FixedUpdate");
         Each("Update");
-        Invocation.Run();
         Coroutine.RunAll(false);
         Each("LateUpdate");
         Canvas.ForceUpdateCanvases();
@@ -58,7 +57,6 @@ public static class Time
     public static float unscaledTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
     public static float realtimeSinceStartup => unscaledTime;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
 
@@ -81,7 +79,6 @@ public sealed class WaitForSeconds : YieldInstruction
 }
 
 public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
 
 public abstract class CustomYieldInstruction : IEnumerator
 {
@@ -108,27 +105,12 @@ public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     }
 }
 
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    readonly Func<bool> predicate;
-    public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-    public override bool keepWaiting => !predicate();
-}
-
-public sealed class WaitWhile : CustomYieldInstruction
-{
-    readonly Func<bool> predicate;
-    public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-    public override bool keepWaiting => predicate();
-}
-
 public class AsyncOperation : YieldInstruction
 {
     bool done;
     Action<AsyncOperation> onCompleted;
     public bool isDone => done;
     public float progress => done ? 1f : 0f;
-    public bool allowSceneActivation { get; set; } = true;
     public event Action<AsyncOperation> completed
     {
         add { if (done) value(this); else onCompleted += value; }

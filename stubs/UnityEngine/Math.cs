@@ -13,7 +13,6 @@ public static class Mathf
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Abs(float f) => MathF.Abs(f);
     public static int Abs(int v) => Math.Abs(v);
@@ -22,13 +21,9 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Pow(float f, float p) => MathF.Pow(f, p);
-    public static float Exp(float p) => MathF.Exp(p);
     public static float Log(float f) => MathF.Log(f);
     public static float Log(float f, float p) => MathF.Log(f) / MathF.Log(p);
     public static float Log10(float f) => MathF.Log10(f);
-    public static float Floor(float f) => MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
-    public static float Round(float f) => MathF.Round(f, MidpointRounding.ToEven);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
@@ -43,13 +38,6 @@ public static class Mathf
         Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     public static bool Approximately(float a, float b) =>
         Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-    public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static float SmoothStep(float from, float to, float t)
-    {
-        t = Clamp01(t);
-        t = -2f * t * t * t + 3f * t * t;
-        return to * t + from * (1f - t);
-    }
 }
 
 public struct Vector2 : IEquatable<Vector2>
@@ -93,20 +81,6 @@ public struct Vector2 : IEquatable<Vector2>
     public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
-public struct Vector2Int : IEquatable<Vector2Int>
-{
-    public int x, y;
-    public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-    public static Vector2Int zero => new(0, 0);
-    public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
-    public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-    public static implicit operator Vector2(Vector2Int v) => new(v.x, v.y);
-    public bool Equals(Vector2Int o) => this == o;
-    public override bool Equals(object o) => o is Vector2Int v && Equals(v);
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => $"({x}, {y})";
-}
-
 public struct Vector3 : IEquatable<Vector3>
 {
     public float x, y, z;
@@ -141,18 +115,6 @@ public struct Vector3 : IEquatable<Vector3>
         Vector3 d = target - current;
         float m = d.magnitude;
         return m <= maxDelta || m == 0f ? target : current + d / m * maxDelta;
-    }
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-    public static Vector3 Project(Vector3 v, Vector3 n)
-    {
-        float s = Dot(n, n);
-        return s < Mathf.Epsilon ? zero : n * (Dot(v, n) / s);
-    }
-    public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-    public static float Angle(Vector3 a, Vector3 b)
-    {
-        float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
-        return d < 1E-15f ? 0f : MathF.Acos(Mathf.Clamp(Dot(a, b) / d, -1f, 1f)) * Mathf.Rad2Deg;
     }
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
@@ -292,42 +254,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return new Quaternion((m02 + m20) / t, (m12 + m21) / t, 0.25f * t, (m10 - m01) / t);
     }
 
-    public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-    {
-        Vector3 axis = Vector3.Cross(from, to);
-        float angle = Vector3.Angle(from, to);
-        if (axis.sqrMagnitude < 1E-12f)
-        {
-            if (angle < 90f) return identity;
-            axis = Vector3.Cross(from, MathF.Abs(from.x) < 0.9f ? Vector3.right : Vector3.up);
-        }
-        return AngleAxis(angle, axis);
-    }
-
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-        return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-    }
-
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        float d = Dot(a, b);
-        if (d < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-        if (d > 0.9995f) return Lerp(a, b, t);
-        float th = MathF.Acos(d), s = MathF.Sin(th);
-        float wa = MathF.Sin((1f - t) * th) / s, wb = MathF.Sin(t * th) / s;
-        return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-    }
-
     public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
     public override bool Equals(object o) => o is Quaternion q && Equals(q);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -410,23 +336,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return w != 0f && w != 1f ? r / w : r;
     }
 
-    public Vector3 MultiplyVector(Vector3 v) => new(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
-
-    public Vector4 GetColumn(int c) => new(this[0, c], this[1, c], this[2, c], this[3, c]);
-
-    public Matrix4x4 transpose
-    {
-        get
-        {
-            var r = new Matrix4x4();
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i];
-            return r;
-        }
-    }
-
     public Matrix4x4 inverse
     {
         get
@@ -476,14 +385,10 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1, 1, 1, 1);
-    public static Color black => new(0, 0, 0, 1);
     public static Color clear => new(0, 0, 0, 0);
     public static Color red => new(1, 0, 0, 1);
     public static Color green => new(0, 1, 0, 1);
-    public static Color blue => new(0, 0, 1, 1);
     public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
-    public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
-    public static Color grey => gray;
     public static Color Lerp(Color x, Color y, float t)
     {
         t = Mathf.Clamp01(t);
@@ -559,8 +464,6 @@ public struct Bounds : IEquatable<Bounds>
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     public bool Contains(Vector3 p) =>
         p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-    public bool Intersects(Bounds b) =>
-        min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
 
     // Slab test; distance is 0 when the origin is inside.
     public bool IntersectRay(Ray ray, out float distance)
@@ -603,9 +506,7 @@ public struct LayerMask
 
 public static class Random
 {
-    static System.Random rng = new(12345);
-    public static void InitState(int seed) => rng = new System.Random(seed);
-    public static float value => (float)rng.NextDouble();
+    static readonly System.Random rng = new(12345);
     public static int Range(int minInclusive, int maxExclusive) =>
         maxExclusive > minInclusive ? rng.Next(minInclusive, maxExclusive) : minInclusive;
     public static float Range(float minInclusive, float maxInclusive) =>

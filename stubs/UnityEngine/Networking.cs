@@ -21,7 +21,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; }
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public long responseCode { get; private set; }
 
         // The file is read at once; the operation is done when returned.
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -37,7 +36,6 @@ namespace UnityEngine.Networking
             }
             if (bytes != null)
             {
-                responseCode = 200;
                 string err = downloadHandler?.Receive(bytes);
                 if (err == null) result = Result.Success;
                 else Fail(Result.DataProcessingError, err);
@@ -61,7 +59,6 @@ namespace UnityEngine.Networking
     public abstract class DownloadHandler : IDisposable
     {
         public byte[] data { get; private set; }
-        public string text => data == null ? null : Encoding.UTF8.GetString(data);
         public bool isDone => data != null;
         public string error { get; protected set; }
 
@@ -70,15 +67,11 @@ namespace UnityEngine.Networking
         public virtual void Dispose() { }
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler { }
-
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         readonly AudioType type;
 
         public DownloadHandlerAudioClip(string url, AudioType audioType) { type = audioType; }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
         public AudioClip audioClip { get; private set; }
 
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;

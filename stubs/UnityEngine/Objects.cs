@@ -203,9 +203,6 @@ public class Object
     public static T FindFirstObjectByType<T>() where T : Object => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
     public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
         Find<T>(findObjectsInactive == FindObjectsInactive.Include, true).FirstOrDefault();
-    public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-    public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
 
     internal static T[] FindAll<T>() where T : Object => Find<T>(true, true).ToArray();
 }
@@ -292,7 +289,6 @@ public sealed class GameObject : Object
 
     public T GetComponent<T>() => comps.OfType<T>().FirstOrDefault();
     public Component GetComponent(Type type) => comps.FirstOrDefault(type.IsInstanceOfType);
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
     public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(comps.OfType<T>()); }
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -322,9 +318,6 @@ public sealed class GameObject : Object
         return r.ToArray();
     }
 
-    public static GameObject Find(string name) =>
-        live.ToArray().OfType<GameObject>().FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
-
     internal override void DestroyNow()
     {
         if (destroyed) return;
@@ -351,7 +344,6 @@ public class Component : Object
 
     public T GetComponent<T>() => go.GetComponent<T>();
     public Component GetComponent(Type type) => go.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
     public T[] GetComponents<T>() => go.GetComponents<T>();
     public void GetComponents<T>(List<T> results) => go.GetComponents(results);
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -426,7 +418,6 @@ public class MonoBehaviour : Behaviour
     {
         if (awoken) Messages.Send(this, "OnDestroy");
         StopAllCoroutines();
-        CancelInvoke();
         all.Remove(this);
         base.Teardown();
     }
@@ -446,13 +437,6 @@ public class MonoBehaviour : Behaviour
     public void StopCoroutine(IEnumerator routine) => Coroutine.StopWhere(c => c.owner == this && c.Root == routine);
     public void StopAllCoroutines() => Coroutine.StopWhere(c => c.owner == this);
 
-    public void Invoke(string methodName, float time) => Invocation.Add(this, methodName, time, -1f);
-    public void InvokeRepeating(string methodName, float time, float repeatRate) => Invocation.Add(this, methodName, time, repeatRate);
-    public void CancelInvoke() => Invocation.Cancel(this, null);
-    public void CancelInvoke(string methodName) => Invocation.Cancel(this, methodName);
-    public bool IsInvoking(string methodName) => Invocation.Has(this, methodName);
-
-    public static void print(object message) => Debug.Log(message);
 }
 
 // Finds and calls engine messages (Awake, Update, ...) by name, private or public, declared or inherited.
@@ -491,29 +475,6 @@ internal static class Messages
         {
             Debug.LogException(ex.InnerException ?? ex);
             return null;
-        }
-    }
-}
-
-internal static class Invocation
-{
-    sealed class Entry { public MonoBehaviour mb; public string method; public float due, repeat; }
-    static readonly List<Entry> entries = new();
-
-    internal static void Add(MonoBehaviour mb, string method, float time, float repeat) =>
-        entries.Add(new Entry { mb = mb, method = method, due = Time.time + time, repeat = repeat });
-    internal static void Cancel(MonoBehaviour mb, string method) =>
-        entries.RemoveAll(e => e.mb == (object)mb && (method == null || e.method == method));
-    internal static bool Has(MonoBehaviour mb, string method) => entries.Any(e => e.mb == (object)mb && e.method == method);
-
-    internal static void Run()
-    {
-        foreach (var e in entries.ToArray())
-        {
-            if (!e.mb) { entries.Remove(e); continue; }
-            if (e.due > Time.time || !e.mb.isActiveAndEnabled) continue;
-            if (e.repeat > 0f) e.due += e.repeat; else entries.Remove(e);
-            Messages.Send(e.mb, e.method);
         }
     }
 }

@@ -14,14 +14,12 @@ public class Rigidbody : Component
     public Vector3 angularVelocity { get; set; }
     public bool isKinematic { get; set; }
     public bool useGravity { get; set; } = true;
-    public float mass { get; set; } = 1f;
 }
 
 public abstract class Collider : Component
 {
     public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
-    public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
     // World-space axis-aligned box around the local shape.
     public Bounds bounds
@@ -50,21 +48,6 @@ public class BoxCollider : Collider
     internal override Bounds LocalBounds => new(center, size);
 }
 
-public class SphereCollider : Collider
-{
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
-    internal override Bounds LocalBounds => new(center, Vector3.one * (radius * 2f));
-}
-
-public class CapsuleCollider : Collider
-{
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
-    public float height { get; set; } = 2f;
-    internal override Bounds LocalBounds => new(center, new Vector3(radius * 2f, Mathf.Max(height, radius * 2f), radius * 2f));
-}
-
 public struct RaycastHit
 {
     public Collider collider { get; internal set; }
@@ -72,7 +55,6 @@ public struct RaycastHit
     public Vector3 point { get; set; }
     public Vector3 normal { get; set; }
     public Transform transform => collider != null ? collider.transform : null;
-    public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
 }
 
 public static class Physics
@@ -90,10 +72,6 @@ public static class Physics
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
     public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>

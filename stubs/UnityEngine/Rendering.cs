@@ -11,10 +11,7 @@ namespace UnityEngine
         public static Camera main =>
             Object.FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool allowMSAA { get; set; } = true;
-        public bool allowHDR { get; set; } = true;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
@@ -23,7 +20,7 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, BGRA32 = 14, RFloat = 18, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, R8 = 16, RGB111110Float = 22, DefaultHDR = 9 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
 
     public class Texture : Object
     {
@@ -45,12 +42,8 @@ namespace UnityEngine
             pixels = new Color32[width * height];
         }
         public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public struct RenderTextureDescriptor
@@ -59,12 +52,11 @@ namespace UnityEngine
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
         {
             this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits;
-            msaaSamples = 1; volumeDepth = 1; enableRandomWrite = false; useMipMap = false; autoGenerateMips = true;
+            msaaSamples = 1; enableRandomWrite = false; useMipMap = false; autoGenerateMips = true;
         }
         public int width { get; set; }
         public int height { get; set; }
         public int msaaSamples { get; set; }
-        public int volumeDepth { get; set; }
         public int depthBufferBits { get; set; }
         public RenderTextureFormat colorFormat { get; set; }
         public bool enableRandomWrite { get; set; }
@@ -77,7 +69,6 @@ namespace UnityEngine
         bool created;
         public RenderTexture(RenderTextureDescriptor desc) { descriptor = desc; }
         public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depth)) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(new RenderTextureDescriptor(width, height, format, depth)) { }
 
         public RenderTextureDescriptor descriptor
         {
@@ -119,17 +110,8 @@ namespace UnityEngine
             new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-
     public sealed class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
         public float shadowNearPlane { get; set; } = 0.2f;
     }
 
@@ -138,11 +120,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
 
     public enum ShadowQuality { Disable, HardOnly, All }
 

@@ -63,7 +63,6 @@ namespace TMPro
         }
 
         public float renderedWidth => textBounds.size.x;
-        public float renderedHeight => textBounds.size.y;
 
         // Local-space box of the laid-out text inside the rect (minus margins), placed by the alignment.
         public Bounds textBounds
@@ -113,11 +112,5 @@ namespace TMPro
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
 
-    public class TMP_InputField : Selectable
-    {
-        public string text { get; set; } = "";
-        public bool isFocused { get; private set; }
-        public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
-    }
+    public class TMP_InputField : Selectable { }
 }

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum Space { World, Self }
-
 public class Transform : Component, IEnumerable
 {
     internal Transform parentT;
@@ -20,7 +18,6 @@ public class Transform : Component, IEnumerable
     internal virtual Vector3 GetLocalPosition() => lpos;
     internal virtual void SetLocalPosition(Vector3 v) => lpos = v;
     public Quaternion localRotation { get => lrot; set => lrot = value; }
-    public Vector3 localEulerAngles { get => lrot.eulerAngles; set => lrot = Quaternion.Euler(value); }
     public Vector3 localScale { get => lscale; set => lscale = value; }
 
     public Transform parent { get => parentT; set => SetParent(value, true); }
@@ -48,19 +45,14 @@ public class Transform : Component, IEnumerable
         get => parentT == null ? lrot : parentT.rotation * lrot;
         set => lrot = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => parentT == null ? lscale : Vector3.Scale(parentT.lossyScale, lscale);
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-    public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
 
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-    public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
     public bool IsChildOf(Transform p)
     {
@@ -68,28 +60,12 @@ public class Transform : Component, IEnumerable
         return false;
     }
 
-    public Transform Find(string n)
+    public void SetAsLastSibling()
     {
-        Transform t = this;
-        foreach (var part in n.Split('/'))
-        {
-            t = t.children.Find(c => c.name == part);
-            if (t == null) return null;
-        }
-        return t;
+        if (parentT == null) return;
+        parentT.children.Remove(this);
+        parentT.children.Add(this);
     }
-
-    List<Transform> Siblings => parentT?.children;
-    public int GetSiblingIndex() => Siblings?.IndexOf(this) ?? 0;
-    public void SetSiblingIndex(int index)
-    {
-        var s = Siblings;
-        if (s == null) return;
-        s.Remove(this);
-        s.Insert(Mathf.Clamp(index, 0, s.Count), this);
-    }
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
 
     public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
@@ -148,7 +124,6 @@ public sealed class RectTransform : Transform
     public Vector2 pivot { get => piv; set => piv = value; }
     public Vector2 sizeDelta { get => size; set => size = value; }
     public Vector2 anchoredPosition { get => apos; set => apos = value; }
-    public Vector3 anchoredPosition3D { get => new(apos.x, apos.y, lpos.z); set { apos = value; lpos.z = value.z; } }
 
     public Vector2 offsetMin
     {
@@ -194,7 +169,7 @@ public sealed class RectTransform : Transform
         lpos.z = v.z;
     }
 
-    public void GetLocalCorners(Vector3[] corners)
+    void GetLocalCorners(Vector3[] corners)
     {
         Rect r = rect;
         corners[0] = new Vector3(r.xMin, r.yMin);

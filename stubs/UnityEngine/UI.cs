@@ -9,7 +9,6 @@ using UnityEngine.EventSystems;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
     public struct UIVertex
     {
@@ -24,8 +23,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
         public Canvas rootCanvas => GetComponentsInParent<Canvas>(true).LastOrDefault() ?? this;
@@ -131,8 +128,6 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>(true);
 
         public virtual void SetVerticesDirty() { if (!dirty.Contains(this)) dirty.Add(this); }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); }
 
         internal override void OnAdded()
         {
@@ -163,7 +158,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -172,13 +166,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
     }
 
     public struct ColorBlock
@@ -200,10 +187,8 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
     }
 
     public class Toggle : Selectable
@@ -230,26 +215,6 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get; set; } = new();
     }
 
-    public class Slider : Selectable
-    {
-        public class SliderEvent : UnityEvent<float> { }
-        float v;
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
-        public bool wholeNumbers { get; set; }
-        public SliderEvent onValueChanged { get; set; } = new();
-        public float value { get => v; set => Set(value, true); }
-        public void SetValueWithoutNotify(float value) => Set(value, false);
-        void Set(float value, bool notify)
-        {
-            value = Mathf.Clamp(value, minValue, maxValue);
-            if (wholeNumbers) value = Mathf.Round(value);
-            if (v == value) return;
-            v = value;
-            if (notify) onValueChanged.Invoke(value);
-        }
-    }
-
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
@@ -258,7 +223,6 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
         public float size { get; set; } = 0.2f;
-        public int numberOfSteps { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new();
         public float value
         {
@@ -279,9 +243,7 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar verticalScrollbar { get; set; }
-        public Scrollbar horizontalScrollbar { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
 
         float Hidden => content == null ? 0f : content.rect.height - ((viewport != null ? viewport : transform as RectTransform)?.rect.height ?? 0f);
 
@@ -298,13 +260,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class InputField : Selectable
-    {
-        public string text { get; set; } = "";
-        public bool isFocused { get; private set; }
-        public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
-    }
+    public class InputField : Selectable { }
 
     public class CanvasScaler : UIBehaviour
     {
@@ -315,7 +271,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get; set; } = new(800f, 600f);
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
 
         // Width/height ratios blended in log space by matchWidthOrHeight.
         internal float ComputeScale()
@@ -333,7 +288,6 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : BaseRaycaster { }
     public class RectMask2D : UIBehaviour { }
-    public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
 
     public class LayoutElement : UIBehaviour
     {
@@ -342,14 +296,11 @@ namespace UnityEngine.UI
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
     }
 
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new();
-        public TextAnchor childAlignment { get; set; }
         internal abstract int Axis { get; }
     }
 
@@ -358,37 +309,20 @@ namespace UnityEngine.UI
         public float spacing { get; set; }
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
-        public bool childForceExpandWidth { get; set; } = true;
-        public bool childForceExpandHeight { get; set; } = true;
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Axis => 0; }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Axis => 1; }
 
-    public class ContentSizeFitter : UIBehaviour
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
-    }
-
     public static class LayoutRebuilder
     {
-        // Lays out horizontal/vertical groups (children first), then applies content size fitters.
+        // Lays out horizontal/vertical groups, children first.
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
         {
             foreach (Transform child in layoutRoot)
                 if (child is RectTransform crt && child.gameObject.activeInHierarchy) ForceRebuildLayoutImmediate(crt);
             var group = layoutRoot.GetComponent<HorizontalOrVerticalLayoutGroup>();
             if (group != null && group.enabled) Arrange(layoutRoot, group);
-            var fitter = layoutRoot.GetComponent<ContentSizeFitter>();
-            if (fitter != null && fitter.enabled)
-            {
-                Vector2 s = layoutRoot.sizeDelta;
-                if (fitter.horizontalFit != ContentSizeFitter.FitMode.Unconstrained) s.x = Preferred(layoutRoot, 0);
-                if (fitter.verticalFit != ContentSizeFitter.FitMode.Unconstrained) s.y = Preferred(layoutRoot, 1);
-                layoutRoot.sizeDelta = s;
-            }
         }
 
         static IEnumerable<RectTransform> Items(RectTransform rt) =>

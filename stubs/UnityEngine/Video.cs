@@ -11,7 +11,6 @@ public sealed class VideoPlayer : Behaviour
     readonly Dictionary<ushort, float> directVolumes = new();
 
     public string url { get; set; }
-    public bool isLooping { get; set; }
     public bool playOnAwake { get; set; } = true;
     public bool isPlaying { get; private set; }
     public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
@@ -19,7 +18,6 @@ public sealed class VideoPlayer : Behaviour
     public ushort audioTrackCount { get; set; } = 1;
 
     public void Play() => isPlaying = true;
-    public void Pause() => isPlaying = false;
     public void Stop() => isPlaying = false;
 
     public AudioSource GetTargetAudioSource(ushort trackIndex) => targets.TryGetValue(trackIndex, out var s) ? s : null;

@@ -1,0 +1,106 @@
+// Stand-in for the game: the objects of its scenes and item prefabs, created in code where the game has scene
+// files: MainMenu (the menu handler) and SurfaceScene (the lobby: its handlers, the upload TV, the views HUD, a floor
+// and the local player). SceneManager.sceneContents calls Build before sceneLoaded, as a scene file's objects wake
+// before that event.
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Video;
+
+public static class GameScenes
+{
+    public static Item FlashlightItem;
+    public static Item CameraItem;
+
+    public static void Register()
+    {
+        FlashlightItem = CreateItem(1, "Flashlight", Item.ItemType.Tool, Prefab<Flashlight>("Flashlight"));
+        CameraItem = CreateItem(2, "Camera", Item.ItemType.Video, Prefab<VideoCamera>("Camera"));
+        SceneManager.sceneContents += Build;
+    }
+
+    private static void Build(Scene scene)
+    {
+        if (scene.name == "MainMenu") new GameObject("MainMenuHandler").AddComponent<MainMenuHandler>();
+        if (scene.name != "SurfaceScene") return;
+
+        new GameObject("PickupHandler").AddComponent<PickupHandler>();
+        var surface = new GameObject("SurfaceNetworkHandler");
+        var spawner = new GameObject("VideoCameraSpawner").AddComponent<PickupSpawner>();
+        spawner.ItemToSpawn = CameraItem;
+        spawner.transform.SetParent(surface.transform, false);
+        surface.AddComponent<SurfaceNetworkHandler>();
+        var shop = new GameObject("ShopHandler", typeof(PhotonView));
+        shop.AddComponent<ShopHandler>();
+        var bell = new GameObject("DivingBell").AddComponent<DivingBell>();
+        bell.itemSpawns = new GameObject("ItemSpawns").transform;
+        bell.itemSpawns.SetParent(bell.transform, false);
+        new GameObject("PersistentObjectsHolder").AddComponent<PersistentObjectsHolder>();
+        new GameObject("PhotonGameLobbyHandler").AddComponent<PhotonGameLobbyHandler>();
+        var tv = new GameObject("UploadCompleteUI");
+        new GameObject("Views", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(tv.transform, false);
+        tv.AddComponent<UploadCompleteUI>();
+        new GameObject("UploadCompleteState").AddComponent<UploadCompleteState>();
+        var views = new GameObject("UI_Views", typeof(RectTransform));
+        views.AddComponent<TextMeshProUGUI>();
+        views.AddComponent<UI_Views>();
+
+        var floor = new GameObject("Floor") { layer = 8 };
+        floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        SpawnPlayer(PhotonNetwork.LocalPlayer, Vector3.zero);
+    }
+
+    // A player as the network spawns one: the view (with its owner) and the ragdoll exist before the Player wakes.
+    public static Player SpawnPlayer(Photon.Realtime.Player owner, Vector3 position)
+    {
+        var go = new GameObject("Player");
+        go.transform.position = position;
+        go.AddComponent<PhotonView>().Owner = owner;
+        var ragdoll = new GameObject("Ragdoll").AddComponent<PlayerRagdoll>();
+        ragdoll.transform.SetParent(go.transform, false);
+        var torso = new GameObject("Torso", typeof(Rigidbody));
+        torso.transform.SetParent(ragdoll.transform, false);
+        torso.AddComponent<Bodypart>().bodypartType = BodypartType.Torso;
+        var head = new GameObject("Head").transform;
+        head.SetParent(torso.transform, false);
+        head.localPosition = new Vector3(0f, 1.7f, 0f);
+        var player = go.AddComponent<Player>();
+        player.refs.headPos = head;
+        go.AddComponent<PlayerController>();
+        go.AddComponent<PlayerItems>();
+        go.AddComponent<PlayerInventory>();
+        return player;
+    }
+
+    private static Item CreateItem(byte id, string name, Item.ItemType type, GameObject itemObject)
+    {
+        var item = ScriptableObject.CreateInstance<Item>();
+        item.id = id;
+        item.name = name;
+        item.itemType = type;
+        item.itemObject = itemObject;
+        ItemDatabase.Items.Add(item);
+        return item;
+    }
+
+    // Kept active, far below the map and on a layer outside the masks, so clones wake as items do.
+    private static GameObject Prefab<T>(string name) where T : Component
+    {
+        var go = new GameObject(name, typeof(Rigidbody)) { layer = 12 };
+        go.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.4f);
+        go.transform.position = new Vector3(0f, -1000f, 0f);
+        if (typeof(T) == typeof(Flashlight))
+        {
+            new GameObject("Light", typeof(Light)).transform.SetParent(go.transform, false);
+            var trigger = new GameObject("Trigger") { layer = 12 };
+            trigger.AddComponent<BoxCollider>().isTrigger = true;
+            trigger.transform.SetParent(go.transform, false);
+        }
+        go.AddComponent<ItemInstance>();
+        go.AddComponent<T>();
+        Object.DontDestroyOnLoad(go);
+        return go;
+    }
+}
