@@ -1,7 +1,9 @@
 // The example: starts the plug-in from this folder as the loader and the game would, plays a few seconds, quits.
 using System;
 using System.IO;
+using System.Linq;
 using Example;
+using Zorro.Core;
 
 var baseDir = AppContext.BaseDirectory;
 if (!File.Exists(Path.Combine(baseDir, "CW_NativeOptionsAudioVideo.dll")))
@@ -11,8 +13,17 @@ if (!File.Exists(Path.Combine(baseDir, "CW_NativeOptionsAudioVideo.dll")))
 }
 
 HostBoot.Start(baseDir, Path.Combine(baseDir, "BepInEx", "config"));
-HostBoot.LoadScene("MainMenu");
-HostBoot.LoadScene("SurfaceScene");
+// What the plug-in wrote next to itself, and the tabs of the game's settings menu.
+var audioDir = Path.Combine(baseDir, "CustomAudio");
+foreach (var entry in Directory.GetFileSystemEntries(audioDir).Order())
+    Console.WriteLine($"[host] next to the plug-in: {Path.GetRelativePath(baseDir, entry)}");
+Console.WriteLine("[host] settings menu tabs: " + string.Join(", ", Singleton<SettingsMenu>.Instance.tabs.Select(t => t.label.text)));
+foreach (var scene in new[] { "MainMenu", "SurfaceScene" })
+{
+    Console.WriteLine($"[host] loading scene {scene}");
+    HostBoot.LoadScene(scene);
+}
 HostBoot.Run(3f);
 HostBoot.Quit();
+Console.WriteLine("[host] quit");
 return 0;

@@ -27,6 +27,12 @@ public sealed class GameFixture : IDisposable
 
     public GameFixture()
     {
+        // The user's folders (Videos, Desktop) under a fresh home, so no run writes into the real one.
+        var home = Directory.CreateTempSubdirectory("cw-home-").FullName;
+        Directory.CreateDirectory(Path.Combine(home, "Videos"));
+        Directory.CreateDirectory(Path.Combine(home, "Desktop"));
+        Environment.SetEnvironmentVariable("HOME", home);
+
         var leftover = Path.Combine(PluginFolder, "CustomAudio");
         if (Directory.Exists(leftover)) Directory.Delete(leftover, true);
 

@@ -56,7 +56,6 @@ public static class Time
     public static float deltaTime { get; private set; }
     public static float unscaledTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
-    public static float realtimeSinceStartup => unscaledTime;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
 
@@ -80,29 +79,10 @@ public sealed class WaitForSeconds : YieldInstruction
 
 public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-public abstract class CustomYieldInstruction : IEnumerator
+public sealed class WaitForSecondsRealtime : YieldInstruction
 {
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public void Reset() { }
-}
-
-public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-{
-    float until = -1f;
-    public float waitTime { get; set; }
-    public WaitForSecondsRealtime(float time) { waitTime = time; }
-    public override bool keepWaiting
-    {
-        get
-        {
-            if (until < 0f) until = Time.realtimeSinceStartup + waitTime;
-            if (Time.realtimeSinceStartup < until) return true;
-            until = -1f;
-            return false;
-        }
-    }
+    internal readonly float seconds;
+    public WaitForSecondsRealtime(float time) { seconds = time; }
 }
 
 public class AsyncOperation : YieldInstruction
@@ -169,6 +149,7 @@ public sealed class Coroutine : YieldInstruction
         return wait switch
         {
             WaitForSeconds => Time.time >= waitUntil,
+            WaitForSecondsRealtime => Time.unscaledTime >= waitUntil,
             AsyncOperation op => op.isDone,
             Coroutine c => c.done,
             _ => true
@@ -190,6 +171,7 @@ public sealed class Coroutine : YieldInstruction
             wait = y;
             waitFrame = Time.frameCount;
             if (y is WaitForSeconds ws) waitUntil = Time.time + ws.seconds;
+            if (y is WaitForSecondsRealtime wr) waitUntil = Time.unscaledTime + wr.seconds;
             return;
         }
         Stop();

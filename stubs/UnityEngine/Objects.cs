@@ -55,27 +55,6 @@ public class Object
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
         (T)Clone(original, parent, instantiateInWorldSpace);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-    {
-        var c = (T)Clone(original, null, true);
-        SetPose(c, position, rotation);
-        return c;
-    }
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-    {
-        var c = (T)Clone(original, parent, true);
-        SetPose(c, position, rotation);
-        return c;
-    }
-
-    static void SetPose(Object o, Vector3 pos, Quaternion rot)
-    {
-        Transform t = o is GameObject g ? g.transform : (o as Component)?.transform;
-        if (t == null) return;
-        t.position = pos;
-        t.rotation = rot;
-    }
-
     static Object Clone(Object original, Transform parent, bool worldStays)
     {
         if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");

@@ -20,7 +20,6 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, BGRA32 = 14, RFloat = 18, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
 
     public class Texture : Object
     {
@@ -48,17 +47,15 @@ namespace UnityEngine
 
     public struct RenderTextureDescriptor
     {
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
+        public RenderTextureDescriptor(int width, int height, int depthBufferBits = 0)
         {
-            this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits;
+            this.width = width; this.height = height; this.depthBufferBits = depthBufferBits;
             msaaSamples = 1; enableRandomWrite = false; useMipMap = false; autoGenerateMips = true;
         }
         public int width { get; set; }
         public int height { get; set; }
         public int msaaSamples { get; set; }
         public int depthBufferBits { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
         public bool enableRandomWrite { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
@@ -68,22 +65,21 @@ namespace UnityEngine
     {
         bool created;
         public RenderTexture(RenderTextureDescriptor desc) { descriptor = desc; }
-        public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depth)) { }
+        public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, depth)) { }
 
         public RenderTextureDescriptor descriptor
         {
-            get => new(width, height, format, depth)
+            get => new(width, height, depth)
             {
                 msaaSamples = antiAliasing, enableRandomWrite = enableRandomWrite, useMipMap = useMipMap, autoGenerateMips = autoGenerateMips
             };
             set
             {
-                width = value.width; height = value.height; format = value.colorFormat; depth = value.depthBufferBits;
+                width = value.width; height = value.height; depth = value.depthBufferBits;
                 antiAliasing = Math.Max(1, value.msaaSamples); enableRandomWrite = value.enableRandomWrite;
                 useMipMap = value.useMipMap; autoGenerateMips = value.autoGenerateMips;
             }
         }
-        public RenderTextureFormat format { get; set; }
         public int depth { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool enableRandomWrite { get; set; }

@@ -47,7 +47,6 @@ namespace TMPro
         public Vector4 margin { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
-        public bool richText { get; set; } = true;
 
         bool Wraps => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace;
         float MarginX => margin.x + margin.z;
@@ -86,7 +85,7 @@ namespace TMPro
         {
             var widths = new List<float>();
             if (string.IsNullOrEmpty(s)) return widths;
-            if (richText) s = Tags.Replace(s, "");
+            s = Tags.Replace(s, "");
             float em = fontSize * CharEm;
             foreach (var line in s.Split('\n'))
             {

@@ -14,9 +14,8 @@ namespace UnityEngine
     {
         public Vector3 position;
         public Vector3 normal;
-        public Vector4 tangent;
         public Color32 color;
-        public Vector4 uv0, uv1, uv2, uv3;
+        public Vector4 uv0;
     }
 
     public sealed class Canvas : Behaviour
@@ -51,14 +50,11 @@ namespace UnityEngine
         internal override void OnAdded()
         {
             if (transform is not RectTransform) gameObject.AddComponent<RectTransform>();
-            FitScreen();
+            if (isRootCanvas) FitScreen();
         }
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-        public bool cull { get; set; }
-    }
+    public sealed class CanvasRenderer : Component { }
 
     public class RectOffset
     {
@@ -86,17 +82,9 @@ namespace UnityEngine.EventSystems
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
 
-    public class BaseEventData
+    public class PointerEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
-        internal EventSystem currentInputModule;
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position { get; set; }
-        public GameObject pointerEnter { get; set; }
+        public PointerEventData(EventSystem eventSystem) { }
     }
 
     public class EventSystem : UIBehaviour
@@ -174,14 +162,12 @@ namespace UnityEngine.UI
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
         public static ColorBlock defaultColorBlock => new()
         {
             normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255),
             pressedColor = new Color32(200, 200, 200, 255), selectedColor = new Color32(245, 245, 245, 255),
-            disabledColor = new Color32(200, 200, 200, 128), colorMultiplier = 1f, fadeDuration = 0.1f
+            fadeDuration = 0.1f
         };
     }
 
@@ -265,9 +251,7 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         public ScaleMode uiScaleMode { get; set; }
-        public ScreenMatchMode screenMatchMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new(800f, 600f);
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
@@ -277,12 +261,7 @@ namespace UnityEngine.UI
         {
             if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return scaleFactor;
             float lw = Mathf.Log(Screen.width / referenceResolution.x, 2f), lh = Mathf.Log(Screen.height / referenceResolution.y, 2f);
-            return screenMatchMode switch
-            {
-                ScreenMatchMode.Expand => Mathf.Min(Screen.width / referenceResolution.x, Screen.height / referenceResolution.y),
-                ScreenMatchMode.Shrink => Mathf.Max(Screen.width / referenceResolution.x, Screen.height / referenceResolution.y),
-                _ => Mathf.Pow(2f, Mathf.LerpUnclamped(lw, lh, matchWidthOrHeight))
-            };
+            return Mathf.Pow(2f, Mathf.LerpUnclamped(lw, lh, matchWidthOrHeight));
         }
     }
 
@@ -311,7 +290,6 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
     }
 
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Axis => 0; }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Axis => 1; }
 
     public static class LayoutRebuilder
