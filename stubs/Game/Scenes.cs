@@ -1,7 +1,7 @@
 // Stand-in for the game: the objects of its scenes and item prefabs, created in code where the game has scene
-// files: MainMenu (the menu handler) and SurfaceScene (the lobby: its handlers, the upload TV, the views HUD, a floor
-// and the local player). SceneManager.sceneContents calls Build before sceneLoaded, as a scene file's objects wake
-// before that event.
+// files: MainMenu (the menu handler) and SurfaceScene (the lobby: its handlers, the upload TV, the views HUD, the video
+// extraction machine, a floor and the local player). SceneManager.sceneContents calls Build before sceneLoaded, as a
+// scene file's objects wake before that event.
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
@@ -45,6 +45,9 @@ public static class GameScenes
         var views = new GameObject("UI_Views", typeof(RectTransform));
         views.AddComponent<TextMeshProUGUI>();
         views.AddComponent<UI_Views>();
+        var machine = new GameObject("VideoExtractionMachine").AddComponent<VideoExtractionMachine>();
+        machine.screen = (RectTransform)new GameObject("Screen", typeof(RectTransform)).transform;
+        machine.screen.SetParent(machine.transform, false);
 
         var floor = new GameObject("Floor") { layer = 8 };
         floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);

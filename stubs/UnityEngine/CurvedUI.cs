@@ -28,6 +28,7 @@ namespace CurvedUI
 
         void IVertexEffect.Modify(List<UIVertex> vertices)
         {
+            if (myGraphic == null) myGraphic = GetComponent<Graphic>();
             if (mySettings == null) mySettings = GetComponentInParent<CurvedUISettings>(true);
             if (mySettings == null || !enabled) return;
             MyToWorld = transform.localToWorldMatrix;

@@ -87,20 +87,8 @@ public sealed class WaitForSecondsRealtime : YieldInstruction
 
 public class AsyncOperation : YieldInstruction
 {
-    bool done;
-    Action<AsyncOperation> onCompleted;
-    public bool isDone => done;
-    public float progress => done ? 1f : 0f;
-    public event Action<AsyncOperation> completed
-    {
-        add { if (done) value(this); else onCompleted += value; }
-        remove => onCompleted -= value;
-    }
-    internal void Complete()
-    {
-        done = true;
-        onCompleted?.Invoke(this);
-    }
+    public bool isDone { get; private set; }
+    internal void Complete() => isDone = true;
 }
 
 // A running routine: a stack of IEnumerators (nested routines run inside their parent) and what it waits for.
@@ -113,9 +101,8 @@ public sealed class Coroutine : YieldInstruction
     int waitFrame;
     float waitUntil;
     internal bool done;
-    internal IEnumerator Root { get; }
 
-    Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; Root = routine; stack.Push(routine); }
+    Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
 
     internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
     {

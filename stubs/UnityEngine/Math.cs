@@ -50,11 +50,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 down => new(0, -1);
     public static Vector2 left => new(-1, 0);
     public static Vector2 right => new(1, 0);
-    public float this[int i]
-    {
-        get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException();
-        set { if (i == 0) x = value; else if (i == 1) y = value; else throw new IndexOutOfRangeException(); }
-    }
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector2 normalized { get { float m = magnitude; return m > 1E-05f ? this / m : zero; } }
@@ -328,13 +323,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector3 r = MultiplyPoint3x4(p);
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return w != 0f && w != 1f ? r / w : r;
-    }
 
     public Matrix4x4 inverse
     {

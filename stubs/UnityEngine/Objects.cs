@@ -70,8 +70,8 @@ public class Object
         GameObject clone = CloneTree(srcGo, map);
         clone.name = srcGo.name + "(Clone)";
         foreach (var c in map.Values) c.RemapFields(map);
-        foreach (var c in map.Values) (c as Component)?.OnAdded();
         if (parent != null) clone.transform.SetParentSilently(parent, worldStays);
+        foreach (var c in map.Values) (c as Component)?.OnAdded();
         if (clone.activeInHierarchy) clone.Propagate(true);
         return map[original];
     }
@@ -137,10 +137,10 @@ public class Object
 
     public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) { if (Alive(obj)) obj.DestroyNow(); }
 
-    internal static void FlushDestroys(bool all = false)
+    internal static void FlushDestroys()
     {
         var due = new List<Object>();
-        pendingDestroy.RemoveAll(p => (all || p.due <= Time.time) && Add(due, p.obj));
+        pendingDestroy.RemoveAll(p => p.due <= Time.time && Add(due, p.obj));
         foreach (var o in due) if (Alive(o)) o.DestroyNow();
     }
 
@@ -161,29 +161,30 @@ public class Object
     }
 
     // ---- Find ----
-    static IEnumerable<T> Find<T>(bool includeInactive, bool includeAssets) where T : Object =>
-        live.ToArray().OfType<T>().Where(o => Alive(o) && (includeInactive || ActiveOrAsset(o, includeAssets)));
+    // Objects not in a scene (assets, clips...) count as active.
+    static IEnumerable<T> Find<T>(bool includeInactive) where T : Object =>
+        live.ToArray().OfType<T>().Where(o => Alive(o) && (includeInactive || IsActive(o)));
 
-    static bool ActiveOrAsset(Object o, bool includeAssets) => o switch
+    static bool IsActive(Object o) => o switch
     {
         GameObject g => g.activeInHierarchy,
         Component c => c.gameObject != null && c.gameObject.activeInHierarchy,
-        _ => includeAssets
+        _ => true
     };
 
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
         FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
     public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
     {
-        var r = Find<T>(findObjectsInactive == FindObjectsInactive.Include, true);
+        var r = Find<T>(findObjectsInactive == FindObjectsInactive.Include);
         if (sortMode == FindObjectsSortMode.InstanceID) r = r.OrderBy(o => o.id);
         return r.ToArray();
     }
     public static T FindFirstObjectByType<T>() where T : Object => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
     public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
-        Find<T>(findObjectsInactive == FindObjectsInactive.Include, true).FirstOrDefault();
+        Find<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
 
-    internal static T[] FindAll<T>() where T : Object => Find<T>(true, true).ToArray();
+    internal static T[] FindAll<T>() where T : Object => Find<T>(true).ToArray();
 }
 
 public static class Resources
@@ -269,18 +270,12 @@ public sealed class GameObject : Object
     public T GetComponent<T>() => comps.OfType<T>().FirstOrDefault();
     public Component GetComponent(Type type) => comps.FirstOrDefault(type.IsInstanceOfType);
     public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(comps.OfType<T>()); }
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
     {
         var r = new List<T>();
         Collect(this, includeInactive, r);
         return r.ToArray();
-    }
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-    {
-        results.Clear();
-        Collect(this, includeInactive, results);
     }
     static void Collect<T>(GameObject g, bool includeInactive, List<T> r)
     {
@@ -324,10 +319,8 @@ public class Component : Object
     public T GetComponent<T>() => go.GetComponent<T>();
     public Component GetComponent(Type type) => go.GetComponent(type);
     public T[] GetComponents<T>() => go.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => go.GetComponents(results);
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
     public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
 
@@ -413,9 +406,7 @@ public class MonoBehaviour : Behaviour
     }
 
     public void StopCoroutine(Coroutine routine) => routine?.Stop();
-    public void StopCoroutine(IEnumerator routine) => Coroutine.StopWhere(c => c.owner == this && c.Root == routine);
     public void StopAllCoroutines() => Coroutine.StopWhere(c => c.owner == this);
-
 }
 
 // Finds and calls engine messages (Awake, Update, ...) by name, private or public, declared or inherited.
@@ -434,8 +425,6 @@ internal static class Messages
             return cache[(type, name)] = m;
         }
     }
-
-    internal static bool Has(object target, string name) => Find(target.GetType(), name) != null;
 
     internal static object Send(object target, string name, params object[] args)
     {

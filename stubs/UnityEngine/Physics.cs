@@ -60,7 +60,6 @@ public struct RaycastHit
 public static class Physics
 {
     public const int DefaultRaycastLayers = -5;
-    public static bool queriesHitTriggers { get; set; } = true;
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -96,7 +95,7 @@ public static class Physics
     {
         var hits = new List<RaycastHit>();
         if (direction.sqrMagnitude < 1E-12f) return hits;
-        bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+        bool triggers = q != QueryTriggerInteraction.Ignore;
         var ray = new Ray(origin, direction);
         foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
         {

@@ -15,7 +15,6 @@ namespace UnityEngine
         public Vector3 position;
         public Vector3 normal;
         public Color32 color;
-        public Vector4 uv0;
     }
 
     public sealed class Canvas : Behaviour
@@ -58,8 +57,6 @@ namespace UnityEngine
 
     public class RectOffset
     {
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int left { get; set; }
         public int right { get; set; }
         public int top { get; set; }
@@ -208,7 +205,6 @@ namespace UnityEngine.UI
         float v;
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
-        public float size { get; set; } = 0.2f;
         public ScrollEvent onValueChanged { get; set; } = new();
         public float value
         {
@@ -280,7 +276,6 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new();
-        internal abstract int Axis { get; }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -290,61 +285,47 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
     }
 
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Axis => 1; }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public static class LayoutRebuilder
     {
-        // Lays out horizontal/vertical groups, children first.
+        // Stacks the children of vertical groups top-down (inner groups first).
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
         {
             foreach (Transform child in layoutRoot)
                 if (child is RectTransform crt && child.gameObject.activeInHierarchy) ForceRebuildLayoutImmediate(crt);
-            var group = layoutRoot.GetComponent<HorizontalOrVerticalLayoutGroup>();
-            if (group != null && group.enabled) Arrange(layoutRoot, group);
+            var g = layoutRoot.GetComponent<VerticalLayoutGroup>();
+            if (g == null || !g.enabled) return;
+            float y = g.padding.top, width = layoutRoot.rect.width - g.padding.horizontal;
+            foreach (var c in Items(layoutRoot))
+            {
+                c.anchorMin = c.anchorMax = new Vector2(0f, 1f);
+                Vector2 size = c.sizeDelta;
+                if (g.childControlHeight) size.y = PreferredHeight(c);
+                if (g.childControlWidth) size.x = width;
+                c.sizeDelta = size;
+                c.anchoredPosition = new Vector2(g.padding.left + size.x * c.pivot.x, -y - size.y * (1f - c.pivot.y));
+                y += size.y + g.spacing;
+            }
         }
 
         static IEnumerable<RectTransform> Items(RectTransform rt) =>
             rt.children.OfType<RectTransform>().Where(c => c.gameObject.activeInHierarchy && c.GetComponent<LayoutElement>()?.ignoreLayout != true);
 
-        static void Arrange(RectTransform rt, HorizontalOrVerticalLayoutGroup g)
-        {
-            int ax = g.Axis, other = 1 - ax;
-            float pos = ax == 0 ? g.padding.left : g.padding.top;
-            float cross = rt.rect.size[other] - (ax == 0 ? g.padding.vertical : g.padding.horizontal);
-            bool controlMain = ax == 0 ? g.childControlWidth : g.childControlHeight;
-            bool controlCross = ax == 0 ? g.childControlHeight : g.childControlWidth;
-            foreach (var c in Items(rt))
-            {
-                c.anchorMin = c.anchorMax = new Vector2(0f, 1f);
-                Vector2 size = c.sizeDelta;
-                if (controlMain) size[ax] = Preferred(c, ax);
-                if (controlCross) size[other] = cross;
-                c.sizeDelta = size;
-                Vector2 at = ax == 0
-                    ? new Vector2(pos + size.x * c.pivot.x, -g.padding.top - size.y * (1f - c.pivot.y))
-                    : new Vector2(g.padding.left + size.x * c.pivot.x, -pos - size.y * (1f - c.pivot.y));
-                c.anchoredPosition = at;
-                pos += size[ax] + g.spacing;
-            }
-        }
-
-        // Preferred size along an axis: a LayoutElement's value, a group's content, a text's measure, else the rect.
-        static float Preferred(RectTransform rt, int axis)
+        // A LayoutElement's preferred height, a group's content, a text's measure, a LayoutElement's minimum, else the rect.
+        static float PreferredHeight(RectTransform rt)
         {
             var le = rt.GetComponent<LayoutElement>();
-            float own = le == null ? -1f : axis == 0 ? le.preferredWidth : le.preferredHeight;
-            if (own >= 0f) return own;
-            var g = rt.GetComponent<HorizontalOrVerticalLayoutGroup>();
+            if (le != null && le.preferredHeight >= 0f) return le.preferredHeight;
+            var g = rt.GetComponent<VerticalLayoutGroup>();
             if (g != null && g.enabled)
             {
-                var items = Items(rt).Select(c => Preferred(c, axis)).ToList();
-                float pad = axis == 0 ? g.padding.horizontal : g.padding.vertical;
-                return pad + (axis == g.Axis ? items.Sum() + g.spacing * Mathf.Max(0, items.Count - 1) : items.DefaultIfEmpty(0f).Max());
+                var items = Items(rt).Select(PreferredHeight).ToList();
+                return g.padding.vertical + items.Sum() + g.spacing * Mathf.Max(0, items.Count - 1);
             }
             var text = rt.GetComponent<TMPro.TMP_Text>();
-            if (text != null) return axis == 0 ? text.preferredWidth : text.preferredHeight;
-            float min = le == null ? -1f : axis == 0 ? le.minWidth : le.minHeight;
-            return min >= 0f ? min : rt.rect.size[axis];
+            if (text != null) return text.preferredHeight;
+            return le != null && le.minHeight >= 0f ? le.minHeight : rt.rect.height;
         }
     }
 }

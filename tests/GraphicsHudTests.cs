@@ -1,0 +1,221 @@
+// Issue 12: graphics presets and options, field of view and the curved HUD, the FPS overlay and the points guide,
+// driven as the game and the user would: settings changed in the game's settings, frames run, menu rows clicked.
+// (Item 4, the shoulder flashlight battery badge, is covered by FlashlightTests.)
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using CurvedUI;
+using CW_NativeOptionsAudioVideo;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.UI;
+using Xunit;
+using Zorro.Core;
+using Zorro.Settings;
+using Zorro.Settings.UI;
+using Object = UnityEngine.Object;
+
+namespace Tests;
+
+[Collection("Game")]
+public class GraphicsHudTests(GameFixture game)
+{
+    private static SettingsHandler H => GameUi.Handler;
+    private static UniversalRenderPipelineAsset Urp => (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
+    private static Camera Cam => MainCamera.instance.Cam;
+
+    private static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+
+    [Fact]
+    public void PresetsWriteTheirBundleAndApplyIt()
+    {
+        var fog = RenderSettings.fog;
+        var preset = GameUi.S<GraphicsPresetSetting>();
+        try
+        {
+            using (GameUi.KeepConfig())
+            {
+                RenderSettings.fog = true;
+                preset.SetValue(3, H); // Max FPS
+                Assert.Equal(3, preset.Value);
+                Assert.Equal(0.65f, GameUi.S<UrpRenderScaleSetting>().Value); // the menu follows the bundle
+                Assert.Equal((0.65f, UpscalingFilterSelection.FSR, 1.1f), (Urp.renderScale, Urp.upscalingFilter, Urp.fsrSharpness));
+                Assert.Equal((1, 0, 1), (Urp.msaaSampleCount, QualitySettings.antiAliasing, Urp.maxAdditionalLightsCount));
+                Assert.Equal((ShadowQuality.Disable, 0f), (QualitySettings.shadows, Urp.shadowDistance));
+                Assert.Equal(1, QualitySettings.globalTextureMipmapLimit);
+                Assert.False(RenderSettings.fog);
+                Assert.Equal(AntialiasingMode.None, Cam.GetUniversalAdditionalCameraData().antialiasing);
+
+                preset.SetValue(1, H); // Original: native shadows come back
+                var native = 25f * (1 << GameUi.S<ShadowQualitySetting>().Value);
+                Assert.Equal((1f, UpscalingFilterSelection.Auto), (Urp.renderScale, Urp.upscalingFilter));
+                Assert.Equal((4, 4, 8), (Urp.msaaSampleCount, QualitySettings.antiAliasing, Urp.maxAdditionalLightsCount));
+                Assert.Equal((ShadowQuality.All, native), (QualitySettings.shadows, Urp.shadowDistance));
+                Assert.Equal(0, QualitySettings.globalTextureMipmapLimit);
+                var camData = Cam.GetUniversalAdditionalCameraData();
+                Assert.Equal((AntialiasingMode.SubpixelMorphologicalAntiAliasing, AntialiasingQuality.Medium),
+                    (camData.antialiasing, camData.antialiasingQuality));
+            }
+        }
+        finally
+        {
+            RenderSettings.fog = fog;
+            game.Frames(15);
+        }
+    }
+
+    [Fact]
+    public void ManualChangesApplyOnALaterFrameAndTurnThePresetToCustom()
+    {
+        var preset = GameUi.S<GraphicsPresetSetting>();
+        try
+        {
+            using (GameUi.KeepConfig())
+            {
+                preset.SetValue(2, H); // Balanced
+                Assert.Equal((0.85f, 4, 0.75f * 25f * (1 << GameUi.S<ShadowQualitySetting>().Value)),
+                    (Urp.renderScale, Urp.maxAdditionalLightsCount, Urp.shadowDistance));
+
+                GameUi.S<UrpRenderScaleSetting>().SetValue(0.7f, H);
+                GameUi.S<MsaaQualitySetting>().SetValue(3, H);
+                GameUi.S<VSyncToggleSetting>().SetValue(true, H);
+                GameUi.S<UrpFsr1EnabledSetting>().SetValue(false, H);
+                Assert.Equal(0, preset.Value);           // Custom
+                Assert.Equal(0.85f, Urp.renderScale);    // not yet: the apply is deferred
+                game.Frames(12);                         // 0.2 s
+                Assert.Equal((0.7f, 8, 1), (Urp.renderScale, Urp.msaaSampleCount, QualitySettings.vSyncCount));
+                Assert.Equal(UpscalingFilterSelection.Auto, Urp.upscalingFilter);
+                Assert.Equal(AntialiasingQuality.High, Cam.GetUniversalAdditionalCameraData().antialiasingQuality);
+            }
+        }
+        finally { game.Frames(15); }
+    }
+
+    // The game's RenderFeatureHandler.Start clones its high-fidelity feature: without one it is skipped, not thrown.
+    [Fact]
+    public void RenderFeatureHandlerStartIsSkippedWithoutItsFeature()
+    {
+        var bare = new GameObject("CameraBare").AddComponent<RenderFeatureHandler>();
+        var full = new GameObject("CameraFull").AddComponent<RenderFeatureHandler>();
+        var feature = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+        feature.name = "HighFidelity";
+        typeof(RenderFeatureHandler).GetField("m_HighFidelity", BindingFlags.Instance | BindingFlags.NonPublic)
+            .SetValue(full, feature); // as the scene serialises it
+        var stderr = Console.Error;
+        var errors = new StringWriter();
+        try
+        {
+            Console.SetError(errors); // where the engine reports exceptions thrown by scripts
+            game.Frames(1);
+            Console.SetError(stderr);
+            Assert.Equal("", errors.ToString());
+            Assert.True(Field<ScriptableObject>(bare, "jelly") == null);
+            var jelly = Field<ScriptableObject>(full, "jelly");
+            Assert.Equal("HighFidelity (jelly)", jelly.name);
+
+            full.gameObject.SetActive(false); // OnDisable runs while the clone exists
+            game.Frames(1);
+            Assert.True(jelly == null);
+        }
+        finally
+        {
+            Console.SetError(stderr);
+            Object.Destroy(bare.gameObject);
+            Object.Destroy(full.gameObject);
+            Object.Destroy(feature);
+            game.Frames(1);
+        }
+    }
+
+    [Fact]
+    public void FieldOfViewReachesTheCameraAndScalesTheCurvedHud()
+    {
+        var helmet = Singleton<UserInterface>.Instance.GetComponentInChildren<CurvedUISettings>(true);
+        var line = new GameObject("HudLine", typeof(RectTransform));
+        line.transform.SetParent(helmet.transform, false);
+        ((RectTransform)line.transform).sizeDelta = new Vector2(800f, 40f);
+        var text = line.AddComponent<TextMeshProUGUI>();
+        line.AddComponent<CurvedUIVertexEffect>();
+        float Depth() => Field<List<UIVertex>>(text, "vertices").Max(v => v.position.z);
+        try
+        {
+            using (GameUi.KeepConfig())
+            {
+                text.text = "DAY 1";
+                game.Frames(1);
+                var vanillaDepth = Depth();
+                Assert.True(vanillaDepth > 1f);
+
+                GameUi.S<CustomFovSetting>().SetValue(90f, H);
+                game.Frames(1);
+                Assert.Equal(90f, MainCamera.instance.GetFov());
+                Assert.Equal(90f, Cam.fieldOfView);
+
+                text.text = "DAY 2"; // the HUD redraws: its curve depth follows tan(35°) / tan(45°)
+                game.Frames(1);
+                Assert.Equal(vanillaDepth * MathF.Tan(35f * MathF.PI / 180f), Depth(), 3);
+            }
+        }
+        finally
+        {
+            Object.Destroy(line);
+            game.Frames(2);
+        }
+        Assert.Equal(70f, Cam.fieldOfView);
+    }
+
+    [Fact]
+    public void FpsOverlayShowsFrameRateAndFrameTime()
+    {
+        try
+        {
+            using (GameUi.KeepConfig())
+            {
+                GameUi.S<ShowFpsHudSetting>().SetValue(true, H);
+                game.Frames(30);
+                // The stand-in's HUD has no status header next to UI_Views, so the readout is the overlay pill.
+                Assert.True(GameUi.Hud("FpsPanel").activeSelf);
+                var readout = GameUi.Hud("FpsPanel/Text").GetComponent<TMP_Text>();
+                Assert.Equal("60 FPS  |  16.7 ms", readout.text); // no GPU sensor here: the frame time
+            }
+        }
+        finally { game.Frames(1); }
+        Assert.False(GameUi.Hud("FpsPanel").activeSelf);
+    }
+
+    [Fact]
+    public void PointsGuideListsMonstersAndActionsAndCloses()
+    {
+        var menu = Singleton<SettingsMenu>.Instance;
+        menu.SelectCategory((SettingCategory)42802);
+        var view = menu.rows.OfType<BoolSettingUI>().Single(r => r.setting is ViewPointsGuideAction);
+        view.toggle.isOn = true; // the VIEW button
+
+        var backdrop = GameUi.Part("CWMod_PointsGuideCanvas", "Backdrop");
+        Assert.True(backdrop.activeSelf);
+        var list = GameUi.Part("CWMod_PointsGuideCanvas", "Backdrop/Panel/Scroll/Content").GetComponent<TMP_Text>().text;
+        var day = SurfaceNetworkHandler.RoomStats.CurrentDay;
+        string Views(float score) => BigNumbers.ViewsToString(BigNumbers.GetScoreToViews(score, day));
+        var actions = list.IndexOf("PLAYER & ITEM ACTIONS", StringComparison.Ordinal);
+        var fire = list.IndexOf($"<b>Fire Monster</b>:  <color=#6EE7B7>10 pts</color>  (~{Views(10f)} views)   <color=#FB923C>[Threat: High · 9]</color>", StringComparison.Ordinal);
+        var death = list.IndexOf($"<b>Player Death</b>:  <color=#6EE7B7>10 pts</color>  (~{Views(10f)} views)\n", StringComparison.Ordinal);
+        Assert.InRange(fire, 0, actions);   // a monster, with its threat badge
+        Assert.True(death > actions);        // a player action, without one
+        Assert.Contains("<b>Jello</b>:  <color=#6EE7B7>4 pts</color>", list);
+
+        GameUi.Part("CWMod_PointsGuideCanvas", "Backdrop/Panel/CloseBtn").GetComponent<Button>().onClick.Invoke();
+        Assert.False(backdrop.activeSelf);
+
+        view.toggle.isOn = true;
+        Assert.True(backdrop.activeSelf);
+        Input.PressKey(KeyCode.Escape);
+        game.Frames(1);
+        Input.ReleaseKey(KeyCode.Escape);
+        Assert.False(backdrop.activeSelf);
+    }
+}
