@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using CW_NativeOptionsAudioVideo;
 using Example;
 using Photon.Pun;

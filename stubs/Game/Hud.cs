@@ -47,7 +47,8 @@ public class UserInterface : Singleton<UserInterface>
         nextStepUI = GetComponentInChildren<NextStepUI>(true);
     }
 
-    // The HUD as the game's scene holds it: a curved world-space helmet canvas with the hotbar (3 slots).
+    // The HUD as the game's scene holds it: a curved world-space helmet canvas with the views counter and the hotbar
+    // (3 slots).
     internal static void Build(GameObject root)
     {
         var helmet = Child(root.transform, "HelmetUI");
@@ -63,6 +64,14 @@ public class UserInterface : Singleton<UserInterface>
         var next = Child(helmet.transform, "NextStep");
         Child(next.transform, "Objective").AddComponent<TextMeshProUGUI>();
         next.AddComponent<NextStepUI>();
+        // The views counter with its header row just above it.
+        var total = Child(helmet.transform, "Total");
+        total.AddComponent<TextMeshProUGUI>().text = "Total";
+        ((RectTransform)total.transform).anchoredPosition = new Vector2(0f, 80f);
+        var views = Child(helmet.transform, "UI_Views");
+        ((RectTransform)views.transform).anchoredPosition = new Vector2(0f, 50f);
+        views.AddComponent<TextMeshProUGUI>();
+        views.AddComponent<UI_Views>();
 
         var inventory = Child(helmet.transform, "Inventory");
         ((RectTransform)inventory.transform).sizeDelta = new Vector2(400f, 120f);

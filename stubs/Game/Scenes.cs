@@ -1,6 +1,6 @@
 // Stand-in for the game: the objects of its scenes and item prefabs, created in code where the game has scene
-// files: MainMenu (the menu handler) and SurfaceScene (the lobby: its handlers, the upload TV, the views HUD, the video
-// extraction machine, a floor and the local player). SceneManager.sceneContents calls Build before sceneLoaded, as a
+// files: MainMenu (the menu handler) and SurfaceScene (the lobby: its handlers, the upload TV, the video extraction
+// machine, a floor and the local player). SceneManager.sceneContents calls Build before sceneLoaded, as a
 // scene file's objects wake before that event.
 using Photon.Pun;
 using TMPro;
@@ -42,9 +42,6 @@ public static class GameScenes
         new GameObject("Views", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(tv.transform, false);
         tv.AddComponent<UploadCompleteUI>();
         new GameObject("UploadCompleteState").AddComponent<UploadCompleteState>();
-        var views = new GameObject("UI_Views", typeof(RectTransform));
-        views.AddComponent<TextMeshProUGUI>();
-        views.AddComponent<UI_Views>();
         var machine = new GameObject("VideoExtractionMachine").AddComponent<VideoExtractionMachine>();
         machine.screen = (RectTransform)new GameObject("Screen", typeof(RectTransform)).transform;
         machine.screen.SetParent(machine.transform, false);
