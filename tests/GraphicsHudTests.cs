@@ -172,20 +172,53 @@ public class GraphicsHudTests(GameFixture game)
     [Fact]
     public void FpsOverlayShowsFrameRateAndFrameTime()
     {
+        var header = GameUi.Part("HelmetUI", "Total");
+        try
+        {
+            using (GameUi.KeepConfig())
+            {
+                header.SetActive(false); // no status header shown next to UI_Views: the readout is the overlay pill
+                GameUi.S<ShowFpsHudSetting>().SetValue(true, H);
+                game.Frames(30);
+                Assert.True(GameUi.Hud("FpsPanel").activeSelf);
+                var readout = GameUi.Hud("FpsPanel/Text").GetComponent<TMP_Text>();
+                Assert.Equal("60 FPS  |  16.7 ms", readout.text); // no GPU sensor here: the frame time
+            }
+        }
+        finally
+        {
+            header.SetActive(true);
+            game.Frames(1);
+        }
+        Assert.False(GameUi.Hud("FpsPanel").activeSelf);
+    }
+
+    // With the helmet's status header ("Total" above the views) the readout is a badge just above it, and the
+    // next-step HUD moves down to make room.
+    [Fact]
+    public void FpsBadgeSitsAboveTheHelmetStatusHeader()
+    {
+        var next = Singleton<UserInterface>.Instance.nextStepUI.transform;
+        var nextPos = next.localPosition;
+        GameObject badge = null;
         try
         {
             using (GameUi.KeepConfig())
             {
                 GameUi.S<ShowFpsHudSetting>().SetValue(true, H);
                 game.Frames(30);
-                // The stand-in's HUD has no status header next to UI_Views, so the readout is the overlay pill.
-                Assert.True(GameUi.Hud("FpsPanel").activeSelf);
-                var readout = GameUi.Hud("FpsPanel/Text").GetComponent<TMP_Text>();
-                Assert.Equal("60 FPS  |  16.7 ms", readout.text); // no GPU sensor here: the frame time
+                badge = GameUi.Part("HelmetUI", "CWMod_HelmetFpsBadge");
+                Assert.True(badge.activeSelf);
+                Assert.False(GameUi.Hud("FpsPanel").activeSelf);
+                Assert.Equal("60 FPS  |  16.7 ms", GameUi.Part("HelmetUI", "CWMod_HelmetFpsBadge/Text").GetComponent<TMP_Text>().text);
+                // "Total" is left-aligned in a 100-unit row at y 80: text top-left (-50, 130); the pill 252 x 28.
+                Assert.Equal(new Vector3(-50f + 126f, 130f + 14f + 6f, 0f), badge.transform.localPosition);
+                Assert.Equal(nextPos.y - 42f, next.localPosition.y);
             }
         }
         finally { game.Frames(1); }
-        Assert.False(GameUi.Hud("FpsPanel").activeSelf);
+        Assert.False(badge.activeSelf);
+        Assert.Equal(nextPos, next.localPosition);
     }
 
     [Fact]
