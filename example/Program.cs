@@ -3,6 +3,8 @@ using System;
 using System.IO;
 using System.Linq;
 using Example;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using Zorro.Core;
 
 var baseDir = AppContext.BaseDirectory;
@@ -22,6 +24,9 @@ foreach (var scene in new[] { "MainMenu", "SurfaceScene" })
 {
     Console.WriteLine($"[host] loading scene {scene}");
     HostBoot.LoadScene(scene);
+    // What the plug-in's scene hook applied: its graphics options and its field of view.
+    var urp = (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
+    Console.WriteLine($"[host] {scene}: render scale {urp.renderScale}, FSR {urp.upscalingFilter}, camera FOV {MainCamera.instance.Cam.fieldOfView}");
 }
 HostBoot.Run(3f);
 HostBoot.Quit();

@@ -43,7 +43,7 @@ internal static class VideoCameraRecordingPatch
                 FrameTimeField?.SetValue(recorder, 1f / CameraManager.GetConfiguredFps());
             }
         }
-        catch (Exception ex)
+        catch (System.Exception ex)
         {
             NativeOptionsAudioVideoPlugin.Log.LogWarning($"VideoCamera.StartRecording postfix: {ex.Message}");
         }

@@ -17,6 +17,7 @@ public sealed class GameFixture : IDisposable
 {
     private readonly TextWriter _console = Console.Out;
     private readonly Tee _tee;
+    private readonly string _home;
 
     public string PluginFolder { get; } = AppContext.BaseDirectory;
     public string ConfigFolder { get; } = Directory.CreateTempSubdirectory("cw-config-").FullName;
@@ -28,7 +29,7 @@ public sealed class GameFixture : IDisposable
     public GameFixture()
     {
         // The user's folders (Videos, Desktop) under a fresh home, so no run writes into the real one.
-        var home = Directory.CreateTempSubdirectory("cw-home-").FullName;
+        var home = _home = Directory.CreateTempSubdirectory("cw-home-").FullName;
         Directory.CreateDirectory(Path.Combine(home, "Videos"));
         Directory.CreateDirectory(Path.Combine(home, "Desktop"));
         Environment.SetEnvironmentVariable("HOME", home);
@@ -52,7 +53,8 @@ public sealed class GameFixture : IDisposable
     {
         HostBoot.Quit();
         Console.SetOut(_console);
-        try { Directory.Delete(ConfigFolder, true); } catch (IOException) { }
+        foreach (var dir in new[] { ConfigFolder, _home })
+            try { Directory.Delete(dir, true); } catch (IOException) { }
     }
 
     // Writes to the real console and keeps a copy.
