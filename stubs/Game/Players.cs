@@ -304,9 +304,7 @@ public class PlayerInventory : MonoBehaviour
 
 public enum BodypartType
 {
-    Hip,
-    Torso,
-    Head
+    Torso
 }
 
 public class Bodypart : MonoBehaviour

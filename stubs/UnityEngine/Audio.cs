@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public enum AudioType
     {
-        UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23
+        UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20
     }
 
     public sealed class AudioClip : Object
@@ -35,14 +35,6 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, start, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels, n = Math.Min(data.Length, this.data.Length - start);
-            if (start < 0 || n < 0) return false;
-            Array.Copy(this.data, start, data, 0, n);
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -56,12 +48,9 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
         public bool ignoreListenerPause { get; set; }
         public bool bypassListenerEffects { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
@@ -101,7 +90,6 @@ namespace UnityEngine
     public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
 
         // Driver API: hands a buffer to OnAudioFilterRead on the enabled scripts of this object, as the audio thread would.
         public void Feed(float[] data, int channels)

@@ -79,12 +79,6 @@ public sealed class WaitForSeconds : YieldInstruction
 
 public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-public sealed class WaitForSecondsRealtime : YieldInstruction
-{
-    internal readonly float seconds;
-    public WaitForSecondsRealtime(float time) { seconds = time; }
-}
-
 public class AsyncOperation : YieldInstruction
 {
     public bool isDone { get; private set; }
@@ -136,7 +130,6 @@ public sealed class Coroutine : YieldInstruction
         return wait switch
         {
             WaitForSeconds => Time.time >= waitUntil,
-            WaitForSecondsRealtime => Time.unscaledTime >= waitUntil,
             AsyncOperation op => op.isDone,
             Coroutine c => c.done,
             _ => true
@@ -158,7 +151,6 @@ public sealed class Coroutine : YieldInstruction
             wait = y;
             waitFrame = Time.frameCount;
             if (y is WaitForSeconds ws) waitUntil = Time.time + ws.seconds;
-            if (y is WaitForSecondsRealtime wr) waitUntil = Time.unscaledTime + wr.seconds;
             return;
         }
         Stop();

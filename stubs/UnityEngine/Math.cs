@@ -7,7 +7,6 @@ public static class Mathf
 {
     public const float PI = MathF.PI;
     public const float Deg2Rad = PI / 180f;
-    public const float Rad2Deg = 180f / PI;
     public const float Infinity = float.PositiveInfinity;
     public const float Epsilon = float.Epsilon;
     public static float Sin(float f) => MathF.Sin(f);
@@ -15,13 +14,11 @@ public static class Mathf
     public static float Tan(float f) => MathF.Tan(f);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Pow(float f, float p) => MathF.Pow(f, p);
-    public static float Log(float f) => MathF.Log(f);
     public static float Log(float f, float p) => MathF.Log(f) / MathF.Log(p);
     public static float Log10(float f) => MathF.Log10(f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
@@ -54,17 +51,9 @@ public struct Vector2 : IEquatable<Vector2>
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector2 normalized { get { float m = magnitude; return m > 1E-05f ? this / m : zero; } }
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static Vector2 Min(Vector2 a, Vector2 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y));
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -104,18 +93,10 @@ public struct Vector3 : IEquatable<Vector3>
         new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
-    {
-        Vector3 d = target - current;
-        float m = d.magnitude;
-        return m <= maxDelta || m == 0f ? target : current + d / m * maxDelta;
-    }
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
@@ -133,17 +114,13 @@ public struct Vector4 : IEquatable<Vector4>
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Vector4 zero => new(0, 0, 0, 0);
     public static Vector4 one => new(1, 1, 1, 1);
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
     public static bool operator ==(Vector4 a, Vector4 b)
     {
         Vector4 d = a - b;
         return d.x * d.x + d.y * d.y + d.z * d.z + d.w * d.w < 9.99999944E-11f;
     }
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
-    public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
     public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
     public override bool Equals(object o) => o is Vector4 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -184,34 +161,6 @@ public struct Quaternion : IEquatable<Quaternion>
         float m = MathF.Sqrt(Dot(q, q));
         return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
     }
-
-    public static Quaternion AngleAxis(float angle, Vector3 axis)
-    {
-        axis = axis.normalized;
-        float h = angle * Mathf.Deg2Rad * 0.5f, s = MathF.Sin(h);
-        return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
-    }
-
-    // Unity order: rotate about z, then x, then y.
-    public static Quaternion Euler(float x, float y, float z) =>
-        AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            Matrix4x4 m = Matrix4x4.Rotate(this);
-            float sx = Mathf.Clamp(-m.m12, -1f, 1f);
-            float ex = MathF.Asin(sx), ey, ez;
-            if (MathF.Abs(sx) < 0.99999f) { ey = MathF.Atan2(m.m02, m.m22); ez = MathF.Atan2(m.m10, m.m11); }
-            else { ey = MathF.Atan2(-m.m20, m.m00); ez = 0f; }
-            return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-        }
-        set => this = Euler(value);
-    }
-
-    static float Wrap(float a) { a %= 360f; return a < 0f ? a + 360f : a; }
 
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -363,32 +312,21 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
     }
     public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
     public override int GetHashCode() => HashCode.Combine(m00, m11, m22, m33, m03, m13, m23);
-    public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-    public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
 }
 
 public struct Color : IEquatable<Color>
 {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-    public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1, 1, 1, 1);
-    public static Color clear => new(0, 0, 0, 0);
-    public static Color red => new(1, 0, 0, 1);
-    public static Color green => new(0, 1, 0, 1);
-    public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
     public static Color Lerp(Color x, Color y, float t)
     {
         t = Mathf.Clamp01(t);
         return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
     }
-    public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
     public static bool operator !=(Color x, Color y) => !(x == y);
     public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -422,9 +360,6 @@ public struct Rect : IEquatable<Rect>
     public float yMin => y;
     public float xMax => x + width;
     public float yMax => y + height;
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
     public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
     public override bool Equals(object o) => o is Rect r && Equals(r);
     public override int GetHashCode() => HashCode.Combine(x, y, width, height);
@@ -449,7 +384,6 @@ public struct Bounds : IEquatable<Bounds>
     public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
     public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     public bool Contains(Vector3 p) =>
         p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 
@@ -485,18 +419,9 @@ public struct Bounds : IEquatable<Bounds>
     public override string ToString() => $"Center: {center}, Extents: {extents}";
 }
 
-public struct LayerMask
-{
-    public int value { get; set; }
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new() { value = v };
-}
-
 public static class Random
 {
     static readonly System.Random rng = new(12345);
     public static int Range(int minInclusive, int maxExclusive) =>
         maxExclusive > minInclusive ? rng.Next(minInclusive, maxExclusive) : minInclusive;
-    public static float Range(float minInclusive, float maxInclusive) =>
-        minInclusive + (float)rng.NextDouble() * (maxInclusive - minInclusive);
 }

@@ -10,5 +10,5 @@ namespace Unity.Mathematics
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { } // the namespace is imported; nothing in it is called
 }

@@ -11,8 +11,7 @@ namespace UnityEngine;
 [Flags]
 public enum HideFlags
 {
-    None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-    DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+    DontSaveInEditor = 4, DontSave = 52, HideAndDontSave = 61
 }
 
 public enum FindObjectsSortMode { None, InstanceID }
@@ -232,7 +231,6 @@ public sealed class GameObject : Object
     public string tag { get; set; } = "Untagged";
     public bool activeSelf => active;
     public bool activeInHierarchy => !destroyed && active && (tr?.parentT == null || tr.parentT.gameObject.activeInHierarchy);
-    public bool CompareTag(string t) => tag == t;
 
     public void SetActive(bool value)
     {
@@ -314,7 +312,6 @@ public class Component : Object
     public string tag { get => go.tag; set => go.tag = value; }
     internal override string GetName() => go != null ? go.name : base.GetName();
     internal override void SetName(string value) { if (go != null) go.name = value; else base.SetName(value); }
-    public bool CompareTag(string t) => go.tag == t;
 
     public T GetComponent<T>() => go.GetComponent<T>();
     public Component GetComponent(Type type) => go.GetComponent(type);
@@ -405,7 +402,6 @@ public class MonoBehaviour : Behaviour
         return Coroutine.Start(this, routine);
     }
 
-    public void StopCoroutine(Coroutine routine) => routine?.Stop();
     public void StopAllCoroutines() => Coroutine.StopWhere(c => c.owner == this);
 }
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
 public class Rigidbody : Component
 {
@@ -67,10 +67,6 @@ public static class Physics
         hitInfo = Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).FirstOrDefault();
         return hitInfo.collider != null;
     }
-
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
     public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>

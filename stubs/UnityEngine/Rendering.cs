@@ -1,15 +1,12 @@
 // Stand-in for the game engine (Unity): cameras, textures, sprites, lights, renderers and the quality/render pipeline
 // settings. Nothing is drawn; settings are plain values.
 using System;
-using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public static Camera main =>
-            Object.FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 60f;
         public bool allowMSAA { get; set; } = true;
         public int cullingMask { get; set; } = -1;
@@ -17,9 +14,9 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, BGRA32 = 14, RFloat = 18, RGBAFloat = 20 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Texture : Object
     {
@@ -32,7 +29,6 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         Color32[] pixels;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -120,7 +116,7 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public enum ShadowQuality { Disable, HardOnly, All }
+    public enum ShadowQuality { Disable, All = 2 }
 
     public static class QualitySettings
     {
@@ -140,7 +136,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public abstract class RenderPipelineAsset : ScriptableObject { }
 
@@ -153,9 +149,9 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum UpscalingFilterSelection { Auto, Linear, Point, FSR, STP }
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
-    public enum AntialiasingQuality { Low, Medium, High }
+    public enum UpscalingFilterSelection { Auto, FSR = 3 }
+    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
+    public enum AntialiasingQuality { Medium = 1, High }
 
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {

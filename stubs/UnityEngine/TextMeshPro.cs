@@ -13,21 +13,18 @@ namespace TMPro
     [Flags]
     public enum FontStyles
     {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32,
-        Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512
+        Normal = 0, Bold = 1
     }
 
     // Low bits: horizontal (1 left, 2 center, 4 right, 8 justified); high bits: vertical (256 top, 512 middle, 1024 bottom, 4096 midline).
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, MidlineJustified = 4104
+        TopLeft = 257, TopRight = 260, Left = 513, Center = 514, Right = 516,
+        BottomLeft = 1025, BottomRight = 1028, MidlineLeft = 4097, MidlineRight = 4100
     }
 
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     public abstract class TMP_Text : MaskableGraphic
     {
@@ -54,7 +51,6 @@ namespace TMPro
 
         public float preferredWidth => GetPreferredValues(txt, float.PositiveInfinity, float.PositiveInfinity).x;
         public float preferredHeight => GetPreferredValues(txt, rectTransform.rect.width, float.PositiveInfinity).y;
-        public Vector2 GetPreferredValues() => new(preferredWidth, preferredHeight);
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             var lines = Layout(text, width - MarginX);
@@ -109,7 +105,6 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
 
     public class TMP_InputField : Selectable { }
 }

@@ -52,7 +52,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
     public bool IsChildOf(Transform p)
     {
@@ -67,7 +66,6 @@ public class Transform : Component, IEnumerable
         parentT.children.Add(this);
     }
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         bool was = go.activeInHierarchy;

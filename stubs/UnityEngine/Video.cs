@@ -3,11 +3,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Video;
 
-public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+public enum VideoAudioOutputMode { AudioSource = 1, Direct }
 
 public sealed class VideoPlayer : Behaviour
 {
-    readonly Dictionary<ushort, AudioSource> targets = new();
     readonly Dictionary<ushort, float> directVolumes = new();
 
     public string url { get; set; }
@@ -20,8 +19,8 @@ public sealed class VideoPlayer : Behaviour
     public void Play() => isPlaying = true;
     public void Stop() => isPlaying = false;
 
-    public AudioSource GetTargetAudioSource(ushort trackIndex) => targets.TryGetValue(trackIndex, out var s) ? s : null;
-    public void SetTargetAudioSource(ushort trackIndex, AudioSource source) => targets[trackIndex] = source;
+    // No target source is ever set here.
+    public AudioSource GetTargetAudioSource(ushort trackIndex) => null;
     public float GetDirectAudioVolume(ushort trackIndex) => directVolumes.TryGetValue(trackIndex, out var v) ? v : 1f;
     public void SetDirectAudioVolume(ushort trackIndex, float volume) => directVolumes[trackIndex] = Mathf.Clamp01(volume);
 }
