@@ -12,13 +12,13 @@ using Zorro.Core;
 using Zorro.Settings;
 using Zorro.Settings.UI;
 
+using static Tests.GameUi;
+
 namespace Tests;
 
 [Collection("Game")]
 public class AudioTests(GameFixture game)
 {
-    private static SettingsHandler Handler => GameHandler.Instance.SettingsHandler;
-    private static T Get<T>() where T : Setting => Handler.GetSetting<T>();
     private static NativeOptionsAudioVideoPlugin Plugin => NativeOptionsAudioVideoPlugin.Instance;
 
     private string Dir(string sub) => Path.Combine(game.PluginFolder, "CustomAudio", sub);

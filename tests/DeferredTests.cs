@@ -11,13 +11,14 @@ using Zorro.Core;
 using Zorro.Settings;
 using Zorro.Settings.UI;
 
+using static Tests.GameUi;
+
 namespace Tests;
 
 [Collection("Game")]
 public class DeferredTests(GameFixture game)
 {
     private static readonly DateTime Old = new(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-    private static SettingsHandler Handler => GameHandler.Instance.SettingsHandler;
 
     private bool CfgWritten => File.GetLastWriteTimeUtc(game.ConfigPath) > Old.AddDays(1);
 

@@ -10,6 +10,8 @@ using Xunit;
 using Zorro.Settings;
 using CW_NativeOptionsAudioVideo;
 
+using static Tests.GameUi;
+
 namespace Tests;
 
 [Collection("Game")]
@@ -17,7 +19,6 @@ public class FlashlightTests(GameFixture game)
 {
     private const int HoldFrames = 40; // 0.67 s at 60 fps, past the 0.55 s hold time
 
-    private static Player Me => Player.localPlayer;
     private static PlayerInventory Inventory => Me.GetComponent<PlayerInventory>();
     private static Pickup[] FlashlightPickups =>
         UnityEngine.Object.FindObjectsByType<Pickup>(FindObjectsSortMode.None)

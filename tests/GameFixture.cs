@@ -1,10 +1,14 @@
 // Boots the plug-in once per test run (Harmony patches are process-wide) through the example's HostBoot.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using CW_NativeOptionsAudioVideo;
 using Example;
 using UnityEngine;
 using Xunit;
+using Zorro.Settings;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -77,5 +81,43 @@ public sealed class GameFixture : IDisposable
             lock (_copy) _copy.Append(value);
             real.Write(value);
         }
+    }
+}
+
+// Shared by the tests: the game's settings, the local player, the config put back, the HUD read back.
+internal static class GameUi
+{
+    public static SettingsHandler Handler => GameHandler.Instance.SettingsHandler;
+    public static T Get<T>() where T : Setting => Handler.GetSetting<T>();
+    public static Player Me => Player.localPlayer;
+
+    // Puts every entry of the plug-in's config back as it was (twice: graphics edits turn the preset to Custom).
+    public static IDisposable KeepConfig()
+    {
+        var cfg = NativeOptionsAudioVideoPlugin.Instance.Config;
+        var saved = cfg.Select(kv => (kv.Value, kv.Value.BoxedValue)).ToList();
+        return new Undo(() =>
+        {
+            for (var pass = 0; pass < 2; pass++)
+                foreach (var (entry, value) in saved)
+                    if (!Equals(entry.BoxedValue, value)) entry.BoxedValue = value;
+        });
+    }
+
+    // A part of an overlay the plug-in builds, by its path under the overlay's canvas ("MicPanel/Track/Fill").
+    public static GameObject Part(string canvas, string path)
+    {
+        var t = Object.FindObjectsByType<Canvas>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            .Single(c => c.name == canvas).transform;
+        foreach (var name in path.Split('/'))
+            t = Enumerable.Range(0, t.childCount).Select(t.GetChild).Single(c => c.name == name);
+        return t.gameObject;
+    }
+
+    public static GameObject Hud(string path) => Part("CWMod_HudCanvas", path);
+
+    private sealed class Undo(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
     }
 }

@@ -19,12 +19,13 @@ using Zorro.Settings;
 using Zorro.Settings.UI;
 using Object = UnityEngine.Object;
 
+using static Tests.GameUi;
+
 namespace Tests;
 
 [Collection("Game")]
 public class GraphicsHudTests(GameFixture game)
 {
-    private static SettingsHandler H => GameUi.Handler;
     private static UniversalRenderPipelineAsset Urp => (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
     private static Camera Cam => MainCamera.instance.Cam;
 
@@ -35,15 +36,15 @@ public class GraphicsHudTests(GameFixture game)
     public void PresetsWriteTheirBundleAndApplyIt()
     {
         var fog = RenderSettings.fog;
-        var preset = GameUi.S<GraphicsPresetSetting>();
+        var preset = Get<GraphicsPresetSetting>();
         try
         {
-            using (GameUi.KeepConfig())
+            using (KeepConfig())
             {
                 RenderSettings.fog = true;
-                preset.SetValue(3, H); // Max FPS
+                preset.SetValue(3, Handler); // Max FPS
                 Assert.Equal(3, preset.Value);
-                Assert.Equal(0.65f, GameUi.S<UrpRenderScaleSetting>().Value); // the menu follows the bundle
+                Assert.Equal(0.65f, Get<UrpRenderScaleSetting>().Value); // the menu follows the bundle
                 Assert.Equal((0.65f, UpscalingFilterSelection.FSR, 1.1f), (Urp.renderScale, Urp.upscalingFilter, Urp.fsrSharpness));
                 Assert.Equal((1, 0, 1), (Urp.msaaSampleCount, QualitySettings.antiAliasing, Urp.maxAdditionalLightsCount));
                 Assert.Equal((ShadowQuality.Disable, 0f), (QualitySettings.shadows, Urp.shadowDistance));
@@ -51,8 +52,8 @@ public class GraphicsHudTests(GameFixture game)
                 Assert.False(RenderSettings.fog);
                 Assert.Equal(AntialiasingMode.None, Cam.GetUniversalAdditionalCameraData().antialiasing);
 
-                preset.SetValue(1, H); // Original: native shadows come back
-                var native = 25f * (1 << GameUi.S<ShadowQualitySetting>().Value);
+                preset.SetValue(1, Handler); // Original: native shadows come back
+                var native = 25f * (1 << Get<ShadowQualitySetting>().Value);
                 Assert.Equal((1f, UpscalingFilterSelection.Auto), (Urp.renderScale, Urp.upscalingFilter));
                 Assert.Equal((4, 4, 8), (Urp.msaaSampleCount, QualitySettings.antiAliasing, Urp.maxAdditionalLightsCount));
                 Assert.Equal((ShadowQuality.All, native), (QualitySettings.shadows, Urp.shadowDistance));
@@ -72,19 +73,19 @@ public class GraphicsHudTests(GameFixture game)
     [Fact]
     public void ManualChangesApplyOnALaterFrameAndTurnThePresetToCustom()
     {
-        var preset = GameUi.S<GraphicsPresetSetting>();
+        var preset = Get<GraphicsPresetSetting>();
         try
         {
-            using (GameUi.KeepConfig())
+            using (KeepConfig())
             {
-                preset.SetValue(2, H); // Balanced
-                Assert.Equal((0.85f, 4, 0.75f * 25f * (1 << GameUi.S<ShadowQualitySetting>().Value)),
+                preset.SetValue(2, Handler); // Balanced
+                Assert.Equal((0.85f, 4, 0.75f * 25f * (1 << Get<ShadowQualitySetting>().Value)),
                     (Urp.renderScale, Urp.maxAdditionalLightsCount, Urp.shadowDistance));
 
-                GameUi.S<UrpRenderScaleSetting>().SetValue(0.7f, H);
-                GameUi.S<MsaaQualitySetting>().SetValue(3, H);
-                GameUi.S<VSyncToggleSetting>().SetValue(true, H);
-                GameUi.S<UrpFsr1EnabledSetting>().SetValue(false, H);
+                Get<UrpRenderScaleSetting>().SetValue(0.7f, Handler);
+                Get<MsaaQualitySetting>().SetValue(3, Handler);
+                Get<VSyncToggleSetting>().SetValue(true, Handler);
+                Get<UrpFsr1EnabledSetting>().SetValue(false, Handler);
                 Assert.Equal(0, preset.Value);           // Custom
                 Assert.Equal(0.85f, Urp.renderScale);    // not yet: the apply is deferred
                 game.Frames(12);                         // 0.2 s
@@ -144,14 +145,14 @@ public class GraphicsHudTests(GameFixture game)
         float Depth() => Field<List<UIVertex>>(text, "vertices").Max(v => v.position.z);
         try
         {
-            using (GameUi.KeepConfig())
+            using (KeepConfig())
             {
                 text.text = "DAY 1";
                 game.Frames(1);
                 var vanillaDepth = Depth();
                 Assert.True(vanillaDepth > 1f);
 
-                GameUi.S<CustomFovSetting>().SetValue(90f, H);
+                Get<CustomFovSetting>().SetValue(90f, Handler);
                 game.Frames(1);
                 Assert.Equal(90f, MainCamera.instance.GetFov());
                 Assert.Equal(90f, Cam.fieldOfView);
@@ -172,16 +173,16 @@ public class GraphicsHudTests(GameFixture game)
     [Fact]
     public void FpsOverlayShowsFrameRateAndFrameTime()
     {
-        var header = GameUi.Part("HelmetUI", "Total");
+        var header = Part("HelmetUI", "Total");
         try
         {
-            using (GameUi.KeepConfig())
+            using (KeepConfig())
             {
                 header.SetActive(false); // no status header shown next to UI_Views: the readout is the overlay pill
-                GameUi.S<ShowFpsHudSetting>().SetValue(true, H);
+                Get<ShowFpsHudSetting>().SetValue(true, Handler);
                 game.Frames(30);
-                Assert.True(GameUi.Hud("FpsPanel").activeSelf);
-                var readout = GameUi.Hud("FpsPanel/Text").GetComponent<TMP_Text>();
+                Assert.True(Hud("FpsPanel").activeSelf);
+                var readout = Hud("FpsPanel/Text").GetComponent<TMP_Text>();
                 Assert.Equal("60 FPS  |  16.7 ms", readout.text); // no GPU sensor here: the frame time
             }
         }
@@ -190,7 +191,7 @@ public class GraphicsHudTests(GameFixture game)
             header.SetActive(true);
             game.Frames(1);
         }
-        Assert.False(GameUi.Hud("FpsPanel").activeSelf);
+        Assert.False(Hud("FpsPanel").activeSelf);
     }
 
     // With the helmet's status header ("Total" above the views) the readout is a badge just above it, and the
@@ -203,14 +204,14 @@ public class GraphicsHudTests(GameFixture game)
         GameObject badge = null;
         try
         {
-            using (GameUi.KeepConfig())
+            using (KeepConfig())
             {
-                GameUi.S<ShowFpsHudSetting>().SetValue(true, H);
+                Get<ShowFpsHudSetting>().SetValue(true, Handler);
                 game.Frames(30);
-                badge = GameUi.Part("HelmetUI", "CWMod_HelmetFpsBadge");
+                badge = Part("HelmetUI", "CWMod_HelmetFpsBadge");
                 Assert.True(badge.activeSelf);
-                Assert.False(GameUi.Hud("FpsPanel").activeSelf);
-                Assert.Equal("60 FPS  |  16.7 ms", GameUi.Part("HelmetUI", "CWMod_HelmetFpsBadge/Text").GetComponent<TMP_Text>().text);
+                Assert.False(Hud("FpsPanel").activeSelf);
+                Assert.Equal("60 FPS  |  16.7 ms", Part("HelmetUI", "CWMod_HelmetFpsBadge/Text").GetComponent<TMP_Text>().text);
                 // "Total" is left-aligned in a 100-unit row at y 80: text top-left (-50, 130); the pill 252 x 28.
                 Assert.Equal(new Vector3(-50f + 126f, 130f + 14f + 6f, 0f), badge.transform.localPosition);
                 Assert.Equal(nextPos.y - 42f, next.localPosition.y);
@@ -229,9 +230,9 @@ public class GraphicsHudTests(GameFixture game)
         var view = menu.rows.OfType<BoolSettingUI>().Single(r => r.setting is ViewPointsGuideAction);
         view.toggle.isOn = true; // the VIEW button
 
-        var backdrop = GameUi.Part("CWMod_PointsGuideCanvas", "Backdrop");
+        var backdrop = Part("CWMod_PointsGuideCanvas", "Backdrop");
         Assert.True(backdrop.activeSelf);
-        var list = GameUi.Part("CWMod_PointsGuideCanvas", "Backdrop/Panel/Scroll/Content").GetComponent<TMP_Text>().text;
+        var list = Part("CWMod_PointsGuideCanvas", "Backdrop/Panel/Scroll/Content").GetComponent<TMP_Text>().text;
         var day = SurfaceNetworkHandler.RoomStats.CurrentDay;
         string Views(float score) => BigNumbers.ViewsToString(BigNumbers.GetScoreToViews(score, day));
         var actions = list.IndexOf("PLAYER & ITEM ACTIONS", StringComparison.Ordinal);
@@ -241,7 +242,7 @@ public class GraphicsHudTests(GameFixture game)
         Assert.True(death > actions);        // a player action, without one
         Assert.Contains("<b>Jello</b>:  <color=#6EE7B7>4 pts</color>", list);
 
-        GameUi.Part("CWMod_PointsGuideCanvas", "Backdrop/Panel/CloseBtn").GetComponent<Button>().onClick.Invoke();
+        Part("CWMod_PointsGuideCanvas", "Backdrop/Panel/CloseBtn").GetComponent<Button>().onClick.Invoke();
         Assert.False(backdrop.activeSelf);
 
         view.toggle.isOn = true;

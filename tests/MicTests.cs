@@ -14,49 +14,13 @@ using Xunit;
 using Zorro.Settings;
 using Object = UnityEngine.Object;
 
+using static Tests.GameUi;
+
 namespace Tests;
-
-// Shared by MicTests and GraphicsHudTests: settings as the menu sets them, the config put back, the HUD read back.
-internal static class GameUi
-{
-    public static SettingsHandler Handler => GameHandler.Instance.SettingsHandler;
-    public static T S<T>() where T : Setting => Handler.GetSetting<T>();
-
-    // Puts every entry of the plug-in's config back as it was (twice: graphics edits turn the preset to Custom).
-    public static IDisposable KeepConfig()
-    {
-        var cfg = NativeOptionsAudioVideoPlugin.Instance.Config;
-        var saved = cfg.Select(kv => (kv.Value, kv.Value.BoxedValue)).ToList();
-        return new Undo(() =>
-        {
-            for (var pass = 0; pass < 2; pass++)
-                foreach (var (entry, value) in saved)
-                    if (!Equals(entry.BoxedValue, value)) entry.BoxedValue = value;
-        });
-    }
-
-    // A part of an overlay the plug-in builds, by its path under the overlay's canvas ("MicPanel/Track/Fill").
-    public static GameObject Part(string canvas, string path)
-    {
-        var t = Object.FindObjectsByType<Canvas>(FindObjectsInactive.Include, FindObjectsSortMode.None)
-            .Single(c => c.name == canvas).transform;
-        foreach (var name in path.Split('/'))
-            t = Enumerable.Range(0, t.childCount).Select(t.GetChild).Single(c => c.name == name);
-        return t.gameObject;
-    }
-
-    public static GameObject Hud(string path) => Part("CWMod_HudCanvas", path);
-
-    private sealed class Undo(Action undo) : IDisposable
-    {
-        public void Dispose() => undo();
-    }
-}
 
 [Collection("Game")]
 public class MicTests(GameFixture game)
 {
-    private static SettingsHandler H => GameUi.Handler;
 
     // The local voice as Photon makes it when the game starts recording the mic.
     private static LocalVoiceAudioFloat StartVoice(out GameObject go)
@@ -78,12 +42,12 @@ public class MicTests(GameFixture game)
     [Fact]
     public void LiveVoiceIsGatedBoostedAndSoftLimited()
     {
-        using var _ = GameUi.KeepConfig();
+        using var _ = KeepConfig();
         var voice = StartVoice(out var go);
         try
         {
-            GameUi.S<MicGainSetting>().SetValue(3f, H);
-            GameUi.S<MicNoiseGateSetting>().SetValue(0.1f, H);
+            Get<MicGainSetting>().SetValue(3f, Handler);
+            Get<MicNoiseGateSetting>().SetValue(0.1f, Handler);
 
             Assert.Equal(new[] { 0f, 0f }, voice.PushData(new[] { 0.05f, -0.05f })); // under the gate: silent
             voice.PushData(new[] { 0.4f, -0.4f });
@@ -93,7 +57,7 @@ public class MicTests(GameFixture game)
             Assert.Equal(MathF.Tanh(1.2f), open[0], 4);                // x3 then the tanh soft limiter
             Assert.Equal(-MathF.Tanh(1.2f), open[1], 4);
 
-            GameUi.S<MicSoftLimiterSetting>().SetValue(false, H);
+            Get<MicSoftLimiterSetting>().SetValue(false, Handler);
             Assert.Equal(new[] { 1f, -1f }, voice.PushData(new[] { 0.4f, -0.4f })); // hard clip without it
         }
         finally { Object.Destroy(go); }
@@ -102,29 +66,29 @@ public class MicTests(GameFixture game)
     [Fact]
     public void MicMeterOnHudFollowsTheProcessedPeak()
     {
-        using var _ = GameUi.KeepConfig();
+        using var _ = KeepConfig();
         var voice = StartVoice(out var go);
         try
         {
-            GameUi.S<ShowMicMeterSetting>().SetValue(true, H);
-            Assert.True(GameUi.Hud("MicPanel").activeSelf);
-            var fill = GameUi.Hud("MicPanel/Track/Fill").GetComponent<UnityEngine.UI.Image>();
+            Get<ShowMicMeterSetting>().SetValue(true, Handler);
+            Assert.True(Hud("MicPanel").activeSelf);
+            var fill = Hud("MicPanel/Track/Fill").GetComponent<UnityEngine.UI.Image>();
 
-            GameUi.S<MicGainSetting>().SetValue(0.5f, H);
+            Get<MicGainSetting>().SetValue(0.5f, Handler);
             voice.PushData(new[] { 0.2f, -0.1f }); // 0.2 x 0.5 -> tanh(0.1): -20 dB, about half the bar
             game.Frames(1);
             var expected = Mathf.InverseLerp(-42f, 0f, 20f * Mathf.Log10(MathF.Tanh(0.1f)));
             Assert.Equal(expected, fill.rectTransform.anchorMax.x, 2);
             Assert.True(fill.color.g > fill.color.r); // green
 
-            GameUi.S<MicGainSetting>().SetValue(5f, H);
+            Get<MicGainSetting>().SetValue(5f, Handler);
             voice.PushData(new[] { 0.5f }); // tanh(2.5) = 0.987: clipping, the bar turns red
             game.Frames(1);
             Assert.True(fill.rectTransform.anchorMax.x > 0.99f);
             Assert.True(fill.color.r > 0.9f && fill.color.g < 0.3f);
 
-            GameUi.S<ShowMicMeterSetting>().SetValue(false, H);
-            Assert.False(GameUi.Hud("MicPanel").activeSelf);
+            Get<ShowMicMeterSetting>().SetValue(false, Handler);
+            Assert.False(Hud("MicPanel").activeSelf);
         }
         finally { Object.Destroy(go); }
     }
@@ -132,14 +96,14 @@ public class MicTests(GameFixture game)
     [Fact]
     public void RecordingsScaleMicAndGameAudioAndFollowRecordMyMicrophone()
     {
-        using var _ = GameUi.KeepConfig();
+        using var _ = KeepConfig();
         var cam = new GameObject("Camera").AddComponent<VideoCamera>();
         var clip = new Clip(new VideoHandle(Guid.NewGuid()));
         try
         {
-            GameUi.S<CameraMicRecordingSetting>().SetValue(false, H);
-            GameUi.S<RecordingMicGainSetting>().SetValue(2f, H);
-            GameUi.S<RecordingGameAudioGainSetting>().SetValue(0.5f, H);
+            Get<CameraMicRecordingSetting>().SetValue(false, Handler);
+            Get<RecordingMicGainSetting>().SetValue(2f, Handler);
+            Get<RecordingGameAudioGainSetting>().SetValue(0.5f, Handler);
             cam.StartRecording(clip);
 
             var recorder = clip.GetRecorder();
@@ -166,7 +130,7 @@ public class MicTests(GameFixture game)
     [Fact]
     public void QuickMicMuteKeySilencesVoiceAndRecordingWithChimeAndBadge()
     {
-        using var _ = GameUi.KeepConfig();
+        using var _ = KeepConfig();
         var voice = StartVoice(out var go);
         var session = new Zorro.Recorder.RecordingSession();
         Cursor.visible = false;
@@ -176,25 +140,25 @@ public class MicTests(GameFixture game)
             Assert.Equal(new[] { 0f, 0f }, voice.PushData(new[] { 0.3f, -0.3f }));
             session.PushMicAudio(new[] { 0.3f });
             Assert.Equal(0f, session.LastMicAudio[0]);
-            Assert.True(GameUi.Hud("MicMutedPanel").activeSelf);
+            Assert.True(Hud("MicMutedPanel").activeSelf);
             var chime = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Single(a => a.name == "CWMod_MicMuteAudio");
             Assert.True(chime.isPlaying);
-            Assert.Equal("MIC MUTED [M]", GameUi.Hud("MicMutedPanel/Text").GetComponent<TMP_Text>().text);
+            Assert.Equal("MIC MUTED [M]", Hud("MicMutedPanel/Text").GetComponent<TMP_Text>().text);
 
             game.Frames(20); // the chime (0.15 s) is over
             Assert.False(chime.isPlaying);
             Press(KeyCode.M);
             Assert.True(chime.isPlaying);
-            Assert.False(GameUi.Hud("MicMutedPanel").activeSelf);
+            Assert.False(Hud("MicMutedPanel").activeSelf);
             Assert.NotEqual(0f, voice.PushData(new[] { 0.3f })[0]);
 
             Press(KeyCode.M);
-            Assert.True(GameUi.Hud("MicMutedPanel").activeSelf);
-            GameUi.S<QuickMicMuteSetting>().SetValue(false, H); // turning the feature off unmutes
-            Assert.False(GameUi.Hud("MicMutedPanel").activeSelf);
+            Assert.True(Hud("MicMutedPanel").activeSelf);
+            Get<QuickMicMuteSetting>().SetValue(false, Handler); // turning the feature off unmutes
+            Assert.False(Hud("MicMutedPanel").activeSelf);
             Assert.NotEqual(0f, voice.PushData(new[] { 0.3f })[0]);
             Press(KeyCode.M);                                    // and the key does nothing
-            Assert.False(GameUi.Hud("MicMutedPanel").activeSelf);
+            Assert.False(Hud("MicMutedPanel").activeSelf);
         }
         finally
         {
@@ -235,11 +199,11 @@ public class MicTests(GameFixture game)
     [Fact]
     public void LimiterOnMainCameraListenerTamesLoudBuffersAndRaisesTheAlert()
     {
-        using var _ = GameUi.KeepConfig();
+        using var _ = KeepConfig();
         var listener = MainCamera.instance.GetComponent<AudioListener>();
         Assert.NotNull(listener.GetComponent<MasterAudioLimiter>()); // attached when MainCamera woke
-        GameUi.S<MasterLimiterSetting>().SetValue(true, H);
-        GameUi.S<ShowLoudSoundAlertSetting>().SetValue(true, H);
+        Get<MasterLimiterSetting>().SetValue(true, Handler);
+        Get<ShowLoudSoundAlertSetting>().SetValue(true, Handler);
 
         var quiet = new[] { 0.3f, -0.3f };
         listener.Feed(quiet, 2);
@@ -253,8 +217,8 @@ public class MicTests(GameFixture game)
         }
         Assert.All(loud.Take(2), v => Assert.InRange(MathF.Abs(v), 0.6f, 0.655f));
         game.Frames(1);
-        Assert.True(GameUi.Hud("LoudAlertPanel").activeSelf);
+        Assert.True(Hud("LoudAlertPanel").activeSelf);
         game.Frames(60); // the alert holds 0.85 s after the last loud buffer
-        Assert.False(GameUi.Hud("LoudAlertPanel").activeSelf);
+        Assert.False(Hud("LoudAlertPanel").activeSelf);
     }
 }

@@ -11,14 +11,13 @@ using Xunit;
 using Zorro.Settings;
 using Object = UnityEngine.Object;
 
+using static Tests.GameUi;
+
 namespace Tests;
 
 [Collection("Game")]
 public class MissingClassesTests(GameFixture game)
 {
-    private static SettingsHandler Handler => GameHandler.Instance.SettingsHandler;
-    private static T Get<T>() where T : Setting => Handler.GetSetting<T>();
-    private static Player Me => Player.localPlayer;
 
     // The bar on the machine's screen follows the machine's transfer and hides when it stops.
     [Fact]

@@ -16,14 +16,13 @@ using Xunit;
 using Zorro.Settings;
 using Object = UnityEngine.Object;
 
+using static Tests.GameUi;
+
 namespace Tests;
 
 [Collection("Game")]
 public class QolTests(GameFixture game)
 {
-    private static SettingsHandler Handler => GameHandler.Instance.SettingsHandler;
-    private static T Get<T>() where T : Setting => Handler.GetSetting<T>();
-    private static Player Me => Player.localPlayer;
     private static PlayerInventory Inventory => Me.GetComponent<PlayerInventory>();
 
     private void Tap(KeyCode key)

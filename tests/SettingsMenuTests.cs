@@ -16,6 +16,8 @@ using Zorro.Core;
 using Zorro.Settings;
 using Zorro.Settings.UI;
 
+using static Tests.GameUi;
+
 namespace Tests;
 
 [Collection("Game")]
@@ -24,7 +26,6 @@ public class SettingsMenuTests(GameFixture game)
     private const SettingCategory Camera = (SettingCategory)42801, QoL = (SettingCategory)42802;
 
     private static SettingsMenu Menu => Singleton<SettingsMenu>.Instance;
-    private static SettingsHandler Handler => GameHandler.Instance.SettingsHandler;
     private static SettingUI Row<T>() => Menu.rows.Single(r => r.setting is T);
     private static Toggle Toggle<T>() => ((BoolSettingUI)Row<T>()).toggle;
     private static string Label(SettingUI row) => row.GetComponentInChildren<TextMeshProUGUI>(true).text;

@@ -17,13 +17,13 @@ using Zorro.Recorder;
 using Zorro.Settings;
 using Object = UnityEngine.Object;
 
+using static Tests.GameUi;
+
 namespace Tests;
 
 [Collection("Game")]
 public class VideoTests(GameFixture game)
 {
-    private static SettingsHandler H => GameHandler.Instance.SettingsHandler;
-    private static T S<T>() where T : Setting => H.GetSetting<T>();
     private static object Field(object o, string name) =>
         o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 
@@ -37,9 +37,9 @@ public class VideoTests(GameFixture game)
         try
         {
             busy.StartRecording(new Clip(new VideoHandle(Guid.NewGuid())));
-            S<CameraFpsSetting>().SetValue(30f, H);
-            S<CameraQualitySetting>().SetValue(1, H);
-            S<CameraResolutionSetting>().SetValue(2, H); // 640p
+            Get<CameraFpsSetting>().SetValue(30f, Handler);
+            Get<CameraQualitySetting>().SetValue(1, Handler);
+            Get<CameraResolutionSetting>().SetValue(2, Handler); // 640p
             Assert.Equal(640, idle.GetComponent<Camera>().targetTexture.width);
             Assert.Equal(420, busy.GetComponent<Camera>().targetTexture.width); // recording: left alone
 
@@ -53,7 +53,7 @@ public class VideoTests(GameFixture game)
             Assert.Equal(640, RecordingConstants.VIDEO_RENDER_TEXTURE_WIDTH);
 
             Modal.LastTitle = null;
-            S<CameraResolutionSetting>().SetValue(3, H); // 720p with the settings menu open, in a room
+            Get<CameraResolutionSetting>().SetValue(3, Handler); // 720p with the settings menu open, in a room
             Assert.True(PhotonNetwork.InRoom);
             Assert.Equal("Multiplayer Recording Warning", Modal.LastTitle);
         }
@@ -72,8 +72,8 @@ public class VideoTests(GameFixture game)
         var clip = new Clip(new VideoHandle(Guid.NewGuid()));
         try
         {
-            S<CameraMicRecordingSetting>().SetValue(false, H);
-            S<CameraBeepIntervalSetting>().SetValue(2.5f, H);
+            Get<CameraMicRecordingSetting>().SetValue(false, Handler);
+            Get<CameraBeepIntervalSetting>().SetValue(2.5f, Handler);
             cam.StartRecording(clip);
             Assert.False(clip.GetRecorder().m_recordMicrophone);
             Assert.Equal(2.5f, (float)Field(cam, "bleepInterval"));
@@ -88,8 +88,8 @@ public class VideoTests(GameFixture game)
         var home = Environment.GetEnvironmentVariable("HOME");
         try
         {
-            S<UseCustomVideoSaveFolderSetting>().SetValue(true, H);
-            S<TimestampVideoNamesSetting>().SetValue(true, H);
+            Get<UseCustomVideoSaveFolderSetting>().SetValue(true, Handler);
+            Get<TimestampVideoNamesSetting>().SetValue(true, Handler);
             var rec = Record();
             Assert.True(rec.SaveToDesktop(out var name));
             Modal.Show("Video Saved", "Saved to your desktop", new[] { new ModalOption("OK") });
@@ -101,7 +101,7 @@ public class VideoTests(GameFixture game)
             Environment.SetEnvironmentVariable("HOME", s.Root);
             Directory.CreateDirectory(Path.Combine(s.Root, "Videos"));
             ModConfig.VideoSaveFolder.Value = "";
-            S<TimestampVideoNamesSetting>().SetValue(false, H);
+            Get<TimestampVideoNamesSetting>().SetValue(false, Handler);
             var vanillaName = "content_warning_" + rec.videoHandle.id.ToShortString() + ".webm";
             Assert.True(rec.SaveToDesktop(out name));
             Modal.Show("Video Saved", "Saved to your desktop", new[] { new ModalOption("OK") });
@@ -109,7 +109,7 @@ public class VideoTests(GameFixture game)
             Assert.True(File.Exists(Path.Combine(s.Root, "Videos", "Content Warning", name)));
             Assert.Equal($"Video saved in 'Content Warning':\n{name}", Modal.LastBody);
 
-            S<UseCustomVideoSaveFolderSetting>().SetValue(false, H);
+            Get<UseCustomVideoSaveFolderSetting>().SetValue(false, Handler);
             Assert.True(rec.SaveToDesktop(out name));
             Modal.Show("Video Saved", "Saved to your desktop", new[] { new ModalOption("OK") });
             Assert.True(File.Exists(Path.Combine(s.Root, vanillaName)));
@@ -122,17 +122,17 @@ public class VideoTests(GameFixture game)
     public void RawClipsFolderIsTheRecordingsDirectoryAndTheButtonsOpenBothFolders()
     {
         using var s = new Scope();
-        S<UseCustomClipsFolderSetting>().SetValue(true, H);
+        Get<UseCustomClipsFolderSetting>().SetValue(true, Handler);
         Assert.Equal(s.Clips, RecordingsHandler.GetDirectory());
-        S<UseCustomClipsFolderSetting>().SetValue(false, H);
+        Get<UseCustomClipsFolderSetting>().SetValue(false, Handler);
         Assert.Equal(Path.Combine(Application.persistentDataPath, "TempRecordings"), RecordingsHandler.GetDirectory());
 
-        S<OpenClipsFolderSetting>().SetValue(true, H);
+        Get<OpenClipsFolderSetting>().SetValue(true, Handler);
         Assert.Equal(new Uri(s.Clips).AbsoluteUri, Application.OpenedURLs.Last());
-        S<OpenVideoSaveFolderSetting>().SetValue(true, H);
+        Get<OpenVideoSaveFolderSetting>().SetValue(true, Handler);
         Assert.Equal(new Uri(s.Saved).AbsoluteUri, Application.OpenedURLs.Last());
 
-        S<PickClipsFolderSetting>().SetValue(true, H); // the picker is cancelled here
+        Get<PickClipsFolderSetting>().SetValue(true, Handler); // the picker is cancelled here
         Assert.Equal(s.Clips, ModConfig.ClipsFolder.Value);
     }
 
@@ -146,7 +146,7 @@ public class VideoTests(GameFixture game)
             var old = Directory.CreateDirectory(Path.Combine(kept, "old" + i)).FullName;
             Directory.SetLastWriteTime(old, DateTime.Now.AddDays(-i));
         }
-        S<KeepClipsOnExitSetting>().SetValue(true, H);
+        Get<KeepClipsOnExitSetting>().SetValue(true, Handler);
         var a = Record();
         var b = Record();
         try
@@ -161,7 +161,7 @@ public class VideoTests(GameFixture game)
         }
         finally { HostBoot.LoadScene("SurfaceScene"); }
 
-        S<KeepClipsOnExitSetting>().SetValue(false, H);
+        Get<KeepClipsOnExitSetting>().SetValue(false, Handler);
         Record();
         EngineLoop.Quit();
         Assert.True(WaitEmpty(s.Clips));
@@ -183,9 +183,9 @@ public class VideoTests(GameFixture game)
         var before = Object.FindObjectsByType<Pickup>(FindObjectsSortMode.None);
         try
         {
-            S<RecoverCameraLastDaySetting>().SetValue(true, H);
-            S<RecoverCameraCountsScoreSetting>().SetValue(false, H);
-            S<RecoverCameraGivesMoneySetting>().SetValue(true, H);
+            Get<RecoverCameraLastDaySetting>().SetValue(true, Handler);
+            Get<RecoverCameraCountsScoreSetting>().SetValue(false, Handler);
+            Get<RecoverCameraGivesMoneySetting>().SetValue(true, Handler);
             var inBox = Record(5); // in the lobby's persistent box
             var carried = Record(); // in the player's inventory: not lost
             var oldest = Record(9);
@@ -232,8 +232,8 @@ public class VideoTests(GameFixture game)
         var stats = SurfaceNetworkHandler.RoomStats;
         var state = Object.FindFirstObjectByType<UploadCompleteState>();
         var tv = Object.FindFirstObjectByType<UploadCompleteUI>().GetComponentInChildren<TextMeshProUGUI>();
-        S<ShowRealScoreSetting>().SetValue(true, H);
-        S<PracticeModeNoScoreSetting>().SetValue(false, H);
+        Get<ShowRealScoreSetting>().SetValue(true, Handler);
+        Get<PracticeModeNoScoreSetting>().SetValue(false, Handler);
         var rec = Record();
         var quota = stats.CurrentQuota;
 
@@ -244,7 +244,7 @@ public class VideoTests(GameFixture game)
         var hud = Object.FindFirstObjectByType<UI_Views>().GetComponent<TextMeshProUGUI>();
         Assert.Contains($"({stats.CurrentQuota}/{stats.QuotaToReach} Score)", hud.text);
 
-        S<PracticeModeNoScoreSetting>().SetValue(true, H);
+        Get<PracticeModeNoScoreSetting>().SetValue(true, Handler);
         var money = stats.Money;
         state.PlayVideo(rec, 120, 3000, 40, new Comment[0]);
         Assert.Equal((quota + 120, money + 40), (stats.CurrentQuota, stats.Money));
