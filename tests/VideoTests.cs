@@ -153,6 +153,7 @@ public class VideoTests(GameFixture game)
         {
             HostBoot.LoadScene("MainMenu");
             Assert.True(WaitEmpty(s.Clips));
+            Assert.True(Until(() => !Directory.Exists(Path.Combine(kept, "old4")))); // pruned after the moves
             var names = Directory.GetDirectories(kept).Select(Path.GetFileName).ToArray();
             Assert.Equal(5, names.Length); // the 2 new ones and the 3 newest old ones
             Assert.DoesNotContain("old4", names);
@@ -288,11 +289,14 @@ public class VideoTests(GameFixture game)
     }
 
     // The background cleanup has emptied the folder.
-    private static bool WaitEmpty(string dir)
+    // The clean-up runs on a background task: waits up to 5 s for it to get there.
+    private static bool Until(Func<bool> done)
     {
-        for (var i = 0; i < 100 && Directory.EnumerateFileSystemEntries(dir).Any(); i++) System.Threading.Thread.Sleep(50);
-        return !Directory.EnumerateFileSystemEntries(dir).Any();
+        for (var i = 0; i < 100 && !done(); i++) System.Threading.Thread.Sleep(50);
+        return done();
     }
+
+    private static bool WaitEmpty(string dir) => Until(() => !Directory.EnumerateFileSystemEntries(dir).Any());
 
     // Clips and saved videos in a temp folder; the config, the room stats and the time of day put back after.
     private sealed class Scope : IDisposable
