@@ -49,7 +49,7 @@ public class OpenClipsFolderSetting : ActionButtonSetting
     protected override string DisplayName => "Raw Clips: Open Folder";
     protected override SettingCategory Category => ModSettingCategory.Video;
     protected override string TooltipText => "Opens the dedicated TempClips staging folder where raw clips are stored until compiled into a full video.";
-    protected override void Run() => NativeOptionsAudioVideoPlugin.OpenFolder(CameraManager.GetClipsStagingDir());
+    protected override void Run() => NativeOptionsAudioVideoPlugin.OpenFolder(CameraManager.GetClipsDirToOpen());
 }
 
 [ContentWarningSetting]

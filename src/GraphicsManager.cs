@@ -41,8 +41,9 @@ internal static class GraphicsManager
     /// </summary>
     public static void MarkManualGraphicsChange()
     {
-        // Writes made by ApplyPreset must not count as manual edits.
-        if (_applyingPreset || ModConfig.GraphicsPreset == null)
+        // Writes made by ApplyPreset must not count as manual edits, nor the game's load and apply
+        // of the saved settings at start, before its settings handler exists.
+        if (_applyingPreset || ModConfig.GraphicsPreset == null || GameHandler.Instance?.SettingsHandler == null)
             return;
 
         if (ModConfig.GraphicsPreset.Value != 0)

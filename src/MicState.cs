@@ -112,8 +112,9 @@ internal sealed class MicGainFloatProcessor : IProcessor<float>
         // 0.7.
         float pipelineGain = gain * gateEnvelope;
         float peak = 0f;
-        // When false, samples are left unwritten and the meter reads the input level.
-        bool needProcessing = !Mathf.Approximately(pipelineGain, 1f) || limiter;
+        // When false, samples are left unwritten and the meter reads the input level. With the gate
+        // off and gain ~1.0 the limiter is skipped too, so the meter never changes the voice.
+        bool needProcessing = !Mathf.Approximately(pipelineGain, 1f) || (limiter && (gateThreshold > 0.0001f || !Mathf.Approximately(gain, 1f)));
 
         for (int i = 0; i < buf.Length; i++)
         {
@@ -187,7 +188,7 @@ internal sealed class MicGainShortProcessor : IProcessor<short>
 
         float pipelineGain = gain * gateEnvelope;
         float peak = 0f;
-        bool needProcessing = !Mathf.Approximately(pipelineGain, 1f) || limiter;
+        bool needProcessing = !Mathf.Approximately(pipelineGain, 1f) || (limiter && (gateThreshold > 0.0001f || !Mathf.Approximately(gain, 1f)));
 
         for (int i = 0; i < buf.Length; i++)
         {

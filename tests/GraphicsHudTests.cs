@@ -97,6 +97,31 @@ public class GraphicsHudTests(GameFixture game)
         finally { game.Frames(15); }
     }
 
+    // The game's start (a new GameHandler loads and applies every setting) keeps the saved preset; a hand change after
+    // it still turns it to Custom.
+    [Fact]
+    public void SavedPresetSurvivesTheStartAndAHandChangeStillGivesCustom()
+    {
+        using var _ = KeepConfig();
+        var running = GameHandler.Instance;
+        Get<GraphicsPresetSetting>().SetValue(2, Handler); // Balanced
+        var restart = new GameObject("GameHandler").AddComponent<GameHandler>();
+        try
+        {
+            Assert.Equal(2, Get<GraphicsPresetSetting>().Value);
+            Assert.Equal(2, ModConfig.GraphicsPreset.Value);
+            Get<UrpRenderScaleSetting>().SetValue(0.7f, Handler);
+            Assert.Equal(0, Get<GraphicsPresetSetting>().Value);
+        }
+        finally
+        {
+            foreach (var setting in Field<List<Setting>>(restart.SettingsHandler, "settings")) setting.Dispose();
+            typeof(GameHandler).GetProperty(nameof(GameHandler.Instance)).SetValue(null, running);
+            Object.Destroy(restart.gameObject);
+            game.Frames(15);
+        }
+    }
+
     // The game's RenderFeatureHandler.Start clones its high-fidelity feature: without one it is skipped, not thrown.
     [Fact]
     public void RenderFeatureHandlerStartIsSkippedWithoutItsFeature()

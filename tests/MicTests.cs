@@ -63,6 +63,23 @@ public class MicTests(GameFixture game)
         finally { Object.Destroy(go); }
     }
 
+    // The defaults (gain 1, gate off, limiter on): the meter only reads the level, the voice passes unchanged.
+    [Fact]
+    public void MicMeterDoesNotChangeTheVoice()
+    {
+        using var _ = KeepConfig();
+        var voice = StartVoice(out var go);
+        try
+        {
+            Get<ShowMicMeterSetting>().SetValue(false, Handler);
+            var off = voice.PushData(new[] { 0.05f, -0.02f }); // quiet: the meter test after this reads a fresh bar
+            Get<ShowMicMeterSetting>().SetValue(true, Handler);
+            Assert.Equal(off, voice.PushData(new[] { 0.05f, -0.02f }));
+            Assert.Equal(new[] { 0.05f, -0.02f }, off);
+        }
+        finally { Object.Destroy(go); }
+    }
+
     [Fact]
     public void MicMeterOnHudFollowsTheProcessedPeak()
     {

@@ -136,6 +136,26 @@ public class VideoTests(GameFixture game)
         Assert.Equal(s.Clips, ModConfig.ClipsFolder.Value);
     }
 
+    // With Keep Clips on Exit, OPEN shows the archive once leaving has emptied the staging folder, else the staging one.
+    [Fact]
+    public void OpenClipsShowsTheKeptArchiveWhileNoClipIsStaged()
+    {
+        using var s = new Scope();
+        Get<KeepClipsOnExitSetting>().SetValue(true, Handler);
+        Record();
+        try
+        {
+            HostBoot.LoadScene("MainMenu");
+            Assert.True(WaitEmpty(s.Clips));
+            Get<OpenClipsFolderSetting>().SetValue(true, Handler);
+            Assert.Equal(new Uri(Path.Combine(s.Root, "TempClips_Kept")).AbsoluteUri, Application.OpenedURLs.Last());
+        }
+        finally { HostBoot.LoadScene("SurfaceScene"); }
+        Record();
+        Get<OpenClipsFolderSetting>().SetValue(true, Handler);
+        Assert.Equal(new Uri(s.Clips).AbsoluteUri, Application.OpenedURLs.Last());
+    }
+
     [Fact]
     public void LeavingOrQuittingArchivesClipsWhenKeptElseDeletesThem()
     {
