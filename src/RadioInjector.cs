@@ -116,6 +116,8 @@ internal static class RadioInjector
                 var pick = loops[UnityEngine.Random.Range(0, loops.Length)];
                 radio.music = pick;
             }
+            // Injected loops are added disabled, so the music loop, kept or newly picked, is turned on.
+            radio.music.enabled = true;
         }
         ApplyVolume(radio);
     }

@@ -1,6 +1,7 @@
 // Issue 9: the audio jobs through the started plug-in: custom files in CustomAudio loaded by the RELOAD button,
 // radio, soundboard and SFX overrides, volume curves, TV, Alt-Tab, voice doppler and the max framerate burst.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -77,29 +78,9 @@ public class AudioTests(GameFixture game)
         return sfx;
     }
 
-    // The radio as the game builds it: its loops on the object, then ConfigItem.
-    private static ArtifactRadio NewRadio(params float[] volumes)
-    {
-        var go = new GameObject("ArtifactRadio");
-        for (var i = 0; i < volumes.Length; i++)
-        {
-            var loop = go.AddComponent<AudioLoop>();
-            loop.clip = Clip("native" + i);
-            loop.volume = volumes[i];
-            loop.enabled = false;
-        }
-        var radio = go.AddComponent<ArtifactRadio>();
-        radio.ConfigItem();
-        return radio;
-    }
-
-    private static SoundPlayerItem NewSoundPlayer()
-    {
-        var item = new GameObject("SoundPlayer").AddComponent<SoundPlayerItem>();
-        item.sounds = Enumerable.Range(1, 24).Select(i => Sfx("Sound" + i, Clip("sound" + i))).ToArray();
-        item.ConfigItem();
-        return item;
-    }
+    // An item of the game's database spawned as a pickup, configured by the game's own ConfigItem.
+    private static T Spawn<T>(Item item) where T : Component
+        => PickupHandler.CreatePickup(item.id, null, new Vector3(2f, 1f, 2f), Quaternion.identity).GetComponent<T>();
 
     private static IntRangeEntry Selection(SoundPlayerItem item) => (IntRangeEntry)typeof(SoundPlayerItem)
         .GetField("selectionEntry", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(item);
@@ -132,8 +113,8 @@ public class AudioTests(GameFixture game)
     [Fact]
     public void ReloadReappliesToSceneAndLogsCountsAndOpenButtonsOpenFolders()
     {
-        var radio = NewRadio(0.5f);
-        var player = NewSoundPlayer();
+        var radio = Spawn<ArtifactRadio>(GameScenes.RadioItem);
+        var player = Spawn<SoundPlayerItem>(GameScenes.SoundPlayer);
         try
         {
             Put("Radio", "song.wav", Wav());
@@ -141,12 +122,12 @@ public class AudioTests(GameFixture game)
             Put("SFX", "boom.wav", Wav());
             Reload();
             Assert.Contains("Audio recargado: 1 radio, 1 soundboard, 1 SFX.", game.Log);
-            Assert.Equal(new[] { "native0", "song" }, radio.GetComponents<AudioLoop>().Select(l => l.clip.name));
+            Assert.Equal(new[] { "RadioSong1", "RadioSong2", "song" }, radio.GetComponents<AudioLoop>().Select(l => l.clip.name));
             Assert.Equal(25, player.sounds.Length);
 
             ClearFolders();
             Assert.Contains("Audio recargado: 0 radio, 0 soundboard, 0 SFX.", game.Log);
-            Assert.Single(radio.GetComponents<AudioLoop>());
+            Assert.Equal(2, radio.GetComponents<AudioLoop>().Length);
             Assert.Equal(24, player.sounds.Length);
 
             Click<OpenRadioFolderSetting>();
@@ -174,10 +155,10 @@ public class AudioTests(GameFixture game)
             Put("Radio", "r1.wav", Wav());
             Put("Radio", "r2.wav", Wav());
             Reload();
-            radio = NewRadio(0.5f, 0.5f);
+            radio = Spawn<ArtifactRadio>(GameScenes.RadioItem);
 
             var loops = radio.GetComponents<AudioLoop>();
-            Assert.Equal(new[] { "native0", "native1", "r1", "r2" }, loops.Select(l => l.clip.name));
+            Assert.Equal(new[] { "RadioSong1", "RadioSong2", "r1", "r2" }, loops.Select(l => l.clip.name));
             Assert.Equal(new[] { radio.music }, loops.Where(l => l.enabled));
 
             volume.SetValue(0.6f, Handler);
@@ -196,6 +177,30 @@ public class AudioTests(GameFixture game)
         }
     }
 
+    // RELOAD with the same files: every radio plays its music loop, kept or newly picked where its custom song was
+    // reloaded, and its other loops stay off.
+    [Fact]
+    public void ReloadKeepsEveryRadioPlayingItsMusic()
+    {
+        var radios = new List<ArtifactRadio>();
+        try
+        {
+            foreach (var name in new[] { "s1.wav", "s2.wav", "s3.wav" }) Put("Radio", name, Wav());
+            Reload();
+            while (radios.Count < 50 && !radios.Any(r => Plugin.RadioClips.Contains(r.music.clip)))
+                radios.Add(Spawn<ArtifactRadio>(GameScenes.RadioItem));
+            Assert.Contains(radios, r => Plugin.RadioClips.Contains(r.music.clip));
+
+            Reload();
+            Assert.All(radios, r => Assert.Equal(new[] { r.music }, r.GetComponents<AudioLoop>().Where(l => l.enabled)));
+        }
+        finally
+        {
+            foreach (var radio in radios) UnityEngine.Object.Destroy(radio.gameObject);
+            ClearFolders();
+        }
+    }
+
     [Fact]
     public void SoundboardReplacesNumberedSlotsAppendsOthersAndOffRestores()
     {
@@ -209,7 +214,7 @@ public class AudioTests(GameFixture game)
             Put("Soundboard", "Extra.wav", Wav());
             Put("Soundboard", "25_Over.wav", Wav()); // past slot 24: added with its raw name
             Reload();
-            item = NewSoundPlayer();
+            item = Spawn<SoundPlayerItem>(GameScenes.SoundPlayer);
             var original = Enumerable.Range(1, 24).Select(i => "Sound" + i).ToArray();
 
             Assert.Equal(26, item.sounds.Length);
@@ -326,15 +331,13 @@ public class AudioTests(GameFixture game)
         var mute0 = mute.Value;
         var tv = UnityEngine.Object.FindFirstObjectByType<UploadCompleteUI>();
         var player = tv.GetComponent<VideoPlayer>();
-        var ambient = new GameObject("Ambience").AddComponent<AudioLoop>();
-        ambient.clip = Clip("wind", 4410);
-        ambient.volume = 0.8f;
         try
         {
             tvVolume.SetValue(0.5f, Handler);
             mute.SetValue(true, Handler);
             game.Frames(1);
-            var source = ambient.GetComponent<AudioSource>();
+            var source = UnityEngine.Object.FindObjectsByType<AudioLoop>(FindObjectsSortMode.None)
+                .Single(l => l.name == "Ambience").GetComponent<AudioSource>(); // the lobby's ambient loop, at 0.8
             Assert.Equal(0.8f, source.volume);
 
             foreach (var play in new Action[]
@@ -360,7 +363,6 @@ public class AudioTests(GameFixture game)
             tvVolume.SetValue(vol0, Handler);
             mute.SetValue(mute0, Handler);
             player.SetDirectAudioVolume(0, 1f);
-            UnityEngine.Object.Destroy(ambient.gameObject);
             game.Frames(1);
         }
     }
@@ -391,18 +393,11 @@ public class AudioTests(GameFixture game)
     [Fact]
     public void VoiceSourcesKeepDopplerZero()
     {
-        var voice = new GameObject("Voice", typeof(AudioSource));
-        voice.transform.SetParent(Player.localPlayer.transform, false);
-        try
-        {
-            voice.AddComponent<PlayerVoiceHandler>();
-            var source = voice.GetComponent<AudioSource>();
-            Assert.Equal(0f, source.dopplerLevel);
-            source.dopplerLevel = 1f;
-            game.Frames(1);
-            Assert.Equal(0f, source.dopplerLevel);
-        }
-        finally { UnityEngine.Object.Destroy(voice); }
+        var source = Me.GetComponentInChildren<PlayerVoiceHandler>().GetComponent<AudioSource>();
+        Assert.Equal(0f, source.dopplerLevel);
+        source.dopplerLevel = 1f;
+        game.Frames(1);
+        Assert.Equal(0f, source.dopplerLevel);
     }
 
     [Fact]

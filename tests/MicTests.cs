@@ -1,5 +1,6 @@
 // Issue 10: the live voice, the HUD mic meter, recordings, quick mic mute and the anti-jumpscare limiter, driven as
-// the game and the user would: the voice made by Recorder.StartRecording, buffers pushed as the capture does,
+// the game and the user would: the local player's voice, made when the game starts its Recorder, buffers pushed as
+// the capture does,
 // settings changed in the game's settings, the key M pressed with the cursor hidden.
 using System;
 using System.IO;
@@ -22,14 +23,8 @@ namespace Tests;
 public class MicTests(GameFixture game)
 {
 
-    // The local voice as Photon makes it when the game starts recording the mic.
-    private static LocalVoiceAudioFloat StartVoice(out GameObject go)
-    {
-        go = new GameObject("VoiceRecorder");
-        var recorder = go.AddComponent<Recorder>();
-        recorder.StartRecording();
-        return Assert.IsType<LocalVoiceAudioFloat>(recorder.Voice);
-    }
+    // The local player's voice, made by its Recorder when the game started recording the mic.
+    private static LocalVoiceAudioFloat Voice => Assert.IsType<LocalVoiceAudioFloat>(Me.GetComponentInChildren<Recorder>().Voice);
 
     private void Press(KeyCode key)
     {
@@ -43,24 +38,20 @@ public class MicTests(GameFixture game)
     public void LiveVoiceIsGatedBoostedAndSoftLimited()
     {
         using var _ = KeepConfig();
-        var voice = StartVoice(out var go);
-        try
-        {
-            Get<MicGainSetting>().SetValue(3f, Handler);
-            Get<MicNoiseGateSetting>().SetValue(0.1f, Handler);
+        var voice = Voice;
+        Get<MicGainSetting>().SetValue(3f, Handler);
+        Get<MicNoiseGateSetting>().SetValue(0.1f, Handler);
 
-            Assert.Equal(new[] { 0f, 0f }, voice.PushData(new[] { 0.05f, -0.05f })); // under the gate: silent
-            voice.PushData(new[] { 0.4f, -0.4f });
-            var opening = voice.PushData(new[] { 0.4f, -0.4f });
-            Assert.Equal(MathF.Tanh(0.4f * 3f * 0.7f), opening[0], 4); // gate 0.7 open on the 2nd loud chunk
-            var open = voice.PushData(new[] { 0.4f, -0.4f });
-            Assert.Equal(MathF.Tanh(1.2f), open[0], 4);                // x3 then the tanh soft limiter
-            Assert.Equal(-MathF.Tanh(1.2f), open[1], 4);
+        Assert.Equal(new[] { 0f, 0f }, voice.PushData(new[] { 0.05f, -0.05f })); // under the gate: silent
+        voice.PushData(new[] { 0.4f, -0.4f });
+        var opening = voice.PushData(new[] { 0.4f, -0.4f });
+        Assert.Equal(MathF.Tanh(0.4f * 3f * 0.7f), opening[0], 4); // gate 0.7 open on the 2nd loud chunk
+        var open = voice.PushData(new[] { 0.4f, -0.4f });
+        Assert.Equal(MathF.Tanh(1.2f), open[0], 4);                // x3 then the tanh soft limiter
+        Assert.Equal(-MathF.Tanh(1.2f), open[1], 4);
 
-            Get<MicSoftLimiterSetting>().SetValue(false, Handler);
-            Assert.Equal(new[] { 1f, -1f }, voice.PushData(new[] { 0.4f, -0.4f })); // hard clip without it
-        }
-        finally { Object.Destroy(go); }
+        Get<MicSoftLimiterSetting>().SetValue(false, Handler);
+        Assert.Equal(new[] { 1f, -1f }, voice.PushData(new[] { 0.4f, -0.4f })); // hard clip without it
     }
 
     // The defaults (gain 1, gate off, limiter on): the meter only reads the level, the voice passes unchanged.
@@ -68,46 +59,38 @@ public class MicTests(GameFixture game)
     public void MicMeterDoesNotChangeTheVoice()
     {
         using var _ = KeepConfig();
-        var voice = StartVoice(out var go);
-        try
-        {
-            Get<ShowMicMeterSetting>().SetValue(false, Handler);
-            var off = voice.PushData(new[] { 0.05f, -0.02f }); // quiet: the meter test after this reads a fresh bar
-            Get<ShowMicMeterSetting>().SetValue(true, Handler);
-            Assert.Equal(off, voice.PushData(new[] { 0.05f, -0.02f }));
-            Assert.Equal(new[] { 0.05f, -0.02f }, off);
-        }
-        finally { Object.Destroy(go); }
+        var voice = Voice;
+        Get<ShowMicMeterSetting>().SetValue(false, Handler);
+        var off = voice.PushData(new[] { 0.05f, -0.02f }); // quiet: the meter test after this reads a fresh bar
+        Get<ShowMicMeterSetting>().SetValue(true, Handler);
+        Assert.Equal(off, voice.PushData(new[] { 0.05f, -0.02f }));
+        Assert.Equal(new[] { 0.05f, -0.02f }, off);
     }
 
     [Fact]
     public void MicMeterOnHudFollowsTheProcessedPeak()
     {
         using var _ = KeepConfig();
-        var voice = StartVoice(out var go);
-        try
-        {
-            Get<ShowMicMeterSetting>().SetValue(true, Handler);
-            Assert.True(Hud("MicPanel").activeSelf);
-            var fill = Hud("MicPanel/Track/Fill").GetComponent<UnityEngine.UI.Image>();
+        var voice = Voice;
+        Get<ShowMicMeterSetting>().SetValue(true, Handler);
+        Assert.True(Hud("MicPanel").activeSelf);
+        var fill = Hud("MicPanel/Track/Fill").GetComponent<UnityEngine.UI.Image>();
 
-            Get<MicGainSetting>().SetValue(0.5f, Handler);
-            voice.PushData(new[] { 0.2f, -0.1f }); // 0.2 x 0.5 -> tanh(0.1): -20 dB, about half the bar
-            game.Frames(1);
-            var expected = Mathf.InverseLerp(-42f, 0f, 20f * Mathf.Log10(MathF.Tanh(0.1f)));
-            Assert.Equal(expected, fill.rectTransform.anchorMax.x, 2);
-            Assert.True(fill.color.g > fill.color.r); // green
+        Get<MicGainSetting>().SetValue(0.5f, Handler);
+        voice.PushData(new[] { 0.2f, -0.1f }); // 0.2 x 0.5 -> tanh(0.1): -20 dB, about half the bar
+        game.Frames(1);
+        var expected = Mathf.InverseLerp(-42f, 0f, 20f * Mathf.Log10(MathF.Tanh(0.1f)));
+        Assert.Equal(expected, fill.rectTransform.anchorMax.x, 2);
+        Assert.True(fill.color.g > fill.color.r); // green
 
-            Get<MicGainSetting>().SetValue(5f, Handler);
-            voice.PushData(new[] { 0.5f }); // tanh(2.5) = 0.987: clipping, the bar turns red
-            game.Frames(1);
-            Assert.True(fill.rectTransform.anchorMax.x > 0.99f);
-            Assert.True(fill.color.r > 0.9f && fill.color.g < 0.3f);
+        Get<MicGainSetting>().SetValue(5f, Handler);
+        voice.PushData(new[] { 0.5f }); // tanh(2.5) = 0.987: clipping, the bar turns red
+        game.Frames(1);
+        Assert.True(fill.rectTransform.anchorMax.x > 0.99f);
+        Assert.True(fill.color.r > 0.9f && fill.color.g < 0.3f);
 
-            Get<ShowMicMeterSetting>().SetValue(false, Handler);
-            Assert.False(Hud("MicPanel").activeSelf);
-        }
-        finally { Object.Destroy(go); }
+        Get<ShowMicMeterSetting>().SetValue(false, Handler);
+        Assert.False(Hud("MicPanel").activeSelf);
     }
 
     [Fact]
@@ -148,7 +131,7 @@ public class MicTests(GameFixture game)
     public void QuickMicMuteKeySilencesVoiceAndRecordingWithChimeAndBadge()
     {
         using var _ = KeepConfig();
-        var voice = StartVoice(out var go);
+        var voice = Voice;
         var session = new Zorro.Recorder.RecordingSession();
         Cursor.visible = false;
         try
@@ -180,7 +163,6 @@ public class MicTests(GameFixture game)
         finally
         {
             Cursor.visible = true;
-            Object.Destroy(go);
         }
     }
 
@@ -188,7 +170,7 @@ public class MicTests(GameFixture game)
     [Fact]
     public void MicMuteKeyIsIgnoredInMenusAndWhileTyping()
     {
-        var voice = StartVoice(out var go);
+        var voice = Voice;
         var es = new GameObject("EventSystem").AddComponent<EventSystem>();
         var field = new GameObject("Chat", typeof(RectTransform)).AddComponent<TMP_InputField>();
         try
@@ -206,7 +188,6 @@ public class MicTests(GameFixture game)
         finally
         {
             Cursor.visible = true;
-            Object.Destroy(go);
             Object.Destroy(es.gameObject);
             Object.Destroy(field.gameObject);
             game.Frames(1);

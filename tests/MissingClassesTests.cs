@@ -19,34 +19,22 @@ namespace Tests;
 public class MissingClassesTests(GameFixture game)
 {
 
-    // The bar on the machine's screen follows the machine's transfer and hides when it stops.
+    // The machine extracts a recording of two clips (8 chunks) over frames: the bar on its screen follows the transfer
+    // and hides when it ends.
     [Fact]
     public void ExtractionProgressBarOnMachineScreen()
     {
         var machine = Object.FindFirstObjectByType<VideoExtractionMachine>();
         var bar = machine.screen.GetChild(0); // CWMod_ExtractionProgress
-        try
-        {
-            machine.extracting = true;
-            machine.chunksReceived = 3;
-            machine.chunksTotal = 4;
-            machine.clipsReady = 2;
-            machine.playersWaiting = 1;
-            game.Frames(1);
+        machine.ExtractVideo(new CameraRecording(new VideoHandle(Guid.NewGuid())) { ClipCount = 2 });
+        game.Frames(6);
 
-            Assert.True(bar.gameObject.activeSelf);
-            Assert.Equal(0.75f, ((RectTransform)bar.GetChild(0)).anchorMax.x, 3);
-            var label = bar.GetComponentInChildren<TMP_Text>().text;
-            Assert.StartsWith("75%", label);
-            Assert.Contains("2", label);
-            Assert.Contains("1", label.Substring(label.LastIndexOf('|')));
-        }
-        finally
-        {
-            machine.extracting = false;
-            machine.chunksReceived = machine.chunksTotal = machine.clipsReady = machine.playersWaiting = 0;
-            game.Frames(1);
-        }
+        Assert.True(bar.gameObject.activeSelf);
+        Assert.Equal(0.75f, ((RectTransform)bar.GetChild(0)).anchorMax.x, 3);
+        Assert.Equal("75%  |  Clips ready: 1  |  Waiting for 1 player(s)", bar.GetComponentInChildren<TMP_Text>().text);
+
+        for (var i = 0; i < 20 && machine.extracting; i++) game.Frames(1);
+        Assert.False(machine.extracting);
         Assert.False(bar.gameObject.activeSelf);
     }
 
@@ -55,9 +43,6 @@ public class MissingClassesTests(GameFixture game)
     public void MouseWheelSwitchesSlotsAndPausesOnCameraOrSoundPlayer()
     {
         var inventory = Me.GetComponent<PlayerInventory>();
-        var soundPrefab = new GameObject("SoundPlayer", typeof(Rigidbody), typeof(ItemInstance), typeof(SoundPlayerItem));
-        var soundItem = ScriptableObject.CreateInstance<Item>();
-        soundItem.itemObject = soundPrefab;
         var cursor = Cursor.visible;
         Get<MouseWheelHotbarSetting>().SetValue(true, Handler);
         Cursor.visible = false;
@@ -75,7 +60,7 @@ public class MissingClassesTests(GameFixture game)
             game.Frames(1);
             Assert.Equal(2, Me.data.selectedItemSlot);
 
-            foreach (var item in new[] { GameScenes.CameraItem, soundItem })
+            foreach (var item in new[] { GameScenes.CameraItem, GameScenes.SoundPlayer })
             {
                 inventory.slots[2] = new ItemDescriptor(item, new ItemInstanceData(Guid.NewGuid()));
                 game.Frames(1);
@@ -92,8 +77,6 @@ public class MissingClassesTests(GameFixture game)
             Cursor.visible = cursor;
             Get<MouseWheelHotbarSetting>().SetValue(false, Handler);
             game.Frames(1);
-            Object.Destroy(soundPrefab);
-            Object.Destroy(soundItem);
         }
     }
 

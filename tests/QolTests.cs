@@ -98,7 +98,7 @@ public class QolTests(GameFixture game)
         var pos = where switch { "below the map" => new Vector3(0f, -20f, 0f), "far off" => new Vector3(80f, 1f, 0f), _ => new Vector3(3f, 1f, 3f) };
         var others = Object.FindObjectsByType<Pickup>(FindObjectsSortMode.None);
         var lost = PickupHandler.CreatePickup(item.id, data, pos, Quaternion.identity);
-        var killbox = new GameObject("ItemKillbox").AddComponent<ItemKillbox>();
+        var killbox = Object.FindFirstObjectByType<ItemKillbox>();
         try
         {
             if (where == "killbox") // the physics engine's message for the pickup's collider entering the killbox
@@ -121,7 +121,6 @@ public class QolTests(GameFixture game)
                 if (Inventory.slots[i].data == data) Inventory.slots[i] = default;
             foreach (var box in Object.FindObjectsByType<DroneBox>(FindObjectsSortMode.None)) Object.Destroy(box.gameObject);
             foreach (var p in Object.FindObjectsByType<Pickup>(FindObjectsSortMode.None).Except(others)) Object.Destroy(p.gameObject);
-            Object.Destroy(killbox.gameObject);
             game.Frames(1);
         }
     }
@@ -157,35 +156,31 @@ public class QolTests(GameFixture game)
         }
     }
 
-    // A bell detector of 1.5 m radius; the player's centre 1.6 m away counts as inside, unless a wall is between.
+    // The bell's detector sphere has a 1.5 m radius; the player's centre 1.6 m away counts as inside, unless a wall is
+    // between.
     [Fact]
     public void PlayerAtDivingBellInnerEdgeCountsAsInside()
     {
-        var bell = new GameObject("DiveBell");
-        bell.transform.position = new Vector3(20f, 1.25f, 0f);
-        var sphere = new GameObject("Detector").transform;
-        sphere.SetParent(bell.transform, false);
-        sphere.localScale = Vector3.one * 3f;
-        var detector = bell.AddComponent<DiveBellPlayerDetector>();
+        var detector = Object.FindFirstObjectByType<DiveBellPlayerDetector>();
+        var sphere = detector.transform.GetChild(0).position;
         var inside = (HashSet<Player>)typeof(DiveBellPlayerDetector)
             .GetField("m_players", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(detector);
         var wall = new GameObject("Wall") { layer = 8 };
         var start = Me.transform.position;
         try
         {
-            Me.transform.position = new Vector3(21.6f, 0f, 0f); // centre (head - 0.45) at (21.6, 1.25, 0)
+            Me.transform.position = sphere + new Vector3(1.6f, -1.25f, 0f); // centre (head - 0.45) level with the sphere's
             game.Frames(1);
             Assert.Contains(Me, inside);
 
             wall.AddComponent<BoxCollider>().size = new Vector3(0.1f, 3f, 3f);
-            wall.transform.position = new Vector3(20.8f, 1.25f, 0f);
+            wall.transform.position = sphere + new Vector3(0.8f, 0f, 0f);
             game.Frames(1);
             Assert.DoesNotContain(Me, inside);
         }
         finally
         {
             Me.transform.position = start;
-            Object.Destroy(bell);
             Object.Destroy(wall);
             game.Frames(1);
         }

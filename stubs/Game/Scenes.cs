@@ -1,8 +1,11 @@
 // Stand-in for the game: the objects of its scenes and item prefabs, created in code where the game has scene
 // files: MainMenu (the menu handler) and SurfaceScene (the lobby: its handlers, the upload TV, the video extraction
-// machine, a floor and the local player). SceneManager.sceneContents calls Build before sceneLoaded, as a
-// scene file's objects wake before that event.
+// machine, the diving bell with its player detector, an item killbox, the ambient loop, a floor and the local
+// player with its voice). SceneManager.sceneContents calls Build before sceneLoaded, as a scene file's objects wake
+// before that event. Missing art (songs, sounds, ambience) is a blank clip.
+using System.Linq;
 using Photon.Pun;
+using Photon.Voice.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -12,13 +15,36 @@ public static class GameScenes
 {
     public static Item FlashlightItem;
     public static Item CameraItem;
+    public static Item RadioItem;
+    public static Item SoundPlayer;
+    private static GameObject prefabs;
 
     public static void Register()
     {
         FlashlightItem = CreateItem(1, "Flashlight", Item.ItemType.Tool, Prefab<Flashlight>("Flashlight"));
         CameraItem = CreateItem(2, "Camera", Item.ItemType.Video, Prefab<VideoCamera>("Camera"));
+        var radio = Prefab<ArtifactRadio>("Radio");
+        foreach (var song in new[] { "RadioSong1", "RadioSong2" })
+        {
+            var loop = radio.AddComponent<AudioLoop>();
+            loop.clip = Blank(song);
+            loop.volume = 0.5f;
+            loop.enabled = false;
+        }
+        RadioItem = CreateItem(3, "Radio", Item.ItemType.Tool, radio);
+        var soundPlayer = Prefab<SoundPlayerItem>("SoundPlayer");
+        soundPlayer.GetComponent<SoundPlayerItem>().sounds = Enumerable.Range(1, 24).Select(i =>
+        {
+            var sfx = ScriptableObject.CreateInstance<SFX_Instance>();
+            sfx.name = "Sound" + i;
+            sfx.clips = new[] { Blank("sound" + i) };
+            return sfx;
+        }).ToArray();
+        SoundPlayer = CreateItem(4, "SoundPlayer", Item.ItemType.Tool, soundPlayer);
         SceneManager.sceneContents += Build;
     }
+
+    private static AudioClip Blank(string name) => AudioClip.Create(name, 4410, 1, 44100, false);
 
     private static void Build(Scene scene)
     {
@@ -36,6 +62,16 @@ public static class GameScenes
         var bell = new GameObject("DivingBell").AddComponent<DivingBell>();
         bell.itemSpawns = new GameObject("ItemSpawns").transform;
         bell.itemSpawns.SetParent(bell.transform, false);
+        var detector = new GameObject("PlayerDetector").AddComponent<DiveBellPlayerDetector>();
+        detector.transform.SetParent(bell.transform, false);
+        var sphere = new GameObject("Sphere").transform;
+        sphere.SetParent(detector.transform, false);
+        sphere.localPosition = new Vector3(0f, 1.25f, 0f);
+        sphere.localScale = Vector3.one * 3f;
+        new GameObject("ItemKillbox").AddComponent<ItemKillbox>();
+        var ambience = new GameObject("Ambience").AddComponent<AudioLoop>();
+        ambience.clip = Blank("wind");
+        ambience.volume = 0.8f;
         new GameObject("PersistentObjectsHolder").AddComponent<PersistentObjectsHolder>();
         new GameObject("PhotonGameLobbyHandler").AddComponent<PhotonGameLobbyHandler>();
         var tv = new GameObject("UploadCompleteUI");
@@ -71,6 +107,12 @@ public static class GameScenes
         go.AddComponent<PlayerController>();
         go.AddComponent<PlayerItems>();
         go.AddComponent<PlayerInventory>();
+        // The voice: its source, and the mic recorder that the game starts for the local player.
+        var voice = new GameObject("Voice", typeof(AudioSource));
+        voice.transform.SetParent(go.transform, false);
+        voice.AddComponent<PlayerVoiceHandler>();
+        var recorder = voice.AddComponent<Recorder>();
+        if (owner.IsLocal) recorder.StartRecording();
         return player;
     }
 
@@ -85,12 +127,19 @@ public static class GameScenes
         return item;
     }
 
-    // Kept active, far below the map and on a layer outside the masks, so clones wake as items do.
+    // Active under an inactive holder, as an asset outside the scene: it does not wake and no search finds it, while
+    // its clones wake as items do.
     private static GameObject Prefab<T>(string name) where T : Component
     {
+        if (prefabs == null)
+        {
+            prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs);
+        }
         var go = new GameObject(name, typeof(Rigidbody)) { layer = 12 };
+        go.transform.SetParent(prefabs.transform, false);
         go.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.4f);
-        go.transform.position = new Vector3(0f, -1000f, 0f);
         if (typeof(T) == typeof(Flashlight))
         {
             new GameObject("Light", typeof(Light)).transform.SetParent(go.transform, false);
@@ -100,7 +149,6 @@ public static class GameScenes
         }
         go.AddComponent<ItemInstance>();
         go.AddComponent<T>();
-        Object.DontDestroyOnLoad(go);
         return go;
     }
 }
