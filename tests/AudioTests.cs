@@ -68,7 +68,7 @@ public class AudioTests(GameFixture game)
         return ms.ToArray();
     }
 
-    private static AudioClip Clip(string name, int samples = 10) => AudioClip.Create(name, samples, 1, 44100, false);
+    private static AudioClip Clip(string name) => AudioClip.Create(name, 10, 1, 44100, false);
 
     private static SFX_Instance Sfx(string name, params AudioClip[] clips)
     {
