@@ -538,9 +538,10 @@ namespace CW_NativeOptionsAudioVideo
                                         while (Directory.Exists(dst)) dst = Path.Combine(keptRoot, $"{ts}_{id}_{a++}");
                                         // A move that fails, for example across volumes, falls
                                         // back to a copy. The source folder is then removed by the
-                                        // delete loop below, since it is still in the snapshot.
+                                        // delete loop below, since it is still in the snapshot,
+                                        // unless a file failed to copy: then it is kept.
                                         try { Directory.Move(d, dst); }
-                                        catch { CopyDirectorySafe(d, dst); }
+                                        catch { if (!CopyDirectorySafe(d, dst)) snapshotDirs[i] = string.Empty; }
                                     }
                                     catch { }
                                 }
@@ -672,17 +673,19 @@ namespace CW_NativeOptionsAudioVideo
 
         /// <summary>
         /// Recreates the folder tree first and then copies every file with overwrite on. A failed
-        /// file copy is skipped silently.
+        /// file copy is skipped and makes the result false.
         /// </summary>
-        private static void CopyDirectorySafe(string src, string dst)
+        private static bool CopyDirectorySafe(string src, string dst)
         {
+            bool copied = true;
             Directory.CreateDirectory(dst);
             foreach (var d in Directory.GetDirectories(src, "*", SearchOption.AllDirectories))
                 Directory.CreateDirectory(d.Replace(src, dst));
             foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
             {
-                try { File.Copy(f, f.Replace(src, dst), true); } catch { }
+                try { File.Copy(f, f.Replace(src, dst), true); } catch { copied = false; }
             }
+            return copied;
         }
 
         private const int MaxKeptClips = 5;

@@ -55,6 +55,9 @@ namespace CW_NativeOptionsAudioVideo
 
         public static void OnEquipped(PlayerItems items)
         {
+            // Another player's equip leaves the local guard in place.
+            if (!IsLocalItems(items))
+                return;
             // Any earlier guard is released first, so only one item is guarded at a time.
             RestoreNow();
             if (items == null)

@@ -281,6 +281,8 @@ internal static class EquippedItemFloorGuard
 
     public static void OnEquipped(PlayerItems items)
     {
+        // Another player's equip leaves the local guard in place.
+        if (!IsLocalItems(items)) return;
         RestoreNow(); // never stack guards across overlapping equips
 
         if (items == null) return;

@@ -182,7 +182,9 @@ namespace CW_NativeOptionsAudioVideo
             CachedEffects.Clear();
             CachedTmps.Clear();
             CurrentZScale = 1f;
-            _lastRebuiltZ = 1f;
+            // An invalidated cache (-1) stays marked, so the Postfix that recaches also rebuilds.
+            if (_lastRebuiltZ >= 0f)
+                _lastRebuiltZ = 1f;
             _lastCanvasScaleY = -1f;
             _prevTargetZ = 1f;
             // Only world-space canvases count as helmet HUD. Their effects and TMP components are

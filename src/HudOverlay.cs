@@ -51,11 +51,11 @@ internal sealed class HudOverlay : MonoBehaviour
     /// </summary>
     private float _fpsRefreshTimer;
     /// <summary>
-    /// One builder serves both the FPS text and the shoulder label to avoid per-refresh
-    /// allocations; BuildHelmetFpsBadge seeds a new badge with whatever the builder currently
-    /// holds.
+    /// The FPS text and the shoulder label each reuse a builder to avoid per-refresh
+    /// allocations; BuildHelmetFpsBadge seeds a new badge with the last FPS readout in _sb.
     /// </summary>
     private readonly System.Text.StringBuilder _sb = new System.Text.StringBuilder(64);
+    private readonly System.Text.StringBuilder _shoulderSb = new System.Text.StringBuilder(16);
     private GameObject? _fpsPanel;
     private TMP_Text? _fpsText;
     /// <summary>
@@ -1267,21 +1267,21 @@ internal sealed class HudOverlay : MonoBehaviour
         {
             if (forceText)
             {
-                _sb.Clear();
-                _sb.Append('[');
-                _sb.Append(key);
-                _sb.Append("] ");
+                _shoulderSb.Clear();
+                _shoulderSb.Append('[');
+                _shoulderSb.Append(key);
+                _shoulderSb.Append("] ");
                 // Labels look like "[F] ON 42%", "[F] CHG 80%" or "[F] LOW 0%"; at 0% or below LOW
                 // replaces ON or OFF, and the key prints by its enum name.
                 if (charging)
-                    _sb.Append("CHG ");
+                    _shoulderSb.Append("CHG ");
                 else if (pct <= 0)
-                    _sb.Append("LOW ");
+                    _shoulderSb.Append("LOW ");
                 else
-                    _sb.Append(on ? "ON " : "OFF ");
-                _sb.Append(pct);
-                _sb.Append('%');
-                _shoulderLabel.SetText(_sb);
+                    _shoulderSb.Append(on ? "ON " : "OFF ");
+                _shoulderSb.Append(pct);
+                _shoulderSb.Append('%');
+                _shoulderLabel.SetText(_shoulderSb);
             }
             _shoulderLabel.color = c;
             if (forceText)

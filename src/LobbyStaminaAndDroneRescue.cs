@@ -301,6 +301,8 @@ internal static class LobbyDroneRescue
         {
             NativeOptionsAudioVideoPlugin.Log.LogWarning(
                 $"[Lobby Drone Rescue] No se pudo resolver Item para Pickup '{pickup.name}' (id={itemId}).");
+            // Not rescued: a later call, such as the killbox, handles the pickup again.
+            RescuedInstanceIds.Remove(pickup.GetInstanceID());
             return false;
         }
 
@@ -327,6 +329,7 @@ internal static class LobbyDroneRescue
         catch (Exception e)
         {
             NativeOptionsAudioVideoPlugin.Log.LogWarning($"LobbyDroneRescue: {e.Message}");
+            RescuedInstanceIds.Remove(pickup.GetInstanceID());
             return false;
         }
     }

@@ -93,7 +93,8 @@ public class NativeOptionsAudioVideoPlugin : BaseUnityPlugin
         WriteAudioReadme();
 
         // Loading runs as a coroutine, so clips arrive over the following frames and the
-        // collections can still be empty right after Awake.
+        // collections can still be empty right after Awake. A reload waits for this first load.
+        _reloading = true;
         StartCoroutine(LoadAllRoutine());
 
         SceneManager.sceneLoaded += OnSceneLoaded;
@@ -317,11 +318,12 @@ public class NativeOptionsAudioVideoPlugin : BaseUnityPlugin
         yield return LoadFolderClips(RadioDir, clip => RadioClips.Add(clip));
         yield return LoadFolderClips(SoundboardDir, clip => SoundboardClips.Add(clip));
         yield return LoadFolderClips(SfxDir, clip => SfxByName[clip.name] = clip);
+        _reloading = false;
     }
 
     public void ReloadAllCustomAudio()
     {
-        // Ignored while a reload is already running.
+        // Ignored while the first load or a reload is still running.
         if (_reloading) return;
 
         StartCoroutine(ReloadRoutine());
@@ -411,7 +413,14 @@ public class NativeOptionsAudioVideoPlugin : BaseUnityPlugin
     /// </summary>
     private IEnumerator LoadFolderClips(string folder, Action<AudioClip> onLoaded)
     {
-        var files = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly);
+        string[] files;
+        // A folder that cannot be listed loads nothing, and the other folders still load.
+        try { files = Directory.GetFiles(folder, "*.*", SearchOption.TopDirectoryOnly); }
+        catch (Exception e)
+        {
+            Log.LogWarning($"No se pudo leer '{folder}': {e.Message}");
+            yield break;
+        }
         Array.Sort(files, StringComparer.OrdinalIgnoreCase);
 
         foreach (var file in files)

@@ -170,9 +170,8 @@ namespace CW_NativeOptionsAudioVideo
             if (ui != null)
             {
                 ActiveTvPlayer = VideoPlayerRef(ui);
-                // Forgetting the source forces its base volume to be captured again for the new
-                // video.
-                _trackedTvSource = null;
+                // The tracked source keeps its base volume, so a replay or the next video on the same
+                // TV is not scaled twice; another TV's source has its base captured afresh.
                 ApplyTvVolume();
             }
         }

@@ -555,15 +555,15 @@ namespace CW_NativeOptionsAudioVideo
             // similar name exists.
             if (DefaultMonsterBudgets.TryGetValue(fieldName, out var def))
             {
-                // The first live name in dictionary enumeration order that contains any token
-                // wins. Matching is by substring, so a short token matches every prefab name that
-                // contains it.
+                // Tokens are tried in the table's order, and the first live name that contains the
+                // token wins, so a monster's own name is found before a broader token. Matching is
+                // by substring, so a short token matches every prefab name that contains it.
                 if (liveBudgets.Count > 0 && def.Tokens != null)
                 {
                     // For walloScore, a live object named Arms with cost 6 would return 6 through
                     // the arms token.
-                    foreach (var kvp in liveBudgets)
-                        for (int i = 0; i < def.Tokens.Length; i++)
+                    for (int i = 0; i < def.Tokens.Length; i++)
+                        foreach (var kvp in liveBudgets)
                             if (kvp.Key.IndexOf(def.Tokens[i], StringComparison.OrdinalIgnoreCase) >= 0)
                                 return kvp.Value;
                 }

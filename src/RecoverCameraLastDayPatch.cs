@@ -98,6 +98,8 @@ namespace CW_NativeOptionsAudioVideo
             public float TimeLeft;
             public float MaxTime;
             public DateTime LastModified;
+            /// <summary>The persistent-list entry of a tape from the box; default for a disk recording.</summary>
+            public PersistentObjectInfo Stored;
         }
 
         /// <summary>
@@ -144,9 +146,9 @@ namespace CW_NativeOptionsAudioVideo
                 List<PersistentObjectInfo> persistent = holder != null ? PersistentListRef(holder) : null;
                 if (persistent != null && persistent.Count > 0)
                 {
-                    // Walks backwards so RemoveAt on the current index does not shift entries
-                    // still to be visited. This loop has no batch cap, so it may collect more than
-                    // three candidates.
+                    // Walks backwards, the latest stored entries first. This loop has no batch cap,
+                    // so it may collect more than three candidates; their entries leave the list
+                    // only when the coroutine spawns their cameras.
                     for (int i = persistent.Count - 1; i >= 0; i--)
                     {
                         PersistentObjectInfo stored = persistent[i];
@@ -178,9 +180,9 @@ namespace CW_NativeOptionsAudioVideo
                             VideoId = entry.videoID,
                             TimeLeft = timeLeft,
                             MaxTime = maxTime,
-                            LastModified = rec.LastModified
+                            LastModified = rec.LastModified,
+                            Stored = stored
                         });
-                        persistent.RemoveAt(i);
                     }
                 }
 
@@ -331,8 +333,21 @@ namespace CW_NativeOptionsAudioVideo
             yield return new WaitForSeconds(0.55f);
             // Aborts if master status was lost or the lobby changed during the wait, so item
             // creation stays with the master client.
+            // The tapes then stay in the persistent list and the day is freed for another try.
             if (!PhotonNetwork.IsMasterClient || !LobbyHelper.IsInSurfaceLobby())
+            {
+                _lastRecoveredDay = -1;
+                for (int i = 0; i < candidates.Count; i++)
+                    RecoveredVideoIds.Remove(candidates[i].VideoId.id);
                 yield break;
+            }
+
+            // Only the tapes whose cameras come back now leave the persistent list.
+            PersistentObjectsHolder holder = RetrievableSingleton<PersistentObjectsHolder>.Instance;
+            List<PersistentObjectInfo> persistent = holder != null ? PersistentListRef(holder) : null;
+            for (int i = 0; i < candidates.Count; i++)
+                if (persistent != null && candidates[i].Stored.Item != null)
+                    persistent.Remove(candidates[i].Stored);
 
             int batch = candidates.Count;
             List<ItemInstanceData> payloads = new List<ItemInstanceData>(batch);

@@ -868,7 +868,8 @@ internal static class ShoulderFlashlight
 
     public static void TryDropMounted(Player player, bool showHint = true)
     {
-        if (!HasMounted)
+        // With no player the item stays mounted, to be dropped once one is present.
+        if (!HasMounted || player == null)
             return;
 
         // Item and data are copied out because ClearAll nulls them. Clearing first also syncs the

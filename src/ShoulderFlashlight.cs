@@ -1082,11 +1082,12 @@ namespace CW_NativeOptionsAudioVideo
         /// <summary>
         /// Copies the item and data before ClearAll nulls them and publishes the clear, then
         /// requests a pickup at the computed pose. Any exception from the request is only logged,
-        /// and the mounted state stays cleared.
+        /// and the mounted state stays cleared. With no player the item stays mounted, to be
+        /// dropped once one is present.
         /// </summary>
         public static void TryDropMounted(Player player, bool showHint = true)
         {
-            if (!HasMounted)
+            if (!HasMounted || player == null)
                 return;
 
             var item = _mountedItem;

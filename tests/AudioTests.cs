@@ -331,6 +331,7 @@ public class AudioTests(GameFixture game)
         var mute0 = mute.Value;
         var tv = UnityEngine.Object.FindFirstObjectByType<UploadCompleteUI>();
         var player = tv.GetComponent<VideoPlayer>();
+        var tvSource = tv.gameObject.AddComponent<AudioSource>(); // a TV whose sound goes through its AudioSource
         try
         {
             tvVolume.SetValue(0.5f, Handler);
@@ -350,6 +351,7 @@ public class AudioTests(GameFixture game)
                 player.SetDirectAudioVolume(0, 1f);
                 play();
                 Assert.Equal(0.5f, player.GetDirectAudioVolume(0));
+                Assert.Equal(0.5f, tvSource.volume); // each video as loud as the last
                 game.Frames(1);
                 Assert.Equal(0f, source.volume);
                 player.Stop();
@@ -363,6 +365,7 @@ public class AudioTests(GameFixture game)
             tvVolume.SetValue(vol0, Handler);
             mute.SetValue(mute0, Handler);
             player.SetDirectAudioVolume(0, 1f);
+            UnityEngine.Object.Destroy(tvSource);
             game.Frames(1);
         }
     }

@@ -185,6 +185,14 @@ public class GraphicsHudTests(GameFixture game)
                 text.text = "DAY 2"; // the HUD redraws: its curve depth follows tan(35°) / tan(45°)
                 game.Frames(1);
                 Assert.Equal(vanillaDepth * MathF.Tan(35f * MathF.PI / 180f), Depth(), 3);
+
+                // Back to the base FOV as the FPS badge is built anew into the helmet (after the game re-applied its
+                // language): the HUD is redrawn unscaled.
+                Handler.GetSetting<LanguageSetting>().ApplyValue();
+                Get<CustomFovSetting>().SetValue(70f, Handler);
+                Get<ShowFpsHudSetting>().SetValue(true, Handler);
+                game.Frames(30);
+                Assert.Equal(vanillaDepth, Depth(), 3);
             }
         }
         finally

@@ -233,6 +233,15 @@ public class VideoTests(GameFixture game)
             var (quota, money) = (stats.CurrentQuota, stats.Money);
             Object.FindFirstObjectByType<UploadCompleteState>().PlayVideo(inBox, 100, 1000, 50, new Comment[0]);
             Assert.Equal((quota, money + 50), (stats.CurrentQuota, stats.Money));
+
+            // The next quota evening with four tapes in the box: the newest three come back, the oldest stays in the box.
+            var box = new[] { Record(3), Record(4), Record(6), Record(8) }
+                .Select(r => new PersistentObjectInfo(GameScenes.CameraItem, Tape(r))).ToArray();
+            persistent.AddRange(box);
+            stats.CurrentDay += 2;
+            SurfaceNetworkHandler.Instance.CheckIfCameraIsPresent(true);
+            game.Frames(240);
+            Assert.Equal(new[] { box[3] }, persistent.Except(stored));
         }
         finally
         {
