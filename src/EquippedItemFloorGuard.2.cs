@@ -60,8 +60,6 @@ namespace CW_NativeOptionsAudioVideo
                 return;
             // Any earlier guard is released first, so only one item is guarded at a time.
             RestoreNow();
-            if (items == null)
-                return;
             Player player = ItemsPlayerRef(items);
             if (player == null || !player.IsLocal || player.data == null || player.data.dead)
                 return;

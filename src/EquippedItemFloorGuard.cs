@@ -285,8 +285,6 @@ internal static class EquippedItemFloorGuard
         if (!IsLocalItems(items)) return;
         RestoreNow(); // never stack guards across overlapping equips
 
-        if (items == null) return;
-
         var player = ItemsPlayerRef(items);
         // Dead or remote players are never guarded.
         if (player == null || !player.IsLocal || player.data == null || player.data.dead) return;
