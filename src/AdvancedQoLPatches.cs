@@ -72,8 +72,8 @@ internal static class DiveBellInnerEdgeOxygenFixPatch
             var radius = detector.lossyScale.x * 0.5f;
             if (radius <= 0.1f) continue;
 
-            var dist = radius + 0.18f;
-            var dist2 = dist * dist;
+            var reach = radius + 0.18f;
+            var reachSqr = reach * reach;
             var vertExtent = radius + 0.12f;    // vertical half-extent around the detector
             var bell = detector.position;
 
@@ -87,8 +87,8 @@ internal static class DiveBellInnerEdgeOxygenFixPatch
                 var diff = pos - bell;
 
                 if (Mathf.Abs(diff.y) > vertExtent) continue;
-                var horizontal2 = (diff.x * diff.x) + (diff.z * diff.z);
-                if (horizontal2 > dist2) continue;
+                var horizontalSqr = (diff.x * diff.x) + (diff.z * diff.z);
+                if (horizontalSqr > reachSqr) continue;
                 // Ray runs from the detector centre to the player's centre.
                 if (HasWallBetween(bell, pos, p)) continue;
 

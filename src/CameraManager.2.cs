@@ -492,13 +492,13 @@ internal static class CameraManager
             // while "D:\X\TempClips\" is kept as picked.
             string stageRoot = folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             string stageLeafName = Path.GetFileName(stageRoot);
-            string stageLeaf = stageLeafName.Equals("TempClips", StringComparison.OrdinalIgnoreCase)
+            string clipsDir = stageLeafName.Equals("TempClips", StringComparison.OrdinalIgnoreCase)
                 ? folder
                 : Path.Combine(folder, "TempClips");
-            Directory.CreateDirectory(stageLeaf);
-            ModConfig.ClipsFolder.Value = stageLeaf;
+            Directory.CreateDirectory(clipsDir);
+            ModConfig.ClipsFolder.Value = clipsDir;
             Deferred.MarkConfigDirty();
-            NativeOptionsAudioVideoPlugin.Log.LogInfo($"Carpeta de clips cambiada a: {stageLeaf} (toma efecto en la proxima partida).");
+            NativeOptionsAudioVideoPlugin.Log.LogInfo($"Carpeta de clips cambiada a: {clipsDir} (toma efecto en la proxima partida).");
         }
     }
 

@@ -120,9 +120,9 @@ namespace CW_NativeOptionsAudioVideo
             {
                 // The system Videos folder is preferred, and Documents is used when it is empty.
                 // The game's folder name is appended to whichever is chosen.
-                string docs = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
-                if (string.IsNullOrEmpty(docs)) docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-                return Path.Combine(docs, "Content Warning");
+                string videosPath = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
+                if (string.IsNullOrEmpty(videosPath)) videosPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+                return Path.Combine(videosPath, "Content Warning");
             }
         }
 
@@ -225,28 +225,28 @@ namespace CW_NativeOptionsAudioVideo
             if (d == null || d.RegistrationManager == null) return;
 
             object rm = d.RegistrationManager;
-            var m_regCamsField = AccessTools.Field(rm.GetType(), "m_registeredCameras");
-            var arr = m_regCamsField?.GetValue(rm) as System.Array;
-            if (arr == null) return;
+            var registeredCamerasField = AccessTools.Field(rm.GetType(), "m_registeredCameras");
+            var registeredCameras = registeredCamerasField?.GetValue(rm) as System.Array;
+            if (registeredCameras == null) return;
 
-            FieldInfo isValidF = null, slotTextureF = null;
+            FieldInfo isValidField = null, texturePoolField = null;
 
             // The field handles are resolved from the first non-null slot and reused for the
             // others, since all slots share one type.
-            for (int s = 0; s < arr.Length; s++)
+            for (int s = 0; s < registeredCameras.Length; s++)
             {
-                object rc = arr.GetValue(s);
+                object rc = registeredCameras.GetValue(s);
                 if (rc == null) continue;
-                if (isValidF == null) isValidF = AccessTools.Field(rc.GetType(), "isValid");
-                if (slotTextureF == null) slotTextureF = AccessTools.Field(rc.GetType(), "texturePool");
+                if (isValidField == null) isValidField = AccessTools.Field(rc.GetType(), "isValid");
+                if (texturePoolField == null) texturePoolField = AccessTools.Field(rc.GetType(), "texturePool");
 
                 // A missing isValid field, or a value that is not a bool, counts as not valid, so
                 // that slot's textures are checked and resized.
-                bool valid = isValidF?.GetValue(rc) is bool isValid && isValid;
+                bool valid = isValidField?.GetValue(rc) is bool isValid && isValid;
                 if (valid) continue;
 
                 // Slots without a YuvTextureTriplet array are skipped.
-                var pool = slotTextureF?.GetValue(rc) as YuvTextureTriplet[];
+                var pool = texturePoolField?.GetValue(rc) as YuvTextureTriplet[];
                 if (pool == null) continue;
                 for (int n = 0; n < pool.Length; n++)
                 {
@@ -534,8 +534,8 @@ namespace CW_NativeOptionsAudioVideo
                                         string id = oldName.Length > 8 ? oldName.Substring(0, 8) : oldName;
                                         string ts = Directory.GetLastWriteTime(d).ToString("yyyy-MM-dd_HH-mm-ss");
                                         string dst = Path.Combine(keptRoot, ts + "_" + id);
-                                        int a = 1;
-                                        while (Directory.Exists(dst)) dst = Path.Combine(keptRoot, $"{ts}_{id}_{a++}");
+                                        int suffix = 1;
+                                        while (Directory.Exists(dst)) dst = Path.Combine(keptRoot, $"{ts}_{id}_{suffix++}");
                                         // A move that fails, for example across volumes, falls
                                         // back to a copy. The source folder is then removed by the
                                         // delete loop below, since it is still in the snapshot,
@@ -638,8 +638,8 @@ namespace CW_NativeOptionsAudioVideo
                         string id = oldName.Length > 8 ? oldName.Substring(0, 8) : oldName;
                         string ts = Directory.GetLastWriteTime(d).ToString("yyyy-MM-dd_HH-mm-ss");
                         string dst = Path.Combine(keptRoot, ts + "_" + id);
-                        int a = 1;
-                        while (Directory.Exists(dst)) dst = Path.Combine(keptRoot, $"{ts}_{id}_{a++}");
+                        int suffix = 1;
+                        while (Directory.Exists(dst)) dst = Path.Combine(keptRoot, $"{ts}_{id}_{suffix++}");
                         try { Directory.Move(d, dst); }
                         catch { CopyDirectorySafe(d, dst); }
                     }

@@ -14,7 +14,7 @@ internal static class Deferred
 
     // Unscaled time at which each job is due; negative means nothing is pending.
     private static float _saveAt = -1f, _graphicsAt = -1f, _fpsAt = -1f;
-    private static MaxFramerateSetting _fps;
+    private static MaxFramerateSetting _fpsSetting;
 
     /// <summary>True only while the queued ApplyValue runs, so MaxFramerateDebouncePatch lets it through.</summary>
     internal static bool FlushingFps { get; private set; }
@@ -24,9 +24,9 @@ internal static class Deferred
     public static void RequestGraphics() => _graphicsAt = Time.unscaledTime + ApplyDelay;
 
     /// <summary>Keeps only the latest setting; its ApplyValue runs once the requests stop.</summary>
-    public static void RequestFps(MaxFramerateSetting s)
+    public static void RequestFps(MaxFramerateSetting setting)
     {
-        _fps = s;
+        _fpsSetting = setting;
         _fpsAt = Time.unscaledTime + ApplyDelay;
     }
 
@@ -45,11 +45,11 @@ internal static class Deferred
         }
         if (_fpsAt >= 0f && now >= _fpsAt)
         {
-            var s = _fps;
-            _fps = null;
+            var setting = _fpsSetting;
+            _fpsSetting = null;
             _fpsAt = -1f;
             FlushingFps = true;
-            try { if (s != null) Try(s.ApplyValue, "FPS maximos"); }
+            try { if (setting != null) Try(setting.ApplyValue, "FPS maximos"); }
             finally { FlushingFps = false; }
         }
         var plugin = NativeOptionsAudioVideoPlugin.Instance;

@@ -249,15 +249,15 @@ internal static class EquippedItemFloorGuard
             // The transform and the rigidbody are both moved, so the two agree on the new
             // position.
             torso.transform.position += positionOffset;
-            var trig = BodypartRigRef(torso);
-            if (trig != null)
+            var torsoRig = BodypartRigRef(torso);
+            if (torsoRig != null)
             {
-                trig.position += positionOffset;
-                var tvel = trig.linearVelocity;
+                torsoRig.position += positionOffset;
+                var tvel = torsoRig.linearVelocity;
                 // Horizontal velocity is cut to a quarter and the push is added. Vertical velocity
                 // keeps the larger of its current value and 1.9, so a body that is already rising
                 // is not slowed.
-                trig.linearVelocity = new Vector3(
+                torsoRig.linearVelocity = new Vector3(
                     tvel.x * 0.25f + pushMotion.x,
                     Mathf.Max(tvel.y, pushMotion.y),
                     tvel.z * 0.25f + pushMotion.z);
@@ -299,7 +299,7 @@ internal static class EquippedItemFloorGuard
         // are read.
         Physics.SyncTransforms();
         var minY = float.MaxValue;
-        var maxExtent = 0f;
+        var maxDiagonal = 0f;
         var haveBounds = false;
         for (var i = 0; i < solidCols.Length; i++)
         {
@@ -307,8 +307,8 @@ internal static class EquippedItemFloorGuard
             if (col == null || !col.enabled || col.isTrigger) continue;
             var b = col.bounds;
             if (b.min.y < minY) minY = b.min.y;
-            var extent = b.size.magnitude;
-            if (extent > maxExtent) maxExtent = extent;
+            var diagonal = b.size.magnitude;
+            if (diagonal > maxDiagonal) maxDiagonal = diagonal;
             haveBounds = true;
         }
         if (!haveBounds) return;
@@ -318,7 +318,7 @@ internal static class EquippedItemFloorGuard
         // Items whose largest bounds diagonal is over 0.7 get a tolerance of 0.2, smaller items
         // 0.1. Example: floorY 0 and a small item with minY 0.05 gives 0.05 < 0.1, so the item is
         // still lifted.
-        var pierceTol = maxExtent > 0.7f ? 0.2f : 0.1f;
+        var pierceTol = maxDiagonal > 0.7f ? 0.2f : 0.1f;
         if (minY >= floorY + pierceTol) return;
 
         // The equip path uses 0.4 s of grace and a 0.42 forward push.

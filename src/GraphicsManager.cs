@@ -17,7 +17,7 @@ internal static class GraphicsManager
     // MSAA modes: 0=Off, 1=2x, 2=4x, 3=8x
     private static readonly int[] MsaaSamples = { 1, 2, 4, 8 };
     private static bool _sceneDefaultFog;
-    private static bool _hasSceneFog;
+    private static bool _sceneFogCaptured;
     private static bool _shadowsDisabledByUs;
     private static float _baseNativeShadowDistance = 75f;
     private static int _baseNativeShadowCascades = 1;
@@ -32,7 +32,7 @@ internal static class GraphicsManager
         // Record the scene's own fog before Apply can turn it off, so unticking DisableFog
         // restores it.
         _sceneDefaultFog = RenderSettings.fog;
-        _hasSceneFog = true;
+        _sceneFogCaptured = true;
         Apply();
     }
 
@@ -51,7 +51,7 @@ internal static class GraphicsManager
     }
 
     /// <summary>
-    /// Apply Low / Medium / High bundle.
+    /// Apply Original / Balanced / Max FPS bundle.
     /// </summary>
     public static void ApplyPreset(int preset)
     {
@@ -67,7 +67,7 @@ internal static class GraphicsManager
         {
             switch (preset)
             {
-                case 1: // Low
+                case 1: // Original
                     ModConfig.RenderScale.Value = 1f;
                     ModConfig.UseFsr1.Value = false;
                     ModConfig.FsrSharpness.Value = 0.8f;
@@ -79,7 +79,7 @@ internal static class GraphicsManager
                     ModConfig.DisableFog.Value = false;
                     break;
 
-                case 2: // Medium
+                case 2: // Balanced
                     ModConfig.RenderScale.Value = 0.85f;
                     ModConfig.UseFsr1.Value = true;
                     ModConfig.FsrSharpness.Value = 0.92f;
@@ -91,7 +91,7 @@ internal static class GraphicsManager
                     ModConfig.DisableFog.Value = false;
                     break;
 
-                case 3: // High
+                case 3: // Max FPS
                     ModConfig.RenderScale.Value = 0.65f;
                     ModConfig.UseFsr1.Value = true;
                     ModConfig.FsrSharpness.Value = 1.1f;
@@ -120,7 +120,7 @@ internal static class GraphicsManager
         }
     }
 
-    /// <summary>Rebuild Graphics category so preset sliders match ModConfig (e.g. Custom → Medium).</summary>
+    /// <summary>Rebuild Graphics category so preset sliders match ModConfig (e.g. Custom → Balanced).</summary>
     private static void RefreshGraphicsTabIfOpen()
     {
         try
@@ -170,7 +170,7 @@ internal static class GraphicsManager
             {
                 RenderSettings.fog = false;
             }
-            else if (_hasSceneFog)
+            else if (_sceneFogCaptured)
             {
                 // Until a scene has been captured there is no fog value to restore, so fog is left
                 // as is.
@@ -181,7 +181,7 @@ internal static class GraphicsManager
             var pipeline = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
             if (pipeline != null)
             {
-                // Kept within 0.5 to 1. The High preset's 0.65 renders at 65% resolution before
+                // Kept within 0.5 to 1. The Max FPS preset's 0.65 renders at 65% resolution before
                 // upscaling.
                 pipeline.renderScale = Mathf.Clamp(ModConfig.RenderScale.Value, 0.5f, 1f);
 
@@ -283,8 +283,8 @@ internal static class GraphicsManager
             // Shadows must be re-enabled globally before the native setting reapplies its
             // distance.
             QualitySettings.shadows = ShadowQuality.All;
-            var ourShadow = GameHandler.Instance?.SettingsHandler?.GetSetting<ShadowQualitySetting>();
-            if (ourShadow != null)
+            var nativeShadowSetting = GameHandler.Instance?.SettingsHandler?.GetSetting<ShadowQualitySetting>();
+            if (nativeShadowSetting != null)
             {
                 // ApplyValue triggers ShadowQualityCoordinationPatch, which calls
                 // OnNativeShadowQualityApplied. This flag makes that call return early, so it does
@@ -292,7 +292,7 @@ internal static class GraphicsManager
                 _applyingShadowsFromNative = true;
                 try
                 {
-                    ourShadow.ApplyValue();
+                    nativeShadowSetting.ApplyValue();
                     // Take the baseline from what the native setting just produced rather than the
                     // stale stored value.
                     _baseNativeShadowDistance = pipeline.shadowDistance;

@@ -115,7 +115,7 @@ namespace CW_NativeOptionsAudioVideo
         private static float _lastRebuiltZ = 1f;
         /// <summary>
         /// -1 marks "not sampled yet". The first frame after a reset records the canvas scale
-        /// without counting it as a hand movement.
+        /// without counting it as a scale change.
         /// </summary>
         private static float _lastCanvasScaleY = -1f;
         private static float _prevTargetZ = 1f;
@@ -275,9 +275,9 @@ namespace CW_NativeOptionsAudioVideo
             // since the previous frame, so the settled value is applied after a transition. The
             // third is a change in the canvas lossy Y scale.
             bool targetZChanged = Mathf.Abs(targetZ - _lastRebuiltZ) > 0.002f;
-            bool canvasMoved = Mathf.Abs(targetZ - _lastRebuiltZ) > 0.0001f &&
+            bool targetZSettled = Mathf.Abs(targetZ - _lastRebuiltZ) > 0.0001f &&
                                Mathf.Abs(targetZ - _prevTargetZ) < 0.0001f;
-            bool handMoved = _lastCanvasScaleY > 0f &&
+            bool canvasScaleChanged = _lastCanvasScaleY > 0f &&
                              Mathf.Abs(canvasY - _lastCanvasScaleY) > 0.000005f;
             _prevTargetZ = targetZ;
 
@@ -285,7 +285,7 @@ namespace CW_NativeOptionsAudioVideo
             if (_lastCanvasScaleY <= 0f)
                 _lastCanvasScaleY = canvasY;
 
-            if (!(targetZChanged || canvasMoved || handMoved))
+            if (!(targetZChanged || targetZSettled || canvasScaleChanged))
                 return;
 
             _lastRebuiltZ = targetZ;

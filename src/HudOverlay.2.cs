@@ -328,21 +328,21 @@ internal sealed class HudOverlay : MonoBehaviour
         var keybindTemplate = invTitle ?? SlotKeybindRef.Invoke(slots[0]);
         var accent = ResolveInventoryAccentColor(invTitle, slots[0]);
         _shoulderBaseColor = accent;
-        var tl = new Vector3[4];
-        var br = new Vector3[4];
-        ((RectTransform)slots[0].transform).GetWorldCorners(tl);
-        ((RectTransform)slots[1].transform).GetWorldCorners(br);
+        var slot0Corners = new Vector3[4];
+        var slot1Corners = new Vector3[4];
+        ((RectTransform)slots[0].transform).GetWorldCorners(slot0Corners);
+        ((RectTransform)slots[1].transform).GetWorldCorners(slot1Corners);
         // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right in that order. So
         // these points are slot 0's bottom-left, top-left and top-right corners and slot 1's
         // top-right corner, all in the container's local space.
-        var tl0 = inv.InverseTransformPoint(tl[0]);
-        var tl1 = inv.InverseTransformPoint(tl[1]);
-        var tr0 = inv.InverseTransformPoint(tl[2]);
-        var tr1 = inv.InverseTransformPoint(br[2]);
-        var sx = tl0.x;
-        var slotTopY = tl1.y;
-        var slotW = Mathf.Max(40f, tr0.x - tl0.x);
-        var rightEdge = tr1.x;
+        var slot0Bl = inv.InverseTransformPoint(slot0Corners[0]);
+        var slot0Tl = inv.InverseTransformPoint(slot0Corners[1]);
+        var slot0Tr = inv.InverseTransformPoint(slot0Corners[2]);
+        var slot1Tr = inv.InverseTransformPoint(slot1Corners[2]);
+        var sx = slot0Bl.x;
+        var slotTopY = slot0Tl.y;
+        var slotW = Mathf.Max(40f, slot0Tr.x - slot0Bl.x);
+        var rightEdge = slot1Tr.x;
         // The badge is 68% of the span from slot 0's left edge to slot 1's right edge, clamped to
         // 108–154. A 200-unit span gives 136.
         var badgeW = Mathf.Clamp((rightEdge - sx) * 0.68f, 108f, 154f);
@@ -360,35 +360,35 @@ internal sealed class HudOverlay : MonoBehaviour
             var titleCorners = new Vector3[4];
             ((RectTransform)invTitle.transform).GetWorldCorners(titleCorners);
             // The same corner order applies to the title: index 0 is bottom-left, 1 is top-left
-            // and 2 is top-right, so blr.x is the title rect's right edge.
-            var bl = inv.InverseTransformPoint(titleCorners[0]);
-            var ur = inv.InverseTransformPoint(titleCorners[1]);
-            var blr = inv.InverseTransformPoint(titleCorners[2]);
-            var titleCenterY = (bl.y + ur.y) * 0.5f;
+            // and 2 is top-right, so titleTr.x is the title rect's right edge.
+            var titleBl = inv.InverseTransformPoint(titleCorners[0]);
+            var titleTl = inv.InverseTransformPoint(titleCorners[1]);
+            var titleTr = inv.InverseTransformPoint(titleCorners[2]);
+            var titleCenterY = (titleBl.y + titleTl.y) * 0.5f;
             // The badge is 1.38× the title rect's height, clamped to 30–40. A 25-unit title gives
             // 34.5.
-            badgeH = Mathf.Clamp(Mathf.Abs(ur.y - bl.y) * 1.38f, 30f, 40f);
+            badgeH = Mathf.Clamp(Mathf.Abs(titleTl.y - titleBl.y) * 1.38f, 30f, 40f);
             // Badge sits level with the title, its right edge just left of the title text.
             badgeY = Mathf.Max(titleCenterY + 2f, slotTopY + badgeH * 0.5f + 7f);
             // The text width is the smaller of the rect width and the measured text, so a wide
             // rect with short text doesn't push the badge too far left.
-            var titleTw = Mathf.Min(Mathf.Abs(blr.x - bl.x),
+            var titleTw = Mathf.Min(Mathf.Abs(titleTr.x - titleBl.x),
                 Mathf.Max(invTitle.preferredWidth, invTitle.renderedWidth));
             float titleLeftEdge;
             if (invTitle.alignment is TextAlignmentOptions.Left or TextAlignmentOptions.MidlineLeft
                 or TextAlignmentOptions.TopLeft or TextAlignmentOptions.BottomLeft)
-                titleLeftEdge = bl.x;
+                titleLeftEdge = titleBl.x;
             else if (invTitle.alignment is TextAlignmentOptions.Right or TextAlignmentOptions.MidlineRight
                      or TextAlignmentOptions.TopRight or TextAlignmentOptions.BottomRight)
-                titleLeftEdge = blr.x - titleTw;
+                titleLeftEdge = titleTr.x - titleTw;
             else
-                titleLeftEdge = (bl.x + blr.x) * 0.5f - titleTw * 0.5f;
-            var titleKernX = titleLeftEdge - 10f;
+                titleLeftEdge = (titleBl.x + titleTr.x) * 0.5f - titleTw * 0.5f;
+            var badgeRight = titleLeftEdge - 10f;
             var minBadgeX = sx - slotW * 0.35f + badgeW * 0.5f;
             var maxBadgeX = rightEdge - badgeW * 0.5f;
             // The upper bound is raised to at least minBadgeX so Clamp still gets a valid range
             // when the slot span is narrower than the badge.
-            badgeX = Mathf.Clamp(titleKernX - badgeW * 0.5f, minBadgeX, Mathf.Max(minBadgeX, maxBadgeX));
+            badgeX = Mathf.Clamp(badgeRight - badgeW * 0.5f, minBadgeX, Mathf.Max(minBadgeX, maxBadgeX));
         }
 
         var panel = new GameObject("CWMod_ShoulderBatteryBadge", typeof(RectTransform));

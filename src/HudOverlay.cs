@@ -614,8 +614,8 @@ internal sealed class HudOverlay : MonoBehaviour
 
         // A CurvedUISettings parent means the HUD is curved, so the badge gets a vertex effect to
         // bend with it.
-        bool curvedUiMenu = container.GetComponentInParent<CurvedUISettings>() != null;
-        if (curvedUiMenu)
+        bool curvedHud = container.GetComponentInParent<CurvedUISettings>() != null;
+        if (curvedHud)
             badgeGo.AddComponent<CurvedUIVertexEffect>();
         CurvedUITMP? curvedBadge = null;
 
@@ -644,10 +644,10 @@ internal sealed class HudOverlay : MonoBehaviour
 
             // The clone comes from a TextMeshProUGUI source, so the component is present.
             label = textGo.GetComponent<TextMeshProUGUI>()!;
-            if (curvedUiMenu && textGo.GetComponent<CurvedUIVertexEffect>() == null)
+            if (curvedHud && textGo.GetComponent<CurvedUIVertexEffect>() == null)
                 textGo.AddComponent<CurvedUIVertexEffect>();
             curvedBadge = textGo.GetComponent<CurvedUITMP>();
-            if (curvedUiMenu && curvedBadge == null)
+            if (curvedHud && curvedBadge == null)
                 curvedBadge = textGo.AddComponent<CurvedUITMP>();
         }
         else
@@ -656,7 +656,7 @@ internal sealed class HudOverlay : MonoBehaviour
             textGo.layer = badgeGo.layer;
             textGo.transform.SetParent(badgeGo.transform, false);
             label = textGo.AddComponent<TextMeshProUGUI>();
-            if (curvedUiMenu)
+            if (curvedHud)
             {
                 textGo.AddComponent<CurvedUIVertexEffect>();
                 curvedBadge = textGo.AddComponent<CurvedUITMP>();
@@ -722,16 +722,16 @@ internal sealed class HudOverlay : MonoBehaviour
                 continue;
 
             // Text inside any slot, such as keybinds or item names, is excluded.
-            bool isKeybind = false;
+            bool insideSlot = false;
             for (int s = 0; s < slots.Length; s++)
             {
                 if (slots[s] != null && t.transform.IsChildOf(slots[s].transform))
                 {
-                    isKeybind = true;
+                    insideSlot = true;
                     break;
                 }
             }
-            if (isKeybind)
+            if (insideSlot)
                 continue;
 
             string txt = t.text;
@@ -925,7 +925,7 @@ internal sealed class HudOverlay : MonoBehaviour
         if (b.size.x <= 5f || b.size.y <= 5f)
             return;
 
-        float gap = 252f;
+        float badgeW = 252f;
         // textBounds is in the header's local space; its top-left and bottom-left go through world
         // space into the container's space.
         Vector3 wsTl = headerRt.TransformPoint(new Vector3(b.min.x, b.max.y, 0f));
@@ -937,7 +937,7 @@ internal sealed class HudOverlay : MonoBehaviour
         // past the text's left edge. Text 20 tall gives height 26 and a centre 19 above the text
         // top.
         float h = Mathf.Clamp(Mathf.Abs(lTl.y - lBl.y) * 1.30f, 24f, 28f);
-        float cx = lTl.x + gap * 0.5f;
+        float cx = lTl.x + badgeW * 0.5f;
         float cy = lTl.y + h * 0.5f + 6f;
 
         var go = new GameObject("CWMod_HelmetFpsBadge", typeof(RectTransform));
@@ -950,7 +950,7 @@ internal sealed class HudOverlay : MonoBehaviour
         panelRt.anchorMin = new Vector2(0.5f, 0.5f);
         panelRt.anchorMax = new Vector2(0.5f, 0.5f);
         panelRt.pivot = new Vector2(0.5f, 0.5f);
-        panelRt.sizeDelta = new Vector2(gap, h);
+        panelRt.sizeDelta = new Vector2(badgeW, h);
         panelRt.localPosition = new Vector3(cx, cy, 0f);
         panelRt.localScale = Vector3.one;
         panelRt.localRotation = Quaternion.identity;
@@ -962,8 +962,8 @@ internal sealed class HudOverlay : MonoBehaviour
         panelImg.color = new Color(0.06f, 0.07f, 0.09f, 0.72f);
         panelImg.raycastTarget = false;
 
-        bool curvedUiMenu = container.GetComponentInParent<CurvedUISettings>() != null;
-        if (curvedUiMenu)
+        bool curvedHud = container.GetComponentInParent<CurvedUISettings>() != null;
+        if (curvedHud)
             go.AddComponent<CurvedUIVertexEffect>();
 
         GameObject textGo;
@@ -990,10 +990,10 @@ internal sealed class HudOverlay : MonoBehaviour
             }
 
             tmp = textGo.GetComponent<TextMeshProUGUI>()!;
-            if (curvedUiMenu && textGo.GetComponent<CurvedUIVertexEffect>() == null)
+            if (curvedHud && textGo.GetComponent<CurvedUIVertexEffect>() == null)
                 textGo.AddComponent<CurvedUIVertexEffect>();
             curved = textGo.GetComponent<CurvedUITMP>();
-            if (curvedUiMenu && curved == null)
+            if (curvedHud && curved == null)
                 curved = textGo.AddComponent<CurvedUITMP>();
         }
         else
@@ -1002,7 +1002,7 @@ internal sealed class HudOverlay : MonoBehaviour
             textGo.layer = go.layer;
             textGo.transform.SetParent(go.transform, false);
             tmp = textGo.AddComponent<TextMeshProUGUI>();
-            if (curvedUiMenu)
+            if (curvedHud)
             {
                 textGo.AddComponent<CurvedUIVertexEffect>();
                 curved = textGo.AddComponent<CurvedUITMP>();

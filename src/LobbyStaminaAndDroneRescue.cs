@@ -157,12 +157,12 @@ internal static class LobbyMoveSpeedPatch
         if (ModConfig.LobbyMoveSpeed == null) return;
         if (__instance == null) return;
 
-        var extra = ModConfig.LobbyMoveSpeed.Value;
-        if (extra <= 1.01f) return;  // vanilla/return default (or below) -- don't wrap at all
+        var mult = ModConfig.LobbyMoveSpeed.Value;
+        if (mult <= 1.01f) return;  // vanilla/return default (or below) -- don't wrap at all
         if (!LobbyHelper.IsInSurfaceLobby()) return;
 
         __state = __instance.movementForce;
-        __instance.movementForce = __state * extra;
+        __instance.movementForce = __state * mult;
     }
 
     private static void Postfix(PlayerController __instance, float __state)

@@ -223,11 +223,11 @@ namespace CW_NativeOptionsAudioVideo
             // The lookup is ordinal and case-sensitive, so only the exact key string matches. For
             // example, "Camera" or "CAMERA " with a trailing space would miss the "CAMERA" entry
             // and come back unchanged.
-            if (Entries.TryGetValue(english, out var tuple))
+            if (Entries.TryGetValue(english, out var translation))
             {
                 // Any language that is not En and not Es takes the ru field. Example: with Current
                 // at Es, "Off" returns "Desactivado".
-                return lang == ModLang.Es ? tuple.es : tuple.ru;
+                return lang == ModLang.Es ? translation.es : translation.ru;
             }
 
             // A miss returns the input unchanged. A new or reworded label therefore shows in

@@ -59,9 +59,9 @@ namespace CW_NativeOptionsAudioVideo
                 if (score < 0 && SurfaceNetworkHandler.RoomStats != null)
                 {
                     // Sin dato del plugin: se calcula a partir de las vistas.
-                    int dm = Math.Max(1, BigNumbers.GetScoreToViews(1f, SurfaceNetworkHandler.RoomStats.CurrentDay));
-                    // Example: 1000 views with dm 3 gives floor(333.33) = 333 points.
-                    score = Mathf.FloorToInt(views / (float)dm);
+                    int viewsPerPoint = Math.Max(1, BigNumbers.GetScoreToViews(1f, SurfaceNetworkHandler.RoomStats.CurrentDay));
+                    // Example: 1000 views with viewsPerPoint 3 gives floor(333.33) = 333 points.
+                    score = Mathf.FloorToInt(views / (float)viewsPerPoint);
                 }
                 if (HelmetText.Instance != null && score >= 0)
                     HelmetText.Instance.SetHelmetText(

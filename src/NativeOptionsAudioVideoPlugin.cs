@@ -128,10 +128,10 @@ public class NativeOptionsAudioVideoPlugin : BaseUnityPlugin
                 _harmony.CreateClassProcessor(type).Patch();
                 patched++;
             }
-            catch (Exception exp)
+            catch (Exception e)
             {
                 failed++;
-                Log.LogError($"Parche Harmony '{type.Name}' fallo: {exp.Message}");
+                Log.LogError($"Parche Harmony '{type.Name}' fallo: {e.Message}");
             }
         }
 

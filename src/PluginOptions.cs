@@ -75,7 +75,7 @@ namespace CW_NativeOptionsAudioVideo
             // Each custom entry is a clone of the first base sound with only its clips replaced,
             // so it inherits that sound's other settings.
             var template = baseSounds[0];
-            var list = new System.Collections.Generic.List<SFX_Instance>(baseSounds);
+            var merged = new System.Collections.Generic.List<SFX_Instance>(baseSounds);
 
             for (int i = 0; i < mod.SoundboardClips.Count; i++)
             {
@@ -91,16 +91,16 @@ namespace CW_NativeOptionsAudioVideo
                 sfx.hideFlags = HideFlags.DontSave | HideFlags.DontSaveInEditor;
                 mod.CreatedSoundboardSfx.Add(sfx);
 
-                // E.g. "3_Boom" gives slot 2, replacing list[2]; slot 23 with only 20 entries is
+                // E.g. "3_Boom" gives slot 2, replacing merged[2]; slot 23 with only 20 entries is
                 // out of range and is appended. If two clips name the same slot, the later one
                 // wins.
-                if (zeroBasedSlot >= 0 && zeroBasedSlot < list.Count)
-                    list[zeroBasedSlot] = sfx;
+                if (zeroBasedSlot >= 0 && zeroBasedSlot < merged.Count)
+                    merged[zeroBasedSlot] = sfx;
                 else
-                    list.Add(sfx);
+                    merged.Add(sfx);
             }
 
-            item.sounds = list.ToArray();
+            item.sounds = merged.ToArray();
             SyncSelectionRange(item);
         }
 
@@ -270,11 +270,11 @@ namespace CW_NativeOptionsAudioVideo
                 TvAudioDucking.ApplyTvVolume();
             if (ModConfig.MuteAmbientOnTv == null || !ModConfig.MuteAmbientOnTv.Value) return;
 
-            var dict = AudioSourcesRef(__instance);
-            if (dict == null || dict.Count == 0) return;
+            var sources = AudioSourcesRef(__instance);
+            if (sources == null || sources.Count == 0) return;
             // This runs after the handler's own LateUpdate each frame, and every cached loop of
             // this handler is zeroed.
-            foreach (var kv in dict)
+            foreach (var kv in sources)
                 if (kv.Value != null) kv.Value.volume = 0f;
         }
     }

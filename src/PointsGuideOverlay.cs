@@ -360,19 +360,19 @@ namespace CW_NativeOptionsAudioVideo
             scrollRect.scrollSensitivity = 45f;
 
             // ---- Instance Assignment & Hide ----
-            var helper = canvasGo.AddComponent<PointsGuideOverlay>();
-            helper._root = backdropGo;
-            helper._titleText = title;
-            helper._closeText = closeText;
-            helper._contentText = contentText;
-            helper._scroll = scrollRect;
+            var overlay = canvasGo.AddComponent<PointsGuideOverlay>();
+            overlay._root = backdropGo;
+            overlay._titleText = title;
+            overlay._closeText = closeText;
+            overlay._contentText = contentText;
+            overlay._scroll = scrollRect;
 
             // Starts hidden and disabled; only Open shows it.
             backdropGo.SetActive(false);
-            helper.enabled = false;
+            overlay.enabled = false;
 
             // Assigned last, so a failure earlier leaves _instance null and Open returns early.
-            _instance = helper;
+            _instance = overlay;
         }
 
         /// <summary>
@@ -423,12 +423,12 @@ namespace CW_NativeOptionsAudioVideo
 
                 // Besides names containing Score, some fields are kept by other name fragments.
                 // For example BigSlapAgro has no Score in its name but matches BigSlap.
-                bool isMonster = name.IndexOf("Score", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                bool isScoreField = name.IndexOf("Score", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                  name.IndexOf("BigSlap", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                  name.IndexOf("robotButton", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                  name.IndexOf("Bounus", StringComparison.OrdinalIgnoreCase) >= 0;
 
-                if (!isMonster)
+                if (!isScoreField)
                     continue;
 
                 // Safe to cast because the field type was checked as float above.

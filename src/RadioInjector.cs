@@ -61,11 +61,11 @@ internal static class RadioInjector
 
         // This lists every loop present before this call, including ones injected earlier. The
         // duplicate check below compares against this list only.
-        var native = radio.GetComponents<AudioLoop>();
-        if (native.Length == 0) return;
+        var existingLoops = radio.GetComponents<AudioLoop>();
+        if (existingLoops.Length == 0) return;
 
         // New loops copy the settings of the first native loop.
-        var baseLoop = native[0];
+        var baseLoop = existingLoops[0];
         // The base is taken from the registry, not from the loop's current volume, so an
         // already-scaled loop doesn't pass its scaling on.
         float baseVol = GetBaseVolume(baseLoop);
@@ -75,25 +75,25 @@ internal static class RadioInjector
             var clip = inst.RadioClips[i];
             if (clip == null) continue;
             // Skip if any AudioLoop already plays this clip (idempotent hook).
-            if (HasLoopWithClip(native, clip)) continue;
+            if (HasLoopWithClip(existingLoops, clip)) continue;
 
-            var go = radio.gameObject.AddComponent<AudioLoop>();
+            var loop = radio.gameObject.AddComponent<AudioLoop>();
             // Added disabled; only the radio's selected music loop is left enabled after
             // ConfigItem.
-            go.enabled = false;
-            go.clip = clip;
-            go.mixerGroup = baseLoop.mixerGroup;
-            go.volume = baseVol;
+            loop.enabled = false;
+            loop.clip = clip;
+            loop.mixerGroup = baseLoop.mixerGroup;
+            loop.volume = baseVol;
             // Registered with the unscaled base, so ApplyVolume scales new loops like native ones.
             // The component is brand new, so Add can't hit an existing key.
-            BaseVolumes.Add(go, new FloatBox { Value = baseVol });
-            go.pitch = baseLoop.pitch;
-            go.minDistance = baseLoop.minDistance;
-            go.maxDistance = baseLoop.maxDistance;
-            go.obstrability = baseLoop.obstrability;
-            go.blend = baseLoop.blend;
+            BaseVolumes.Add(loop, new FloatBox { Value = baseVol });
+            loop.pitch = baseLoop.pitch;
+            loop.minDistance = baseLoop.minDistance;
+            loop.maxDistance = baseLoop.maxDistance;
+            loop.obstrability = baseLoop.obstrability;
+            loop.blend = baseLoop.blend;
             // Tracked so a later reload can find and remove injected loops.
-            inst.InjectedLoops.Add(go);
+            inst.InjectedLoops.Add(loop);
         }
     }
 

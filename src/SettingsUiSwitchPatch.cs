@@ -40,8 +40,8 @@ internal static class SwitchSprites
         // grid. For 64×64 the half extents are 31 and the center is 31.5.
         float outerRx = (w - 2f) * 0.5f;
         float outerRy = (h - 2f) * 0.5f;
-        float innerRx = (w - 1f) * 0.5f;
-        float innerRy = (h - 1f) * 0.5f;
+        float cx = (w - 1f) * 0.5f;
+        float cy = (h - 1f) * 0.5f;
         // The corner radius is capped so it fits inside the half extents. At 64×64 the requested 9
         // stays 9.
         float r = Mathf.Min(cornerRadius, Mathf.Min(outerRx, outerRy) - 1f);
@@ -49,10 +49,10 @@ internal static class SwitchSprites
 
         for (int y = 0; y < h; y++)
         {
-            float dy = Mathf.Abs(y - innerRy) - (outerRy - r);
+            float dy = Mathf.Abs(y - cy) - (outerRy - r);
             for (int x = 0; x < w; x++)
             {
-                float dx = Mathf.Abs(x - innerRx) - (outerRx - r);
+                float dx = Mathf.Abs(x - cx) - (outerRx - r);
                 float ox = Mathf.Max(dx, 0f);
                 float oy = Mathf.Max(dy, 0f);
                 // This is the signed distance to a rounded rectangle: negative inside the shape,
@@ -91,17 +91,17 @@ internal static class SwitchSprites
         // Between them only the vertical distance counts.
         float radius = (h - 2) * 0.5f;
         float cy = (h - 1) * 0.5f;
-        float lx = radius + 1f;
-        float rx = (w - 1f) - radius - 1f;
+        float leftCenterX = radius + 1f;
+        float rightCenterX = (w - 1f) - radius - 1f;
         Color32[] pixels = new Color32[w * h];
 
         for (int y = 0; y < h; y++)
         {
-            float py = y - cy;
+            float dy = y - cy;
             for (int x = 0; x < w; x++)
             {
-                float cx = x < lx ? x - lx : x > rx ? x - rx : 0f;
-                float dist = Mathf.Sqrt(cx * cx + py * py);
+                float dx = x < leftCenterX ? x - leftCenterX : x > rightCenterX ? x - rightCenterX : 0f;
+                float dist = Mathf.Sqrt(dx * dx + dy * dy);
                 // The +0.75 adds a soft, roughly one-pixel antialiased edge.
                 float alpha = Mathf.Clamp01(radius - dist + 0.75f);
                 pixels[y * w + x] = new Color32(255, 255, 255, (byte)(alpha * 255f));
@@ -136,10 +136,10 @@ internal static class SwitchSprites
 
         for (int y = 0; y < size; y++)
         {
-            float py = y - c;
+            float dy = y - c;
             for (int x = 0; x < size; x++)
             {
-                float dist = Mathf.Sqrt((x - c) * (x - c) + py * py);
+                float dist = Mathf.Sqrt((x - c) * (x - c) + dy * dy);
                 float alpha = Mathf.Clamp01(r - dist + 0.75f);
                 byte shade = (byte)Mathf.Lerp(232f, 255f, (float)y / (size - 1));
                 pixels[y * size + x] = new Color32(shade, shade, shade, (byte)(alpha * 255f));

@@ -835,7 +835,7 @@ internal static class ShoulderFlashlight
     internal static void ComputeSafeDropPose(Player player, out Vector3 pos, out Quaternion rot)
     {
         Transform? cam = MainCamera.instance != null ? MainCamera.instance.transform : null;
-        bool grounded = player.data != null && !player.data.dead;
+        bool alive = player.data != null && !player.data.dead;
         Vector3 fwd = cam != null ? cam.forward : player.transform.forward;
         // The drop direction is flattened to horizontal.
         fwd.y = 0f;
@@ -846,7 +846,7 @@ internal static class ShoulderFlashlight
 
         Vector3 center = GetPlayerCenter(player);
         // A living player drops from camera height. Otherwise the start is 0.45 above the center.
-        Vector3 start = grounded && cam != null
+        Vector3 start = alive && cam != null
             ? cam.position
             : center + Vector3.up * 0.45f;
         int mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);

@@ -207,9 +207,9 @@ namespace CW_NativeOptionsAudioVideo
 
             if (_mountedFlashlight != null)
             {
-                var streamed = BatteryRef(_mountedFlashlight);
-                if (streamed != null)
-                    return streamed;
+                var flashlightBattery = BatteryRef(_mountedFlashlight);
+                if (flashlightBattery != null)
+                    return flashlightBattery;
             }
 
             if (_mountedData != null && _mountedData.TryGetEntry<BatteryEntry>(out var entry))

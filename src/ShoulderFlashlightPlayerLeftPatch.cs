@@ -35,8 +35,8 @@ internal static class ShoulderFlashlightPlayerLeftPatch
             }
 
             if (PlayerHandler.instance == null
-                || !PlayerHandler.instance.TryGetPlayerFromOwnerID(player.ActorNumber, out Player hp)
-                || hp == null)
+                || !PlayerHandler.instance.TryGetPlayerFromOwnerID(player.ActorNumber, out Player avatar)
+                || avatar == null)
             {
                 return;
             }
@@ -44,13 +44,13 @@ internal static class ShoulderFlashlightPlayerLeftPatch
             // Starts 0.45 above the body center, then casts 4 units down from 0.6 higher against
             // terrain. For example, a center at y 1 gives a start of 1.45 and a ray from 2.05;
             // ground at y 1.2 then lifts the spawn point to 1.8.
-            Vector3 spawnAt = ShoulderFlashlight.GetPlayerCenter(hp) + Vector3.up * 0.45f;
+            Vector3 spawnAt = ShoulderFlashlight.GetPlayerCenter(avatar) + Vector3.up * 0.45f;
             int groundMask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             if (Physics.Raycast(spawnAt + Vector3.up * 0.6f,
-                    Vector3.down, out RaycastHit gh, 4f, groundMask,
+                    Vector3.down, out RaycastHit groundHit, 4f, groundMask,
                     QueryTriggerInteraction.Ignore))
             {
-                spawnAt.y = Mathf.Max(spawnAt.y, gh.point.y + 0.6f);
+                spawnAt.y = Mathf.Max(spawnAt.y, groundHit.point.y + 0.6f);
             }
 
             if (ShoulderFlashlight.WasRecentlyDroppedNear(

@@ -57,13 +57,13 @@ internal static class VolumeCurveHelper
         try
         {
             // This silently does nothing before the game's settings handler exists.
-            var shs = GameHandler.Instance?.SettingsHandler;
-            if (shs == null) return;
+            var settingsHandler = GameHandler.Instance?.SettingsHandler;
+            if (settingsHandler == null) return;
             // Each ApplyValue goes back through the prefixes below, so the current curve setting
             // decides the result.
-            shs.GetSetting<MasterVolumeSetting>()?.ApplyValue();
-            shs.GetSetting<SFXVolumeSetting>()?.ApplyValue();
-            shs.GetSetting<VoiceVolumeSetting>()?.ApplyValue();
+            settingsHandler.GetSetting<MasterVolumeSetting>()?.ApplyValue();
+            settingsHandler.GetSetting<SFXVolumeSetting>()?.ApplyValue();
+            settingsHandler.GetSetting<VoiceVolumeSetting>()?.ApplyValue();
         }
         catch (Exception e)
         {

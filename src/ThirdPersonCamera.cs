@@ -170,9 +170,9 @@ namespace CW_NativeOptionsAudioVideo
             Quaternion rot = t.rotation;
 
             float desiredDist = ModConfig.ThirdPersonDistance != null ? Mathf.Clamp(ModConfig.ThirdPersonDistance.Value, 1.5f, 4.5f) : 2.6f;
-            Vector3 back = rot * Vector3.back * desiredDist + rot * Vector3.right * 0.36f + Vector3.up * 0.16f;
-            float desiredLen = back.magnitude;
-            Vector3 dir = desiredLen > 0.001f ? back / desiredLen : rot * Vector3.back;
+            Vector3 offset = rot * Vector3.back * desiredDist + rot * Vector3.right * 0.36f + Vector3.up * 0.16f;
+            float desiredLen = offset.magnitude;
+            Vector3 dir = desiredLen > 0.001f ? offset / desiredLen : rot * Vector3.back;
 
             float clampedDist = desiredLen;
             const float radius = 0.18f;

@@ -70,7 +70,7 @@ namespace CW_NativeOptionsAudioVideo
             int day = GameAPI.CurrentDay;
             int trueViews = BigNumbers.GetScoreToViews(rawQuota, day);
             int trueTarget = BigNumbers.GetScoreToViews(rawTarget, day);
-            string views = ViewsLabelRef.Invoke(__instance) ?? "Views";
+            string viewsLabel = ViewsLabelRef.Invoke(__instance) ?? "Views";
 
             // Usamos SIEMPRE el número absoluto de cuota (rawQuota) y no Math.Abs:
             // cuando se vuelve negativa debe verse el negativo real.
@@ -78,7 +78,7 @@ namespace CW_NativeOptionsAudioVideo
                 "{0}/{1} {2} ({3}/{4} Score)",
                 BigNumbers.ViewsToString(trueViews),
                 BigNumbers.ViewsToString(trueTarget),
-                views,
+                viewsLabel,
                 rawQuota,
                 rawTarget);
             tmp.text = _lastFormattedText;

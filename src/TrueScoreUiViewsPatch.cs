@@ -57,9 +57,9 @@ internal static class TrueScoreUiViewsPatch
     /// </summary>
     private static bool _boxIsAncestor;
     private static RectTransform? _txtRt;
-    private static RectTransform? _nextStepRt;
-    private static Vector3 _cachedOrigNextStepPos;
-    private static CurvedUITMP? _nextStepCurvedTmp;
+    private static RectTransform? _objectiveRt;
+    private static Vector3 _origObjectivePos;
+    private static CurvedUITMP? _objectiveCurvedTmp;
     internal static RectTransform? StatusHeaderRt;
     internal static TextMeshProUGUI? StatusHeaderTmp;
     /// <summary>Parent that holds the Total (header) HUD row.</summary>
@@ -78,7 +78,7 @@ internal static class TrueScoreUiViewsPatch
     }
 
     /// <summary>Next-step HUD root — shifted down while the FPS badge is on.</summary>
-    private static RectTransform? _statusRootRt;
+    private static RectTransform? _nextStepRootRt;
     private static bool _fpsOffsetApplied;
     /// <summary>
     /// Current expanded state. ApplyBoxLayout returns early when the requested state already
@@ -147,16 +147,16 @@ internal static class TrueScoreUiViewsPatch
                 }
             }
         }
-        if (_nextStepRt != null)
-            _nextStepRt.localPosition = GetOrCaptureOrig(_nextStepRt).LocalPosition;
-        if (_statusRootRt != null)
-            _statusRootRt.localPosition = GetOrCaptureOrig(_statusRootRt).LocalPosition;
+        if (_objectiveRt != null)
+            _objectiveRt.localPosition = GetOrCaptureOrig(_objectiveRt).LocalPosition;
+        if (_nextStepRootRt != null)
+            _nextStepRootRt.localPosition = GetOrCaptureOrig(_nextStepRootRt).LocalPosition;
         _trackedViews = null;
         _boxRt = null;
         _txtRt = null;
-        _nextStepRt = null;
-        _nextStepCurvedTmp = null;
-        _statusRootRt = null;
+        _objectiveRt = null;
+        _objectiveCurvedTmp = null;
+        _nextStepRootRt = null;
         _fpsOffsetApplied = false;
         _origBoxChildren.Clear();
         _layoutExpanded = false;
@@ -195,23 +195,23 @@ internal static class TrueScoreUiViewsPatch
     /// <summary>Shift the whole Total HUD down while the FPS badge is on to prevent overlap.</summary>
     internal static void SetFpsHudOffsetActive(bool active)
     {
-        if (_statusRootRt == null) return;
+        if (_nextStepRootRt == null) return;
         // The target position is always derived from the snapshot, so repeated calls never stack
         // the 42-unit shift. The call is skipped when both the flag and the position already
         // match, within 0.1 units because the check is sqrMagnitude < 0.01.
-        var orig = GetOrCaptureOrig(_statusRootRt).LocalPosition;
+        var orig = GetOrCaptureOrig(_nextStepRootRt).LocalPosition;
         Vector3 want = active ? new Vector3(orig.x, orig.y - FpsHudDownShift, orig.z) : orig;
-        if (_fpsOffsetApplied == active && (_statusRootRt.localPosition - want).sqrMagnitude < 0.01f)
+        if (_fpsOffsetApplied == active && (_nextStepRootRt.localPosition - want).sqrMagnitude < 0.01f)
             return;
         _fpsOffsetApplied = active;
-        _statusRootRt.localPosition = want;
+        _nextStepRootRt.localPosition = want;
         // After the move, every curved vertex effect, graphic and CurvedUITMP under the root is
         // flagged for regeneration so the curved meshes follow the new position.
-        foreach (var vfx in _statusRootRt.GetComponentsInChildren<CurvedUIVertexEffect>(true))
+        foreach (var vfx in _nextStepRootRt.GetComponentsInChildren<CurvedUIVertexEffect>(true))
             if (vfx != null) vfx.CurvingRequired = true;
-        foreach (var g in _statusRootRt.GetComponentsInChildren<Graphic>(true))
+        foreach (var g in _nextStepRootRt.GetComponentsInChildren<Graphic>(true))
             if (g != null) g.SetVerticesDirty();
-        foreach (var c in _statusRootRt.GetComponentsInChildren<CurvedUITMP>(true))
+        foreach (var c in _nextStepRootRt.GetComponentsInChildren<CurvedUITMP>(true))
             if (c != null) HudFovScalePatch.RefreshCurvedTmp(c);
     }
 
@@ -227,7 +227,7 @@ internal static class TrueScoreUiViewsPatch
         _boxIsAncestor = false;
         _txtRt = txt.rectTransform;
         _origBoxChildren.Clear();
-        _nextStepRt = null;
+        _objectiveRt = null;
         _layoutExpanded = false;
         _hasVerticalLayout = false;
         StatusHeaderRt = null;
@@ -235,7 +235,7 @@ internal static class TrueScoreUiViewsPatch
         StatusContainer = null;
 
         var txtCanvas = txt.canvas != null ? txt.canvas.rootCanvas : null;
-        var subtitleRoot = txtCanvas != null
+        var layoutRoot = txtCanvas != null
             ? txtCanvas.transform
             : Singleton<UserInterface>.Instance != null
                 ? Singleton<UserInterface>.Instance.transform
@@ -243,7 +243,7 @@ internal static class TrueScoreUiViewsPatch
 
         // When a UI_Days Left widget exists, it becomes the reference point for the box search,
         // and its children are excluded from the header search.
-        var daysLeft = subtitleRoot.GetComponentInChildren<UI_DaysLeft>(true);
+        var daysLeft = layoutRoot.GetComponentInChildren<UI_DaysLeft>(true);
         var nextStep = Singleton<UserInterface>.Instance != null ? Singleton<UserInterface>.Instance.nextStepUI : null;
         TextMeshProUGUI? objectiveTmp = nextStep != null ? ObjectiveTextRef(nextStep) : null;
 
@@ -251,8 +251,8 @@ internal static class TrueScoreUiViewsPatch
         // GetWorldCorners returns bottom-left at index 0 and top-right at index 2. The reference
         // point is the text's horizontal center at its top edge.
         _txtRt.GetWorldCorners(worldCorners);
-        Vector3 txtLocalLeftBottom = subtitleRoot.InverseTransformPoint(worldCorners[0]);
-        Vector3 txtLocalRightTop = subtitleRoot.InverseTransformPoint(worldCorners[2]);
+        Vector3 txtLocalLeftBottom = layoutRoot.InverseTransformPoint(worldCorners[0]);
+        Vector3 txtLocalRightTop = layoutRoot.InverseTransformPoint(worldCorners[2]);
         Vector3 txtLocalCenter = new Vector3((txtLocalLeftBottom.x + txtLocalRightTop.x) * 0.5f, txtLocalRightTop.y, 0f);
         float txtLocalLeft = Mathf.Min(txtLocalLeftBottom.x, txtLocalRightTop.x);
         float txtLocalTop = Mathf.Max(txtLocalLeftBottom.y, txtLocalRightTop.y);
@@ -263,8 +263,8 @@ internal static class TrueScoreUiViewsPatch
             if (daysRt != null)
             {
                 daysRt.GetWorldCorners(worldCorners);
-                Vector3 dayLocalLeftBottom = subtitleRoot.InverseTransformPoint(worldCorners[0]);
-                Vector3 dayLocalRightTop = subtitleRoot.InverseTransformPoint(worldCorners[2]);
+                Vector3 dayLocalLeftBottom = layoutRoot.InverseTransformPoint(worldCorners[0]);
+                Vector3 dayLocalRightTop = layoutRoot.InverseTransformPoint(worldCorners[2]);
                 // The days-left widget's center, left edge and top edge replace the text's as the
                 // anchor.
                 txtLocalCenter = (dayLocalLeftBottom + dayLocalRightTop) * 0.5f;
@@ -273,7 +273,7 @@ internal static class TrueScoreUiViewsPatch
             }
         }
 
-        var rootRt = subtitleRoot as RectTransform;
+        var rootRt = layoutRoot as RectTransform;
         // When the root rect is missing or narrower or shorter than 10 units, 1920x1080 is assumed
         // for the size limits below.
         float canvasW = rootRt != null && rootRt.rect.width > 10f ? rootRt.rect.width : 1920f;
@@ -287,7 +287,7 @@ internal static class TrueScoreUiViewsPatch
         // be at least 80x28, at most 72% of the canvas width and 50% of its height, and contain
         // the anchor within a 25-unit margin. The smallest area wins, so a 300x60 panel (area
         // 18000) beats a 600x200 backdrop (area 120000) around the same point.
-        foreach (var g in subtitleRoot.GetComponentsInChildren<Graphic>(true))
+        foreach (var g in layoutRoot.GetComponentsInChildren<Graphic>(true))
         {
             if (g == null || g is TMP_Text || !g.gameObject.activeInHierarchy)
                 continue;
@@ -296,8 +296,8 @@ internal static class TrueScoreUiViewsPatch
             var gr = g.transform as RectTransform;
             if (gr == null) continue;
             gr.GetWorldCorners(worldCorners);
-            Vector3 lb = subtitleRoot.InverseTransformPoint(worldCorners[0]);
-            Vector3 rt = subtitleRoot.InverseTransformPoint(worldCorners[2]);
+            Vector3 lb = layoutRoot.InverseTransformPoint(worldCorners[0]);
+            Vector3 rt = layoutRoot.InverseTransformPoint(worldCorners[2]);
             float w = Mathf.Abs(rt.x - lb.x);
             float h = Mathf.Abs(rt.y - lb.y);
             if (w < 80f || h < 28f || w > canvasW * 0.72f || h > canvasH * 0.5f)
@@ -343,7 +343,7 @@ internal static class TrueScoreUiViewsPatch
 
         // Locate the Total / header row (above the views numbers) so the expanded body
         // hangs off the FEET of its glyphs — always flush whatever the row looks like.
-        var allTmps = subtitleRoot.GetComponentsInChildren<TextMeshProUGUI>(true);
+        var allTmps = layoutRoot.GetComponentsInChildren<TextMeshProUGUI>(true);
         // Header score is the vertical gap between a text's center and the box top, plus half the
         // left-edge difference. For example, a text centered 40 units above the top with its left
         // edge 20 units off scores 40 + 10 = 50, and the lowest score wins.
@@ -359,16 +359,16 @@ internal static class TrueScoreUiViewsPatch
             if (daysLeft != null && t.transform.IsChildOf(daysLeft.transform)) continue;
             if (objectiveTmp != null && (t == objectiveTmp || t.transform.IsChildOf(objectiveTmp.transform))) continue;
             t.rectTransform.GetWorldCorners(worldCorners);
-            Vector3 lb = subtitleRoot.InverseTransformPoint(worldCorners[0]);
-            Vector3 rt = subtitleRoot.InverseTransformPoint(worldCorners[2]);
+            Vector3 lb = layoutRoot.InverseTransformPoint(worldCorners[0]);
+            Vector3 rt = layoutRoot.InverseTransformPoint(worldCorners[2]);
             float tLocalLeft = Mathf.Min(lb.x, rt.x);
-            float belowTop = (lb.y + rt.y) * 0.5f - bestLocalTop;
+            float heightAboveTop = (lb.y + rt.y) * 0.5f - bestLocalTop;
             float leftDiff = Mathf.Abs(tLocalLeft - bestLocalLeft);
             // Header sits just above the views row (shallow upward gap) and hangs off
             // the same left edge — stay tight to the header so no row wraps in between.
-            if (belowTop <= -10f || belowTop >= 180f || leftDiff >= 180f)
+            if (heightAboveTop <= -10f || heightAboveTop >= 180f || leftDiff >= 180f)
                 continue;
-            float dist = Mathf.Abs(belowTop) + leftDiff * 0.5f;
+            float dist = Mathf.Abs(heightAboveTop) + leftDiff * 0.5f;
             if (dist < bestHeaderDist)
             {
                 bestHeaderDist = dist;
@@ -393,7 +393,7 @@ internal static class TrueScoreUiViewsPatch
         // call compare against the snapshot again.
         if (nextRt != null)
         {
-            _statusRootRt = nextRt;
+            _nextStepRootRt = nextRt;
             GetOrCaptureOrig(nextRt);
             _fpsOffsetApplied = false;
         }
@@ -403,9 +403,9 @@ internal static class TrueScoreUiViewsPatch
             // The objective text is shifted only when it lies outside the chosen box.
             if (_boxRt == null || !objRt.IsChildOf(_boxRt))
             {
-                _nextStepRt = objRt;
-                _cachedOrigNextStepPos = GetOrCaptureOrig(objRt).LocalPosition;
-                _nextStepCurvedTmp = objRt.GetComponentInChildren<CurvedUITMP>(true);
+                _objectiveRt = objRt;
+                _origObjectivePos = GetOrCaptureOrig(objRt).LocalPosition;
+                _objectiveCurvedTmp = objRt.GetComponentInChildren<CurvedUITMP>(true);
             }
         }
     }
@@ -560,15 +560,15 @@ internal static class TrueScoreUiViewsPatch
     {
         if (_layoutExpanded == expanded)
         {
-            if (expanded && _nextStepRt != null)
+            if (expanded && _objectiveRt != null)
             {
-                Vector3 wantPos = new Vector3(_cachedOrigNextStepPos.x,
-                    _cachedOrigNextStepPos.y - ObjectiveDownShift, _cachedOrigNextStepPos.z);
-                if ((_nextStepRt.localPosition - wantPos).sqrMagnitude > 0.5f)
+                Vector3 wantPos = new Vector3(_origObjectivePos.x,
+                    _origObjectivePos.y - ObjectiveDownShift, _origObjectivePos.z);
+                if ((_objectiveRt.localPosition - wantPos).sqrMagnitude > 0.5f)
                 {
-                    _nextStepRt.localPosition = wantPos;
-                    if (_nextStepCurvedTmp != null)
-                        HudFovScalePatch.RefreshCurvedTmp(_nextStepCurvedTmp);
+                    _objectiveRt.localPosition = wantPos;
+                    if (_objectiveCurvedTmp != null)
+                        HudFovScalePatch.RefreshCurvedTmp(_objectiveCurvedTmp);
                 }
             }
             return;
@@ -596,14 +596,14 @@ internal static class TrueScoreUiViewsPatch
         if (curved != null)
             HudFovScalePatch.RefreshCurvedTmp(curved);
 
-        if (_nextStepRt != null)
+        if (_objectiveRt != null)
         {
-            _nextStepRt.localPosition = expanded
-                ? new Vector3(_cachedOrigNextStepPos.x,
-                    _cachedOrigNextStepPos.y - ObjectiveDownShift, _cachedOrigNextStepPos.z)
-                : _cachedOrigNextStepPos;
-            if (_nextStepCurvedTmp != null)
-                HudFovScalePatch.RefreshCurvedTmp(_nextStepCurvedTmp);
+            _objectiveRt.localPosition = expanded
+                ? new Vector3(_origObjectivePos.x,
+                    _origObjectivePos.y - ObjectiveDownShift, _origObjectivePos.z)
+                : _origObjectivePos;
+            if (_objectiveCurvedTmp != null)
+                HudFovScalePatch.RefreshCurvedTmp(_objectiveCurvedTmp);
         }
     }
 
