@@ -34,7 +34,7 @@ internal static class DiveBellInnerEdgeOxygenFixPatch
         if (dist < 0.05f) return false;
 
         if (_terrainPropMask < 0)
-            _terrainPropMask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainProp);
+            _terrainPropMask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainProp);
 
         var n = Physics.RaycastNonAlloc(from, delta / dist, LosHits, dist, _terrainPropMask, QueryTriggerInteraction.Ignore);
         for (var i = 0; i < n; i++)

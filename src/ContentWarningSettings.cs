@@ -258,7 +258,7 @@ namespace CW_NativeOptionsAudioVideo
         /// casting the object straight to float would throw InvalidCastException.
         /// </summary>
         protected override float GetDefaultValue()
-            => Entry != null ? (float)(int)Entry.DefaultValue : 0f;
+            => Entry != null ? (int)Entry.DefaultValue : 0f;
 
         protected override float2 GetMinMaxValue()
         {

@@ -89,7 +89,7 @@ namespace CW_NativeOptionsAudioVideo
             if (!hasCollider)
                 return;
 
-            int mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainProp);
+            int mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainProp);
             Vector3 origin = ShoulderFlashlight.GetPlayerCenter(player) + Vector3.up * 0.45f;
             // Ray from 0.45 above the player center, up to 3.2 down, against TerrainProp only.
             // With no floor hit nothing is changed.

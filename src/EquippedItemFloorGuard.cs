@@ -145,7 +145,7 @@ internal static class EquippedItemFloorGuard
     private static int GetTerrainPropMask()
     {
         if (_terrainPropMask < 0)
-            _terrainPropMask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainProp);
+            _terrainPropMask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainProp);
         return _terrainPropMask;
     }
 

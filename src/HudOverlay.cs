@@ -1116,9 +1116,8 @@ internal sealed class HudOverlay : MonoBehaviour
     /// </summary>
     private void UpdateMic(float dt)
     {
-        float patchPeak = _pendingMicPeak;
+        float microphonePeak = _pendingMicPeak;
         _pendingMicPeak = 0f;
-        float microphonePeak = patchPeak;
         if (microphonePeak <= 0.0001f
             && Player.localPlayer != null
             && Player.localPlayer.data != null)

@@ -44,7 +44,7 @@ internal static class ModCompat
             {
                 var guid = kv.Key ?? string.Empty;
                 // Skips this mod's own entry, with the GUID compared case-insensitively.
-                if (string.Equals(guid, "com.custom.cwnativeoptionsaudiovideo", StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(guid, NativeOptionsAudioVideoPlugin.PluginGuid, StringComparison.OrdinalIgnoreCase)) continue;
                 var name = kv.Value?.Metadata?.Name ?? guid;
                 // GUID and name are joined with a space so a keyword can hit either one; for
                 // example, a GUID containing truescore marks a score HUD even if the display name

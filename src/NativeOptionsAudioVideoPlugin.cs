@@ -26,7 +26,7 @@ using Zorro.Core;
 
 namespace CW_NativeOptionsAudioVideo;
 
-[ContentWarningPlugin("com.custom.cwnativeoptionsaudiovideo", "1.3.0", true)]
+[ContentWarningPlugin(PluginGuid, PluginVersion, true)]
 [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 public class NativeOptionsAudioVideoPlugin : BaseUnityPlugin
 {

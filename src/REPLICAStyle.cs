@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

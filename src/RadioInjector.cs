@@ -113,8 +113,7 @@ internal static class RadioInjector
             {
                 // The int overload of Random.Range excludes the upper bound, so the index is
                 // always valid.
-                var pick = loops[UnityEngine.Random.Range(0, loops.Length)];
-                radio.music = pick;
+                radio.music = loops[UnityEngine.Random.Range(0, loops.Length)];
             }
             // Injected loops are added disabled, so the music loop, kept or newly picked, is turned on.
             radio.music.enabled = true;

@@ -2,7 +2,7 @@ using HarmonyLib;
 
 namespace CW_NativeOptionsAudioVideo;
 
-[HarmonyPatch(typeof(Modal), nameof(Modal.Show), typeof(string), typeof(string), typeof(ModalOption[]), typeof(global::System.Action))]
+[HarmonyPatch(typeof(Modal), nameof(Modal.Show), typeof(string), typeof(string), typeof(ModalOption[]), typeof(System.Action))]
 internal static class SaveVideoModalTextPatch
 {
     /// <summary>

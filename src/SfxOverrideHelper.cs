@@ -17,7 +17,7 @@ internal static class SfxInstanceGetClipPatch
         // Returns before any string work when neither logging nor replacement is on.
         if (__result == null || !SfxOverrideHelper.IsActive) return;
         var clip = SfxOverrideHelper.Resolve(
-            (UnityEngine.Object)__instance != null ? __instance.name : null,
+            __instance != null ? __instance.name : null,
             __result);
         if (clip != null) __result = clip;
     }

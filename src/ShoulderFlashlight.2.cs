@@ -849,7 +849,7 @@ internal static class ShoulderFlashlight
         Vector3 start = alive && cam != null
             ? cam.position
             : center + Vector3.up * 0.45f;
-        int mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+        int mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
         float dist = 0.55f;
         // Probes 0.8 ahead. On a hit, the item stops 0.28 short of it, but never closer than 0.12.
         // A hit at 0.5 gives 0.22; a hit at 0.3 gives 0.12.

@@ -1059,7 +1059,7 @@ namespace CW_NativeOptionsAudioVideo
             float dist = 0.55f;
             const float skin = 0.28f;
 
-            int layerMask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMapAndClimbable);
+            int layerMask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMapAndClimbable);
             // Casts up to 0.8 against terrain, map and climbable layers, and backs off 0.28 from
             // any hit, but never below 0.12. Example: a wall at 0.5 gives 0.22; a wall at 0.3
             // gives 0.02, raised to 0.12; no hit keeps 0.55.

@@ -82,7 +82,7 @@ internal static class ShoulderFlashlightSavePatch
                     if (player == null || player.IsLocal || player.CustomProperties == null)
                         continue;
                     // Only byte values are accepted. A property of any other type is skipped.
-                    if (!player.CustomProperties.TryGetValue("CWMod_ShoulderItem", out object value) || value is not byte itemId)
+                    if (!player.CustomProperties.TryGetValue(ShoulderFlashlight.ShoulderItemPropKey, out object value) || value is not byte itemId)
                         continue;
                     if (!ItemDatabase.TryGetItemFromID(itemId, out Item item) || item == null || item.itemType == Item.ItemType.None)
                         continue;
@@ -172,7 +172,7 @@ internal static class ShoulderFlashlightPlayerLeftPatch
                 return;
 
             byte itemId;
-            if (player.CustomProperties.TryGetValue("CWMod_ShoulderItem", out object value) && value is byte id)
+            if (player.CustomProperties.TryGetValue(ShoulderFlashlight.ShoulderItemPropKey, out object value) && value is byte id)
                 itemId = id;
             else
                 return;
@@ -185,7 +185,7 @@ internal static class ShoulderFlashlightPlayerLeftPatch
             // point. It is never lowered.
             Vector3 dropPos = ShoulderFlashlight.GetPlayerCenter(avatar) + Vector3.up * 0.45f;
             const float snapRayLength = 4f;
-            int groundMask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+            int groundMask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             if (Physics.Raycast(dropPos + Vector3.up * 0.6f, Vector3.down, out RaycastHit groundHit, snapRayLength, groundMask, QueryTriggerInteraction.Ignore))
                 dropPos.y = Mathf.Max(dropPos.y, groundHit.point.y + 0.6f);
 

@@ -28,7 +28,7 @@ internal static class ShoulderFlashlightPlayerLeftPatch
             }
 
             if (!player.CustomProperties.TryGetValue(
-                    "CWMod_ShoulderItem", out object raw)
+                    ShoulderFlashlight.ShoulderItemPropKey, out object raw)
                 || !(raw is byte itemId))
             {
                 return;

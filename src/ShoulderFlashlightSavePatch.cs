@@ -44,7 +44,7 @@ internal static class ShoulderFlashlightSavePatch
 
                     // Only a value boxed as a byte counts; other types under the key are ignored,
                     // as are IDs the item database cannot resolve.
-                    if (!other.CustomProperties.TryGetValue("CWMod_ShoulderItem", out object raw)
+                    if (!other.CustomProperties.TryGetValue(ShoulderFlashlight.ShoulderItemPropKey, out object raw)
                         || !(raw is byte itemId))
                     {
                         continue;

@@ -28,11 +28,10 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.TimestampVideoNames;
 		protected override string DisplayName => "Timestamp Saved Filenames";
 		/// <summary>
-		/// The category comes from a raw integer cast rather than a named SettingCategory member.
-		/// The four recording entries at the top all use 42801, so changing it here moves only this
-		/// entry away from the others.
+		/// The four recording entries at the top all use ModSettingCategory.Video, so changing it
+		/// here moves only this entry away from the others.
 		/// </summary>
-		protected override SettingCategory Category => (SettingCategory)42801;
+		protected override SettingCategory Category => ModSettingCategory.Video;
 		protected override string TooltipText => "Names saved videos with date and time (CW_2026-11-30_18-05-12.webm) instead of random IDs.";
 	}
 
@@ -45,7 +44,7 @@ namespace CW_NativeOptionsAudioVideo
 		/// </summary>
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.UseCustomClipsFolder;
 		protected override string DisplayName => "Dedicated Clips Folder (No %TEMP%)";
-		protected override SettingCategory Category => (SettingCategory)42801;
+		protected override SettingCategory Category => ModSettingCategory.Video;
 		protected override string TooltipText => "Stores raw clips in a dedicated TempClips folder (outside Windows %TEMP%\\Rec) until stitched into the final video. IMPORTANT: Pick a folder with 'Raw Clips: Choose Folder' (PICK) to avoid Windows permission errors. Takes effect on the next match.";
 	}
 
@@ -58,7 +57,7 @@ namespace CW_NativeOptionsAudioVideo
 		/// </summary>
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.KeepClipsOnExit;
 		protected override string DisplayName => "Keep Raw Clips on Exit";
-		protected override SettingCategory Category => (SettingCategory)42801;
+		protected override SettingCategory Category => ModSettingCategory.Video;
 		protected override string TooltipText => "OFF by default: temporary clips are deleted automatically when leaving a match or closing the game. If turned ON, keeps up to the last 5 videos (max 500 MB) in 'TempClips_Kept' and automatically deletes the oldest one when the limit is crossed.";
 	}
 
@@ -71,7 +70,7 @@ namespace CW_NativeOptionsAudioVideo
 		/// </summary>
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.SafeRecorderCleanup;
 		protected override string DisplayName => "Anti-Crash Recorder Cleanup";
-		protected override SettingCategory Category => (SettingCategory)42801;
+		protected override SettingCategory Category => ModSettingCategory.Video;
 		protected override string TooltipText => "Guards VideoCamera.StopRecording and OnDestroy against null references so broken/dropped cameras never crash or freeze the Extract Video Machine.";
 	}
 
@@ -122,9 +121,9 @@ namespace CW_NativeOptionsAudioVideo
 		protected override string DisplayName => "Render Scale (URP)";
 		protected override string TooltipText => "Internal 3D rendering resolution scale (0.50 to 1.00). Lower values boost FPS, especially when combined with FSR 1 upscaling.";
 		/// <summary>
-		/// Graphics entries that override Category all cast 0, so they share that single value.
+		/// Graphics entries that override Category all return SettingCategory.Graphics.
 		/// </summary>
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 		protected override void OnChanged()
 		{
 			// The change is reported to GraphicsManager before the deferred graphics request is
@@ -145,7 +144,7 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.UseFsr1;
 		protected override string DisplayName => "Upscaling Filter: FSR 1";
 		protected override string TooltipText => "Enables Unity URP's built-in AMD FSR 1 upscaler (works on both AMD and NVIDIA GPUs) to sharpen lower Render Scales.";
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 		protected override void OnChanged()
 		{
 			GraphicsManager.MarkManualGraphicsChange();
@@ -163,7 +162,7 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<float> GetEntry() => ModConfig.FsrSharpness;
 		protected override string DisplayName => "FSR 1 Sharpness";
 		protected override string TooltipText => "Controls FSR 1 edge sharpening intensity (0.0 = soft, 0.92 = balanced, up to 2.0 = very sharp). Avoid stacking with driver sharpening.";
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 		protected override void OnChanged()
 		{
 			GraphicsManager.MarkManualGraphicsChange();
@@ -204,7 +203,7 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.DisableShadows;
 		protected override string DisplayName => "Disable Shadows (FPS Boost)";
 		protected override string TooltipText => "Completely disables real-time shadows for a major FPS boost. Turning it back OFF cleanly restores your native Shadow Quality setting.";
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 		protected override void OnChanged()
 		{
 			GraphicsManager.MarkManualGraphicsChange();
@@ -222,7 +221,7 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<float> GetEntry() => ModConfig.ShadowDistanceScale;
 		protected override string DisplayName => "Shadow Distance Scale";
 		protected override string TooltipText => "Multiplies your native Shadow Quality draw distance (0.25 to 1.00). Great way to gain FPS while keeping close-range shadows visible.";
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 		protected override void OnChanged()
 		{
 			GraphicsManager.MarkManualGraphicsChange();
@@ -270,7 +269,7 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.VSync;
 		protected override string DisplayName => "VSync";
 		protected override string TooltipText => "Synchronizes frame presentation with your monitor refresh rate to prevent screen tearing (may add slight input latency).";
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 		/// <summary>
 		/// Only queues a deferred graphics apply and skips MarkManualGraphicsChange. A VSync change
 		/// is therefore not reported to GraphicsManager as a manual graphics tweak.
@@ -288,7 +287,7 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.DisableFog;
 		protected override string DisplayName => "Disable Fog";
 		protected override string TooltipText => "Disables scene fog for clearer visibility and a small FPS boost. Turning it OFF restores the scene's original fog immediately.";
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 		protected override void OnChanged()
 		{
 			GraphicsManager.MarkManualGraphicsChange();
@@ -306,7 +305,7 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<float> GetEntry() => ModConfig.CustomFov;
 		protected override string DisplayName => "Field of View (70=Vanilla)";
 		protected override string TooltipText => "Adjusts your camera Field of View (60 to 115 degrees; 70 = game default). Preserves terminal zoom and effects automatically.";
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 	}
 
 	[ContentWarningSetting]
@@ -315,7 +314,7 @@ namespace CW_NativeOptionsAudioVideo
 		internal override ConfigEntry<bool> GetEntry() => ModConfig.ShowFpsHud;
 		protected override string DisplayName => "FPS & GPU Stats Overlay (HUD)";
 		protected override string TooltipText => "Displays FPS, GPU usage (%), and GPU edge temperature (°C, not hotspot) in the top-left corner (supports AMD & NVIDIA GPUs).";
-		protected override SettingCategory Category => (SettingCategory)0;
+		protected override SettingCategory Category => SettingCategory.Graphics;
 		/// <summary>
 		/// Instead of the graphics path, a change refreshes the HUD overlay's visibility, so
 		/// turning the overlay on or off does not wait for a graphics apply.
