@@ -703,7 +703,7 @@ internal sealed class HudOverlay : MonoBehaviour
         }
         if (!_shoulderPanel.activeSelf) _shoulderPanel.SetActive(true);
 
-        var pct = Mathf.RoundToInt(ShoulderFlashlight.MountedBatteryPercent * 100f);
+        var pct = Mathf.RoundToInt(ShoulderFlashlight.MountedBatteryFraction * 100f);
         var on = ShoulderFlashlight.IsMountedOn;
         var charging = ShoulderFlashlight.IsCharging;
         var key = ModConfig.ShoulderFlashlightKey != null ? ModConfig.ShoulderFlashlightKey.Value : KeyCode.F;

@@ -1218,7 +1218,7 @@ internal sealed class HudOverlay : MonoBehaviour
             _shoulderPanel.SetActive(true);
 
         // A fraction of 0.154 rounds to 15 percent.
-        int pct = Mathf.RoundToInt(ShoulderFlashlight.MountedBatteryPercent * 100f);
+        int pct = Mathf.RoundToInt(ShoulderFlashlight.MountedBatteryFraction * 100f);
         bool on = ShoulderFlashlight.IsMountedOn;
         bool charging = ShoulderFlashlight.IsCharging;
         KeyCode key = ModConfig.ShoulderFlashlightKey != null

@@ -140,7 +140,7 @@ internal static class ShoulderFlashlight
         }
     }
 
-    public static float MountedBatteryPercent
+    public static float MountedBatteryFraction
     {
         get
         {

@@ -183,7 +183,7 @@ namespace CW_NativeOptionsAudioVideo
         }
 
         /// <summary>Batería del montado (0-1) para el HUD.</summary>
-        public static float MountedBatteryPercent
+        public static float MountedBatteryFraction
         {
             get
             {
